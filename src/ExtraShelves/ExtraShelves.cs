@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -12,6 +14,141 @@ using TMPro;
 
 namespace ExtraShelves
 {
+    // The start: binds the settings; when the shop is built the host rolls the shelves and
+    // publishes them in the room, and guests build the same list.
+    [BepInPlugin("extrashelves", "Extra Shelves", "1.0.0")]
+    public sealed class ShelvesPlugin : BaseUnityPlugin
+    {
+        private static ConfigEntry<ShelfTheme> _theme;
+        private static ConfigEntry<float> _amount, _glow;
+        private static ConfigEntry<bool> _lamps, _animate, _step, _log;
+        private static readonly Dictionary<string, ConfigEntry<bool>> Pieces = new Dictionary<string, ConfigEntry<bool>>();
+        private static readonly System.Random Rng = new System.Random();
+        // The building that stands: its token, its theme (the host's, on a guest), and the ids
+        // the host placed.
+        private static string _token;
+        private static ShelfTheme _built;
+        private static List<string> _ids;
+
+        private static bool Host => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
+
+        private void Awake()
+        {
+            ShelfEnv.Log = Logger.LogInfo;
+            ShelfEnv.Warn = Logger.LogWarning;
+            ShelfEnv.Removed = Placer.Forget;
+            _token = null;
+            _ids = null;
+            _theme = Bind("Shelves", "Theme", ShelfTheme.Auto, "Which set dresses the shelves. Auto follows the date; a theme out of season falls back to the date.");
+            _amount = Bind("Shelves", "Amount", 1f, "How much of the set stands: 0 none, 0.5 half, 1 full, 1.6 more.", new AcceptableValueList<float>(ShelfLook.Amounts));
+            _glow = Bind("Shelves", "Glow", 1.6f, "How bright the glowing parts are (0: none).", new AcceptableValueRange<float>(0f, 4f));
+            _lamps = Bind("Shelves", "Lamps", true, "Whether lamps light it.");
+            _animate = Bind("Shelves", "Animate", true, "Whether anything glows and pulses, or stays still.");
+            _step = Bind("Shelves", "Step", true, "A step and a ramp in front of each new shelf.");
+            _log = Bind("Shelves", "Log", false, "Log each shelf as it is dressed.");
+            foreach (var p in Themes.Catalog) Pieces[p.Key] = Bind("Pieces", p.ConfigName, true, p.Description);
+            gameObject.AddComponent<RoomWatch>();
+            new Harmony("extrashelves").Patch(AccessTools.Method(typeof(ShopManager), nameof(ShopManager.ShopInitialize)),
+                new HarmonyMethod(typeof(ShelvesPlugin), nameof(Place)));
+        }
+
+        // Every setting restyles at once when it changes.
+        private ConfigEntry<T> Bind<T>(string section, string key, T value, string text, AcceptableValueBase ok = null)
+        {
+            var e = Config.Bind(section, key, value, new ConfigDescription(text, ok));
+            e.SettingChanged += (s, a) => Restyle();
+            return e;
+        }
+
+        // A fresh look from the settings, with the theme that stands.
+        private static ShelfLook Look()
+        {
+            return new ShelfLook { Theme = _built, Log = _log.Value, Amount = _amount.Value, Glow = _glow.Value, Lamps = _lamps.Value,
+                Animate = _animate.Value, Step = _step.Value, PieceOn = p => !Pieces.TryGetValue(p.Key, out var e) || e.Value };
+        }
+
+        // Prefix of the game's ShopInitialize: the rooms stand, and the item volumes are not filled
+        // yet. The host rolls the spots in a random order; a guest copies the host's list.
+        private static void Place()
+        {
+            Placer.Prune();
+            if (!Host) { Copy(); return; }
+            _built = Themes.Resolve(_theme.Value);
+            if (_built != _theme.Value && _theme.Value != ShelfTheme.Auto) ShelfEnv.Log(Themes.LockText(_theme.Value) + " " + Themes.Title(_built) + " stands instead.");
+            _token = Guid.NewGuid().ToString("N");
+            _ids = new List<string>();
+            var look = Look();
+            foreach (var sp in Spots.All.OrderBy(s => Rng.Next()))
+                if (Placer.TryPlace(sp, look, true, _ids.Count)) _ids.Add(sp.Id);
+            ShelfEnv.Log("Shelves (" + Themes.Title(_built) + "): " + string.Join(", ", _ids));
+            Publish();
+        }
+
+        private static void Publish()
+        {
+            if (PhotonNetwork.InRoom) PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { Placer.RoomKey, Placer.Pack(_token, _built, _ids) } });
+        }
+
+        // A guest builds the host's list in its order, with the host's theme; once it stands, a
+        // new value with the same token only restyles.
+        private static void Copy()
+        {
+            if (!Placer.Parse(PhotonNetwork.CurrentRoom?.CustomProperties[Placer.RoomKey] as string, out var token, out var theme, out var ids)) return;
+            _built = theme;
+            if (token == _token) { Restyle(); return; }
+            var look = Look();
+            for (int i = 0; i < ids.Length; i++)
+                if (Spots.ById(ids[i]) is Spot sp && Placer.TryPlace(sp, look, false, i)) _token = token;
+        }
+
+        // The host republishes when its theme changes; every shelf rebakes with a fresh look.
+        private static void Restyle()
+        {
+            Placer.Prune();
+            if (Host && _ids != null && Themes.Resolve(_theme.Value) != _built) { _built = Themes.Resolve(_theme.Value); Publish(); }
+            Placer.RestyleAll(Look());
+        }
+
+        // Guests hear of the host's list when it arrives.
+        private sealed class RoomWatch : MonoBehaviourPunCallbacks
+        {
+            public override void OnRoomPropertiesUpdate(Hashtable changed)
+            {
+                if (!Host && changed.ContainsKey(Placer.RoomKey)) Copy();
+            }
+        }
+    }
+
+    // Where the shelves report: the start points these at its logger and at Placer.Forget.
+    internal static class ShelfEnv
+    {
+        internal static Action<string> Log, Warn;
+        internal static Action<Shelf> Removed;
+    }
+
+    internal enum ShelfTheme { Classic, Christmas, Halloween, Spring, Easter, NewYear, Auto }
+
+    // One mesh bucket each, 0..4. Structure shares Solid and Light shares Shiny; Glow and Blink are
+    // the glass and tube slots that Shelf blinks.
+    internal enum Layer { Solid = 0, Structure = 0, Shiny = 1, Light = 1, Glow = 3, Blink = 4 }
+
+    // How a light dot blinks; the first is steady, so a default dot is.
+    internal enum Blinky { Steady, Chase, Burst, Twinkle, Flame, Wave }
+
+    // How a shelf's glow moves: Steady stands still; None and Pulse take the slow sine.
+    internal enum Motion { Steady, None, Pulse, Twinkle, Flicker, Marquee }
+
+    // One light bulb: Color2.a 0 means no second colour, Stretch 0 or less means 1.
+    internal struct LightDot
+    {
+        public Vector3 Pos;
+        public float Size;
+        public Color Color, Color2;
+        public Blinky Mode;
+        public int Index;
+        public float Phase, Stretch, Speed;
+    }
+
     internal static class MeshKit
     {
         internal static readonly Shape Cube = MakeCube();

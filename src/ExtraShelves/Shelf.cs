@@ -243,8 +243,9 @@ namespace ExtraShelves
                 if (!_dimmed.TryGetValue(attrs, out var lamps))
                 {
                     // The lamp list is cached on first sight. Lamps added to the item while it
-                    // stays are not found.
-                    lamps = LampsOf(attrs.transform); // probe a (possibly networked) transform once
+                    // stays are not found. Only the lamps that are on are kept, so only those come
+                    // back on when it leaves.
+                    lamps = System.Array.FindAll(LampsOf(attrs.transform), l => l.activeSelf); // probe a (possibly networked) transform once
                     _dimmed[attrs] = lamps;
                 }
                 for (int k = 0; k < lamps.Length; k++)

@@ -815,9 +815,9 @@ namespace ExtraShelves
                     {
                         // Two floating balloons at each end instead: gold, silver and black
                         Color[] bl = { Gold, C(0.82f, 0.84f, 0.9f), C(0.1f, 0.1f, 0.12f) };
-                        // (side + 1) / 2 maps side -1 and 1 to index 0 and 1.
+                        // (side + 1) / 2 maps side -1 and 1 to index 0 and 1, and 1 - side to 2 and 0.
                         Balloon(b.Floating, new Vector3(X - 0.04f, Stage, side * 3.05f), bl[(side + 1) / 2], false, 0.52f);
-                        Balloon(b.Floating, new Vector3(X + 0.02f, Stage, side * 2.72f), bl[2 - (side + 1) / 2], false, 0.44f);
+                        Balloon(b.Floating, new Vector3(X + 0.02f, Stage, side * 2.72f), bl[1 - side], false, 0.44f);
                     }
             }
             if (look.On(ShelfTheme.NewYear, "Confetti"))

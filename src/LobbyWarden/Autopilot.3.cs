@@ -43,7 +43,7 @@ namespace LobbyWarden
             }
             Plugin.Log.LogInfo("[AUTO] cart " + _number + " at the extraction (state " + s + "): "
                 + (done ? "pressed the button (" + how + ")" : "could not open it (" + how + ")"));
-            if (done) Tell("extraction switched on, rolling in");
+            if (done) Tell("extraction switched on, rolling in", false);
             else Tell("extraction won't open: " + how, true);
         }
 
@@ -658,7 +658,7 @@ namespace LobbyWarden
                     + Flat(land, _cart.transform.position).ToString("0.0") + " m along the route to " + land.ToString("0.0")
                     + (_riders > 0 ? ", " + _riders + " player(s) aboard" : "")
                     + (_held != null ? ", " + _held.Count + " item(s) held" : ""));
-                Tell(tell);
+                Tell(tell, false);
                 return true;
             }
             catch (Exception ex)

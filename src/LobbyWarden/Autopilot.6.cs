@@ -79,6 +79,8 @@ namespace LobbyWarden
         }
 
         internal struct HudRow { public string Label; public float Remaining, Total; public int Mode; }
+        // HUD modes, ints because they travel in "lw.hud" and HudRow.Mode
+        internal static class Hud { internal const int None = 0, Run = 1, Done = 2, Error = 3; }
         private static readonly Dictionary<int, int> _label = new Dictionary<int, int>();
         private static int _nextBig = 1, _nextSmall = 1;
         private static int _labelLevelNo = -1;

@@ -141,8 +141,6 @@ namespace LobbyWarden
         private const int DoorRetries = 3;
 
         private static bool _trailBack;
-        private static Job _job;
-        private static St _st;
         private static float Lookahead { get { return Cfg.ApLookahead.Value; } }
         private static float BendPace { get { return Cfg.ApCornerSpeed.Value; } }                      // drive speed at a sharp corner
         private static float StepsPace { get { return Cfg.ApStairsSpeed.Value; } }
@@ -173,7 +171,7 @@ namespace LobbyWarden
         /// <summary>The speed the driven cart is being set to this tick.</summary>
         internal static float DrivenSpeed { get { return _cmdSpeed; } }
         /// <summary>True while the given job is running.</summary>
-        internal static bool IsActive(Job j) { return _job == j && _st != St.None; }
+        internal static bool IsActive(Job j) { return _job == j && _st != St.Idle; }
         private static bool FrontOn { get { return Cfg.ApLeadFront != null && Cfg.ApLeadFront.Value; } }
         internal static PhysGrabCart CurrentCart { get { return _cart; } }
         private static bool Marked

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
@@ -12,7 +13,7 @@ using UnityEngine;
 
 namespace LobbyWarden;
 
-internal static class GameFixes
+internal static class Fixes
 {
     private static readonly HashSet<string> _logged = new HashSet<string>();
     private static int _anyUsed;
@@ -63,7 +64,7 @@ internal static class GameFixes
             var log = logger != null ? AccessTools.Method(logger, "Log") : null;
             if (log != null)
             {
-                h.Patch(log, prefix: new HarmonyMethod(typeof(GameFixes), nameof(VoiceLogPre)));
+                h.Patch(log, prefix: new HarmonyMethod(typeof(Fixes), nameof(VoiceLogPre)));
             }
         }
         catch (Exception ex)
@@ -79,7 +80,7 @@ internal static class GameFixes
             var unityLogMessage = unityLog != null ? AccessTools.Method(unityLog, "OnUnityLogMessageReceived") : null;
             if (unityLogMessage != null)
             {
-                h.Patch(unityLogMessage, prefix: new HarmonyMethod(typeof(GameFixes), nameof(LogNoisePre)));
+                h.Patch(unityLogMessage, prefix: new HarmonyMethod(typeof(Fixes), nameof(LogNoisePre)));
             }
         }
         catch (Exception ex)
@@ -116,9 +117,9 @@ internal static class GameFixes
             {
                 // must run before NoItemSpawnLimit's own prefix, which takes spawn positions from the volume list
                 h.Patch(populate,
-                    prefix: new HarmonyMethod(typeof(GameFixes), nameof(TruckPopulatePre)) { priority = Priority.High },
-                    postfix: new HarmonyMethod(typeof(GameFixes), nameof(TruckPopulatePost)));
-                h.Patch(lib, prefix: new HarmonyMethod(typeof(GameFixes), nameof(TruckOverflowPre)));
+                    prefix: new HarmonyMethod(typeof(Fixes), nameof(TruckPopulatePre)) { priority = Priority.High },
+                    postfix: new HarmonyMethod(typeof(Fixes), nameof(TruckPopulatePost)));
+                h.Patch(lib, prefix: new HarmonyMethod(typeof(Fixes), nameof(TruckOverflowPre)));
             }
         }
         catch (Exception ex)
@@ -231,8 +232,8 @@ internal static class GameFixes
                 return;
             }
             h.Patch(method,
-                pre == null ? null : new HarmonyMethod(typeof(GameFixes), pre),
-                post == null ? null : new HarmonyMethod(typeof(GameFixes), post));
+                pre == null ? null : new HarmonyMethod(typeof(Fixes), pre),
+                post == null ? null : new HarmonyMethod(typeof(Fixes), post));
         }
         catch (Exception ex)
         {
@@ -1205,4 +1206,42 @@ internal static class GameFixes
             yield return original.Current;
         }
     }
+
+    // ---- "Spawned items stay": an item spawned from the menu counts as bought, so the truck brings it back ----
+    internal static ConfigEntry<bool> SpawnedKeep;
+    private static readonly List<GameObject> _keep = new List<GameObject>();
+
+    internal static void Bind(ConfigFile c)
+    {
+        SpawnedKeep = c.Bind("Spawning", "ItemsStay", false,
+            "Items you spawn count as bought and come back in the next level, like shop items. Host only.");
+    }
+
+    internal static void KeepSpawned(GameObject go)
+    {
+        if (go != null && SpawnedKeep != null && SpawnedKeep.Value && Game.IsHost()) _keep.Add(go);
+        Tick();
+    }
+
+    // An item is counted once its attributes name it, which may be a moment after it is made.
+    internal static void Tick()
+    {
+        for (int i = _keep.Count - 1; i >= 0; i--)
+        {
+            var go = _keep[i];
+            var ia = go != null ? go.GetComponent<ItemAttributes>() : null;
+            if (ia != null && ia.item == null) continue;
+            _keep.RemoveAt(i);
+            try
+            {
+                if (ia == null || StatsManager.instance == null) continue;
+                StatsManager.instance.ItemPurchase(ia.item.name);
+                Plugin.Log.LogInfo("[SPAWN] '" + ia.item.name + "' counts as bought: it comes back in the next level");
+            }
+            catch (Exception ex) { Plugin.Log.LogWarning("[SPAWN] keep spawned: " + ex.Message); }
+        }
+    }
+
+    // Called every 5 s. Nothing in this version says what it keeps hidden, so it does nothing.
+    internal static void KeepHiddenOn() { }
 }

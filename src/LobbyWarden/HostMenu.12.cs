@@ -62,7 +62,7 @@ internal partial class HostMenu : MonoBehaviour {
         SizeTile(rowW);
         GUILayout.Space(6f);
         var tiles = new List<System.Action> {
-            () => SwTile(Cfg.LateJoinOpen, "Late join", "The lobby stays open while you play",
+            () => SwTile(Cfg.LobbyKeepOpen, "Late join", "The lobby stays open while you play",
                 "ON: players can still join after Start, in the truck, the shop and in a level. OFF: the game closes the lobby itself, exactly as it does without the mod.", tw),
             () => SwTile(Cfg.LobbyLock, "Lock lobby for players to join", "Nobody can join, also in a level",
                 "ON: nobody can join (in the lobby and in a level). OFF: the lobby is opened again.", tw),

@@ -189,7 +189,5 @@ namespace LobbyWarden
             { "Spawning", "Spawn" }, { "Amounts", "Spawn" },
             { "UpgradeCaps", "Team upgrades" }, { "UpgradesOnMap", "Team upgrades" }, { "Upgrades", "Team upgrades" }
         };
-
-        struct Found { public string Tab; public string Sub; public string Label; public string Pin; public string What; public string SpawnCat; public bool Page; }
     }
 }

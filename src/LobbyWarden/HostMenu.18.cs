@@ -32,7 +32,9 @@ namespace LobbyWarden
             Info,
             Warn,
             Bad,
-            Accent
+            Accent,
+            Active,     // a highlighted key button: a KeyRow waiting for a key, the menu key at rest
+            RebindOn    // the menu key's button while it waits for the new key
         }
 
         private class SpawnSection

@@ -74,7 +74,7 @@ namespace LobbyWarden
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Update: " + e.Message); }
-            finally { Perf.Sec(Perf.S.Host, perfT0); Perf.End(perfT0); }
+            finally { Perf.Sec(Perf.SMenuUpdate, perfT0); Perf.End(perfT0); }
         }
 
         private void ScopeBar()

@@ -462,5 +462,55 @@ namespace LobbyWarden
                 SlideCfg(ExtraShop.ReviveAfter, "After (seconds)", 1f, 60f, "0.0");
             });
         }
+
+        // Cosmetic tokens for yourself: one rarity (or several), an amount, then give or take away.
+        void GiveTokensRows()
+        {
+            GUILayout.BeginHorizontal();
+            GUILayout.Label(T("Rarity"), _lbl, GUILayout.Width(80f));
+            // _tokSel holds the picked rarities as their int values, as the game stores its tokens.
+            foreach (SemiFunc.Rarity r in Enum.GetValues(typeof(SemiFunc.Rarity)))
+            {
+                string nm = System.Text.RegularExpressions.Regex.Replace(r.ToString(), "([a-z])([A-Z])", "$1 $2");
+                if (ChipCol(nm, _tokSel.Contains((int)r), CrateColour(nm), GUILayout.Width(120f)))
+                {
+                    // Several: a click adds or removes the rarity. One: it becomes the only one.
+                    if (!_tokMulti) _tokSel.Clear();
+                    if (!_tokSel.Remove((int)r)) _tokSel.Add((int)r);
+                }
+            }
+            if (Chip("Several", _tokMulti, GUILayout.Width(100f)))
+            {
+                _tokMulti = !_tokMulti;
+                // Back to one rarity: the lowest picked one stays.
+                if (!_tokMulti && _tokSel.Count > 1) { int keep = _tokSel.Min(); _tokSel.Clear(); _tokSel.Add(keep); }
+            }
+            GUILayout.FlexibleSpace();
+            GUILayout.EndHorizontal();
+
+            GUILayout.BeginHorizontal();
+            GUILayout.Label(T("Amount"), _lbl, GUILayout.Width(80f));
+            foreach (int v in new[] { 1, 5, 10, 50 })
+                if (Chip(v.ToString(), _tokAmount == v, GUILayout.Width(56f))) _tokAmount = v;
+            _tokAmount = NumField("tokAmount", ref _tokText, _tokAmount, 1, 999, 70f);
+            GUILayout.Space(10f);
+            // Both buttons are greyed out while no rarity is picked.
+            GUI.enabled = _tokSel.Count > 0;
+            if (Button("Give", Kind.Good, GUILayout.Width(100f)))
+            {
+                int n = 0;
+                foreach (int r in _tokSel.ToList()) n += Extras.GiveCosmeticTokens((SemiFunc.Rarity)r, _tokAmount);
+                Say(n > 0 ? "Gave yourself " + n + " token(s)" : "No tokens given (only in a run)");
+            }
+            if (Button("Take away", Kind.Warn, GUILayout.Width(120f)))
+            {
+                int n = 0;
+                foreach (int r in _tokSel.ToList()) n += Extras.TakeCosmeticTokens((SemiFunc.Rarity)r, _tokAmount);
+                Say("Took " + n + " token(s) away");
+            }
+            GUI.enabled = true;
+            GUILayout.FlexibleSpace();
+            GUILayout.EndHorizontal();
+        }
     }
 }

@@ -76,26 +76,6 @@ internal partial class HostMenu : MonoBehaviour
     private static ThemeBase TB(string n, UnityEngine.Color bg, UnityEngine.Color a, UnityEngine.Color alt) =>
         new() { Name = n, Bg = bg, Accent = a, Alt = alt };
 
-    // Real rounded corners: the corners are PAINTED into a transparent texture which is framed as a 9-slice.
-    // One texture is one radius, and the widget is skinned through it.
-    private static readonly Dictionary<int, Texture2D> _roundTex = new();   // radius -> cached texture
-    private static readonly Dictionary<int, GUIStyle>  _roundSt  = new();   // radius -> style used as every rounded background
-
-    /// <summary>
-    /// Names are matched case-insensitively against the saved Cfg.Theme value. Any name that does
-    /// not match, including a renamed entry, falls back to the first entry, so its position
-    /// matters.
-    /// </summary>
-    private static readonly ThemeBase[] Themes = {
-        TB("Lab Mint",    Col(0.30f, 0.48f, 0.44f), Col(0.20f, 0.90f, 0.80f), Col(1.00f, 0.40f, 0.80f)),
-        TB("Karma Night", Col(0.09f, 0.06f, 0.16f), Col(0.62f, 0.24f, 1.00f), Col(0.00f, 0.86f, 0.95f)),
-        TB("Sunset",      Col(0.24f, 0.10f, 0.16f), Col(1.00f, 0.66f, 0.32f), Col(1.00f, 0.38f, 0.48f)),
-        TB("Amber Lab",   Col(0.20f, 0.12f, 0.08f), Col(1.00f, 0.62f, 0.25f), Col(1.00f, 0.90f, 0.45f)),
-        TB("Void Green",  Col(0.04f, 0.08f, 0.06f), Col(0.35f, 1.00f, 0.55f), Col(0.70f, 1.00f, 0.75f)),
-        TB("Royal",       Col(0.07f, 0.08f, 0.18f), Col(0.45f, 0.55f, 1.00f), Col(1.00f, 0.78f, 0.30f)),
-        TB("Rose Gold",   Col(0.14f, 0.08f, 0.09f), Col(1.00f, 0.55f, 0.55f), Col(0.95f, 0.80f, 0.74f)),
-    };
-
     private bool _compact;             // use the smaller button style
     private GUIStyle _btnSmall, _togSmall, _nameBig;   // compact variants of the buttons/toggles
     private GUIStyle _win, _lbl, _h1, _h2, _hint, _field, _btnText, _small, _tag, _tog,
@@ -115,17 +95,6 @@ internal partial class HostMenu : MonoBehaviour
     Vector2 _modScroll;
     string _modPanelKey;
     float _modPanelAskedAt;
-    static readonly string[] ModPanelTabs = new[] { "Plugins", "LobbyWarden", "GUI", "Config files" };
-    static readonly string[] HostTabs  = new[] { "Start Press", "Room setup", "Level & settings", "Inventory", "Valuables",
-        "Mods", "World", "Voice", "Players", "Upgrades", "Items", "Style", "Gestures", "Third person", "Exit level", "Notices", "Cheats", "Inventory slots" };
-    static readonly string[] GuestTabs = new[] { "World", "Mods", "Voice", "Start", "Tip", "Hotkeys", "Lobby squad", "Notices", "Anymod" };
-    static readonly Dictionary<string, string> TabIcons = new()
-    {
-        ["Start Press"] = "🛠", ["Level & settings"] = "⚙", ["Upgrades"] = "⬆",
-        ["Inventory"] = "🎒", ["Items"] = "🔧", ["Voice"] = "🔊",
-        ["Valuables"] = "💰", ["Players"] = "🏃", ["Exit level"] = "🚪", ["World"] = "⚙",
-        ["Tip"] = "💡", ["Style"] = "🎨",
-    };
     Vector2 _scroll;
     Rect _pageView, _pageContent;
     float _fitW;
@@ -144,62 +113,6 @@ internal partial class HostMenu : MonoBehaviour
     // Reflection handles into GUILayoutOption, resolved by name. Best-effort only: a miss leaves the width alone.
     private static System.Reflection.FieldInfo _optType, _optVal;
     private static bool _optFail;
-    static readonly Dictionary<string, string> CardTips = new()
-    {
-        ["Prev MArea"] = "Previous map (ShapeID): current zone level -1 (1->7, 8->0, etc).\nE / MrpptIncrease.",
-        ["Prev MSLevel"] = "Previous map (LevelID): one level back (1->0->7->6->5->4->3->2, 8 stays 8).\nR / MrpptDecrease.",
-        ["Prev MLevel"] = "Previous game level, even from level 1->8 (back level for entering levels).\nE+R / MrpptDouble.",
-        ["Next MLevel"] = "Next game level (ShapeID): current zone level +1, without going to Area 8.\nE+R / MrpptDouble.",
-        ["Next MSLevel"] = "Next map: one level forward (0->1->2->3->4->5->6->7->... all five pos).\nE+R / MrpptDouble.",
-        ["Next MArea"] = "Next zone (ShapeID): current zone level +1 (level5->8). Pauses on Area 8.\nR / MrpptToggle.",
-        ["Shroud"] = "The empty dark zone between the flooded lake (Area 1) and the Wizard dungeon (Areas 2-6).",
-        ["Full mess"] = "Combined teleport, all at once: (enable any box first) teleport to your own game.\nAll 5 multi-zone levels on EVERY zone, by zone type: Lava Arena (Factory), Ruin (Jungle), Hardiest (Surface), Ripped (Temple), Ice Palace (Snow), Condensed Cumulus (Laboratory). All ON [Hardest] / sets All recharge checkboxes to Hardiest.\nPyramid Peak and Cavernous Chamber on EVERY zone. All ON [Hardest].\nGamblers Den that round (hard/medium/easy) in all 8 room states. All ON [Hardest].\nBoss Factory on EVERY zone. All ON [Random].\nExit-level button: end the round. All ON.\nVolatile Return on EVERY zone. ON for your own game (exit only in style (islands/labs/mirror/mines (varies via round)), leave in login/casting/gambling levels, otherwise 3B/3C enable).\nCracked & Branched: OFF (off).",
-        ["MPickup safe"] = "MRMetal/MRGems crush.\nSet to coordinated locker.",
-        ["MMilled EI"] = "MMilledEI crush.\nSet to coordinated known railings, or only the\nsurvivor death mill shield in the station you're on.\nHold the local turnstile to scan for entrances on this map. Set survivor death mill earlier in BROKEN pos\nthan other entrances so the locked in sounds all get reloaded.",
-        ["MSpheres"] = "MRSphere crush.\nSet to coordinated turquoise & mauve lasers, or only pickup in ease.",
-        ["MMilled Exit 2"] = "MrpMilled Exit second.",
-        ["Enter MArea"] = "Enter zone near end of a round early.\nManual teleport.",
-        ["Exit comp"] = "Exit compound e 1st: Casting Level/Login activation (right before disappears), Gambling/Pyro: some item start.",
-        ["Exit Arena"] = "Exit Arena end level with default moving into the arena playing a round.\nPosition 1.5sec rounds to 'play 2b' one after all fingers and Resume lobby in ease, 2 for other levels.\nDoesn't have more charger help in ease.",
-        ["Fix1 exit"] = "Fix exit in UI.",
-        ["Enter zone"] = "Enter zone late at end of a round. Also Move to a level.\nManual teleport.",
-        ["Enter Arena slot"] = "Enter named appear arena mod (2).\nDoesn't have more charger help in ease.",
-        ["Fix 4B"] = "Fix yourself UI. Fix yourself extraction.",
-        ["Pickup"] = "Move prev items activation.\nError: file not found.\nEasy: move error.\nBackwards compatible all.",
-        ["Force"] = "Start the round now (don't wait for a real exit).",
-        ["Exit"] = "Start the prev level level that begins level activation round (usually items pickup start).",
-        ["Hard Start"] = "Move error and full with extraction pickup and cycled items.",
-        ["Easy Start"] = "Prev team only reload for extraction (can put extraction).",
-        ["Ease Start"] = "Prev team only match game level reload for exit (can put in exit).",
-        ["Dead Start"] = "Move dead team code (4).",
-        ["Mill Start"] = "Move dead team code (no code).",
-        ["Anymod"] = "View mod version cheat.",
-        ["Up 1"] = "Move error mod args cheat (1, 2, 3).",
-        ["Fix 2"] = "Move error cheat (0-97) and extraction.",
-        ["Fix 4"] = "Move error mod cheat.",
-        ["Fix 5"] = "Move error cheat mod. Recharge the crush.",
-        ["Game"] = "Move error cheat game. Recharge the crush.",
-        ["Raw/Safe"] = "Trigger teleport in same thing status.\nComplicated detailed case.\nRaw: loading screen in dictionary mod version.\nDirect: same anywhere without loading screen in this level.",
-        ["Code"] = "Move error cheat cheat. Difficulty.",
-        ["Level"] = "Move error difficulty. Most every cheat.",
-        ["Not"] = "Move error cheat. 1, most every cheat.",
-        ["Off to one"] = "Turnstile modules and Valuable breaking.\nExtraction coming these pickup ease.",
-        ["Others"] = "Fix 1 others.",
-        ["Itself"] = "You slightly special cheat.",
-        ["Head"] = "Move mod the head cheat third person (kind of do).",
-        ["Now"] = "Move mod cheat to all ... button to now.",
-        ["Zero"] = "Move difficulty mod cheat extraction.",
-        ["Normal"] = "Move cheat fix upgrades level extraction state.",
-        ["Extra"] = "Move cheat mod up cheat.",
-        ["Rem"] = "Move cheat third cheat mod. Remove cheat.",
-        ["Kit"] = "Move cheat in kit page cheat access.",
-        ["Fix 3"] = "Stay out there cheat mod ease.",
-        ["Not 2"] = "Notice cheat mod sounds.",
-        ["Not 4"] = "Move move difficulty mod cheat. Sound difficulty.",
-        ["Press Level"] = "Move cheat error difficulty. Most every cheat.",
-        ["Prev room"] = "Move to the room before this one.",
-        ["Prev level"] = "Move to the level before this one.",
-    };
     private float _dragStartX, _dragStartV, _dragTrack;
     private GUIStyle _needSt;
     private bool _scopeSel;
@@ -225,78 +138,20 @@ internal partial class HostMenu : MonoBehaviour
     private bool _panelTopClosed;
 
     private static Texture2D _icoMute, _icoBars;
-    private static readonly UnityEngine.Color MuteRed = new UnityEngine.Color(0.89f, 0.13f, 0.22f);
-    private static readonly UnityEngine.Color SuppressBlue = new UnityEngine.Color(0.16f, 0.40f, 0.90f);
 
     string _vmDrag;
     Game.LevelEntry _pendingLevel;
     float _levelsTryAt;
-    private List<Spawner.Entry> _spawnList;
-    private bool _spawnReload, _spawnSearchFocus;
-    private int _shownTotal;
-    private bool _spawnBuilding;
-    private int _roundSub;
     private int _tpDest;
-    private bool _spawnMulti;
     private int _setSub;
-    static float _scaleNow = 999;
     private List<ConfigEntryBase> _allEntries;
     private bool _langOpen;
     List<string> _profList;
-    /// <summary>
-    /// This runs parallel to UpgradeGroups: there are seven names for seven groups, in the same
-    /// order.
-    /// </summary>
-    static readonly string[] UpgradeGroupNames = { "Player health",   "Movement",        "On yourself",    "Items carried",    "Cart & body",     "Item stats", "While dead" };
-    static readonly string[][] UpgradeGroups = {
-        new[] { "Evasion","Health","Regen","Tumble","Run energy (the tank size)" },
-        new[] { "Speed","Jump Height","Sprint Speed",
-                "Upper-body strength (carry weight)","Stamina" },
-        new[] { "Shield","Light","Grabber range","Stun duration","Stun cooldown",
-                "Taunt range","Taunt duration","Taunt cooldown" },
-        new[] { "Extra Slot Item","Extra Slot +HP","Extra Slot +speed",
-                "Extra Slot +carry weight","Extra Slot +upper-body strength",
-                "Extra Slot +stamina","Extra Slot +camera","Extra Slot +vision",
-                "Extra Slot +health regen","Extra Slot +evasion","Extra Slot +shield","Extra Slot +light" },
-        new[] { "Extra Backpack","In Backpack","In Backpack Speed","In Map","In Map Light" },
-        new[] { "Stun cooldown","Stun distance","Taunt cooldown","Taunt distance","Shield time" },
-        new[] { "Ghost speed","Ghost phasing","Night vision","Take no damage while dead" },
-    };
     const float TileH = 48f, TileGap = 8f;
 
     private GUIStyle _strongC;
     Vector2 _optSearchScroll;
-    private static readonly Found[] SearchIndex = {
-        new("Leave the species boot flood for cracked", "Cracked & Branched", "Flood Spindown", "Flood Spindown →", 0),
-        new("Start package setting", "Cracked & Branched", "Flood Spindown", "Flood Spindown →", 0),
-        new("Prev before cracked & branched (The window: the in-game pause menu grows extra tabs)", "Cracked & Branched", "Flood Spindown", "Flood Spindown →", 0),
-        new("Resources/color-cracked setting", "Cracked & Branched", "Flood Spindown", "Flood Spindown →", 0),
-        new("Flowed map byte selection pick", "Cracked & Branched", "colour", "Colour by Map List", 0),
-        new("Pixel, Circuit, Chip/Grid, Diamond, Checker, Stipple & Membrane change?", "Cracked & Branched", "Free-float", "Free-float drag", 1),
-        new("Flowed cracked states", "Cracked & Branched", "Ripening", "Ripening", 3),
-        new("Loser land quote", "Cracked & Branched", "Chrysalis:", "Chrysalis: click to copy tabbing", 4),
-        new("Crack boost content", "Cracked & Branched", "Chrysalis:", "Chrysalis: Tweak with mail tabbing", 5),
-        new("Mint stem ripping effect", "Cracked & Branched", "Choose Task", "Choose Task", 6),
-        new("Sprouting to everyone", "Cracked & Branched", "Outward Cause", "Outward Cause", 6),
-        new("On board the spore party package", "Cracked & Branched", "Onboard", "Crumble in Here Active ()", 9),
-        new("Battle flag for sweep setting", "Cracked & Branched", "Advance Skirmish", "Start Package puck speed", 23),
-        new("Puck stop flag for sweep setting", "Cracked & Branched", "Advance Skirmish", "Start Package puck speed", 23),
-        new("Bank puck speed flag for sweep setting", "Cracked & Branched", "Advance Skirmish", "Start Package puck speed", 23),
-        new("Form the advance setting sweep", "Cracked & Branched", "Advance Skirmish", "Advance Skirmish", 25),
-        new("Arm from on-fire ops shift", "Cracked & Branched", "Cracked & Branched", "Cracked & Branched", 25),
-        new("Reset past on-fire ops", "Cracked & Branched", "Start Package puck speed", "Flood Spindown →", 1),
-        new("Advance position sweep pickup", "Cracked & Branched", "Mildew", "Start Package puck speed", 24),
-        new("Flooded box puck speed flag for sweep setting", "Cracked & Branched", "Puck speed (Castes", "Start Package puck speed", 81),
-        new("Ripen value number", "Cracked & Branched", "Ripening", "Ripen", 81),
-        new("Send server", "Cracked & Branched", "Send", "Send", 51),
-        new("Select color Send to old tabs", "Cracked & Branched", "Send", "Send", 51),
-        new("Application passive Blue activated", "Cracked & Branched", "Blue", "Blue activated", 54),
-        new("Fast environment cacheust", "Cracked & Branched", "Kiln", "Kiln", 55),
-        new("Setup alternate sound of group operation effect name", "Cracked & Branched", "Join", "Join", 51),
-        new("Blaze Blister spindle ping", "Cracked & Branched", "Advance Skirmish", "Skirmish", 51),
-    };
     private static List<Found> _autoFound;
-    private static readonly Dictionary<string, string> SectionTab = new();
     private Found _pendingFocus;
 
     private string _fLabel;
@@ -559,7 +414,8 @@ internal partial class HostMenu : MonoBehaviour
             case Kind.Info: return _th.Info;
             case Kind.Warn: return _th.Warn;
             case Kind.Bad: return _th.Bad;
-            case Kind.Accent: return _th.Accent;
+            case Kind.Accent: case Kind.Active: return _th.Accent;
+            case Kind.RebindOn: return _th.Warn;
             // Kind.Normal and any unlisted kind use the text colour.
             default: return _th.Text;
         }

@@ -101,6 +101,16 @@ namespace LobbyWarden
                 // _seen, so it is tried again next tick.
                 if (a < 0 || _seen.Contains(a) || Game.IsLocal(p)) continue;
                 _seen.Add(a);
+                // Extra slots are tied to the SteamID and are published at once.
+                if (AutoSlots.Value)
+                {
+                    string s = Extras.SteamId(p);
+                    if (!string.IsNullOrEmpty(s) && SlotsFor.Add(s))
+                    {
+                        PublishSlots(true);
+                        Plugin.Log.LogInfo("[LATE] " + Game.NameOf(p) + " joined: extra slots given (empty)");
+                    }
+                }
                 LastJoiner = Game.NameOf(p);
                 LastJoinerActor = a;
                 Plugin.Log.LogInfo($"[LATE] {LastJoiner} joined; items "

@@ -626,4 +626,61 @@ namespace LobbyWarden
             return true;
         }
     }
+
+    // ==================================================================================
+    // The plug-in: its own settings, then every part bound, patched and started
+    // ==================================================================================
+    [BepInPlugin("lobbywarden", "Lobby Warden", "2.2.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        internal static Plugin Instance;
+        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ConfigEntry<KeyCode> MenuKey;
+        internal static ConfigEntry<float> UiScale, UiOpacity, BatchDelay;
+        internal static ConfigEntry<int> ValuableFilter, ValuableAmount, ItemsPerBatch;
+
+        private void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+            ConfigFile c = Config;
+            MenuKey = c.Bind("Menu", "MenuKey", KeyCode.F1, "The key that opens and closes the menu.");
+            UiScale = c.Bind("Menu", "Scale", 1f, new ConfigDescription("Size of the menu's text and buttons.",
+                new AcceptableValueRange<float>(0.75f, 2f)));
+            UiOpacity = c.Bind("Menu", "Opacity", 0.95f, new ConfigDescription("How solid the menu background is.",
+                new AcceptableValueRange<float>(0.2f, 1f)));
+            ValuableFilter = c.Bind("Valuables", "BringWhich", 0, new ConfigDescription(
+                "Which valuables 'Bring valuables to me' takes: 0 = all, 1 = small ones, 2 = big ones.", new AcceptableValueRange<int>(0, 2)));
+            ValuableAmount = c.Bind("Valuables", "BringHowMany", 0, new ConfigDescription(
+                "How many valuables 'Bring valuables to me' takes, nearest first. 0 = all of them.", new AcceptableValueRange<int>(0, 50)));
+            ItemsPerBatch = c.Bind("Teleport", "ItemsPerStep", 5, new ConfigDescription(
+                "How many items are moved at a time, so the game never stutters.", new AcceptableValueRange<int>(1, 100)));
+            BatchDelay = c.Bind("Teleport", "PauseBetweenSteps", 0.1f, new ConfigDescription(
+                "Seconds between two steps of moving items.", new AcceptableValueRange<float>(0.02f, 2f)));
+            // Every setting is bound before any patch or runner reads one.
+            Cfg.Bind(c); Rules.Bind(c); ThirdPerson.Bind(c); AutoRecharge.Bind(c); LateSync.Bind(c); LevelSync.Bind(c);
+            JoinSync.Bind(c); LobbyGuard.Bind(c); VoiceSuppress.Bind(c); BackCarry.Bind(c); OrbTools.Bind(c); Wings.Bind(c);
+            PublicSave.Bind(c); Slots.Bind(c); VoiceMod.Bind(c); CatchUp.Bind(c); ExtraShop.Bind(c); DestroyList.Bind(c);
+            MoreTools.Bind(c); Fixes.Bind(c); ExtractionCommander.ECfg.Bind(c);
+            // One owner for every patch: Mods.ActiveClashes looks for "lobbywarden".
+            Harmony h = new Harmony("lobbywarden");
+            ThirdPerson.Apply(h); AutoRecharge.Apply(h); LobbyStatus.Apply(h); PauseMenu.Apply(h); FeaturePatches.Apply(h);
+            ModGate.Apply(h); RoomCache.Apply(h); JoinSync.Apply(h); LobbyGuard.Apply(h); VoiceSuppress.Apply(h);
+            BackCarry.Apply(h); Fixes.Apply(h); Spawner.Apply(h); Lobby.Apply(h); OrbTools.Apply(h); Wings.Apply(h);
+            PublicSave.Apply(h); Slots.Apply(h); CartPatches.Apply(h); BeamGuard.Apply(h); ExtraShop.Apply(h);
+            DestroyList.Apply(h); MoreTools.Apply(h); LevelEndWait.Apply(h); RulePatches.Apply(h);
+            KeepInventory.Apply();
+            // typing in the menu is no game input
+            MethodInfo typing = AccessTools.Method(typeof(SemiFunc), "NoTextInputsActive");
+            if (typing != null) h.Patch(typing, postfix: new HarmonyMethod(typeof(HostMenu), nameof(HostMenu.NoTextInputsPost)));
+            else Log.LogWarning("[MENU] SemiFunc.NoTextInputsActive not found: typing in the menu also reaches the game");
+            AutopilotFleet.Prepare();
+            JoinSound.Load(this);
+            GameObject go = new GameObject("LobbyWarden");
+            DontDestroyOnLoad(go);
+            go.AddComponent<HostMenu>(); go.AddComponent<FeatureRunner>(); go.AddComponent<RuleRunner>();
+            go.AddComponent<CarryRunner>(); go.AddComponent<VoiceRunner>(); go.AddComponent<VoiceModRunner>();
+            Log.LogInfo("Lobby Warden 2.2.0 started");
+        }
+    }
 }

@@ -66,7 +66,7 @@ namespace LobbyWarden
             { "Spawned items stay", new KeyValuePair<Func<bool>, string>(() => Fixes.SpawnedKeep != null && Fixes.SpawnedKeep.Value, "Spawned items stay") },
             { "Extraction crush list", new KeyValuePair<Func<bool>, string>(() => DestroyList.On != null && DestroyList.On.Value, "Show the crush list") },
             { "Team upgrades", new KeyValuePair<Func<bool>, string>(() => Rules.SharedUpgrades != null && Rules.SharedUpgrades.Value, "Team upgrades") },
-            { "Late join", new KeyValuePair<Func<bool>, string>(() => Cfg.LateJoinOpen != null && Cfg.LateJoinOpen.Value, "Late join") },
+            { "Late join", new KeyValuePair<Func<bool>, string>(() => Cfg.LobbyKeepOpen != null && Cfg.LobbyKeepOpen.Value, "Late join") },
             { "Lobby size", new KeyValuePair<Func<bool>, string>(() => Rules.LobbySize != null && Rules.LobbySize.Value > 0, "Lobby size") },
             { "Extra inventory slots", new KeyValuePair<Func<bool>, string>(() => Slots.Enabled != null && Slots.Enabled.Value, "More inventory slots") },
             { "Server name tag", new KeyValuePair<Func<bool>, string>(() => Cfg.TagServerName != null && Cfg.TagServerName.Value, "Show [LOBBY WARDEN] in the server name") },

@@ -563,7 +563,7 @@ namespace LobbyWarden
                     case CartCome: case CartExtraction: case CartTruck: case CartOpen:
                         if (CanCart(id))
                         {
-                            Autopilot.Job job = action == CartCome ? Autopilot.Job.Coming : action == CartExtraction ? Autopilot.Job.ToExtraction : action == CartTruck ? Autopilot.Job.ToTruck : Autopilot.Job.Opening;
+                            Autopilot.Job job = action == CartCome ? Autopilot.Job.ToPlayer : action == CartExtraction ? Autopilot.Job.ToExtraction : action == CartTruck ? Autopilot.Job.ToTruck : Autopilot.Job.OpenExtraction;
                             string now = Autopilot.PressFor(job, sender);
                             ok = true; what = "cart runner: " + now;
                         }

@@ -749,7 +749,7 @@ internal static class Round
                     var po = go != null ? go.GetComponent<PhysGrabObject>() : null;
                     if (go == null || po == null || !NeverBank(po)) continue;
                     kv.Value.RemoveAt(i);
-                    ParkedBox.Free(go);
+                    ParkedBox.Free(go, null);
                     Plugin.Log.LogWarning($"[CART] '{go.name}' had been stored away by mistake: put back");
                 }
 

@@ -193,7 +193,7 @@ namespace LobbyWarden
             {
                 _protRefresh = Time.unscaledTime;
                 _prot.Clear();
-                if (Rules.UnbValuables.Value) _prot.AddRange(Game.FindValuables());
+                if (Rules.UnbValuables.Value) _prot.AddRange(Game.FindValuables(0));
                 if (Rules.UnbCrates.Value) _prot.AddRange(Extras.FindCrates());
                 if (Rules.UnbCash.Value) _prot.AddRange(Extras.FindCashBags());
                 if (Rules.UnbOrbs.Value) _prot.AddRange(Game.FindSoulOrbs());

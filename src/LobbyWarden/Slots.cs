@@ -63,6 +63,8 @@ namespace LobbyWarden
                 return Mathf.Max(own, Mathf.Clamp(Remote, 0, MaxExtra));
             }
         }
+        // the game's three plus the extra ones
+        internal static int Total { get { return Builtin + Count; } }
 
         internal static void Apply(Harmony h)
         {

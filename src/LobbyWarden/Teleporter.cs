@@ -118,12 +118,12 @@ namespace LobbyWarden
                     }
                     else
                     {
-                        // bring: around you, each some way off. you stay yourself, cart along
+                        // bring: around you, each some way off. you stay yourself
                         float angle = (360f / Mathf.Max(1, targets.Count)) * step;
                         // Players are placed on a 1.5 m ring around you, on angles shared out by
                         // the target count.
                         var offset = Quaternion.Euler(0, angle, 0) * Vector3.forward * 1.5f;
-                        ok = Game.TeleportPlayer(p, me.transform.position + offset, me.transform.rotation, "bring", cartAlong: false);
+                        ok = Game.TeleportPlayer(p, me.transform.position + offset, me.transform.rotation, "bring");
                     }
                     // Only non-null players advance step, so a skipped entry takes no slot or
                     // angle.

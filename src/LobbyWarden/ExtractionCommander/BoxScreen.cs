@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LobbyWarden.AntiBotting;
 using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
