@@ -11,6 +11,7 @@ var root = Directory.GetCurrentDirectory();
 var plugins = new[]
 {
     typeof(ExtraShelves.ShelvesPlugin),
+    typeof(LobbyWarden.Plugin),
 };
 foreach (var plugin in plugins) BepInEx.StandIn.Load(plugin, root);
 Photon.Pun.StandIn.Join("room", true, "Host");

@@ -85,7 +85,7 @@ namespace LobbyWarden
         // The date it was saved, for the list.
         internal static string Describe(string name)
         {
-            try { return "saved " + File.GetLastWriteTime(FileOf(name)).ToString("d MMM HH:mm"); }
+            try { string f = FileOf(Clean(name)); return File.Exists(f) ? "saved " + File.GetLastWriteTime(f).ToString("d MMM HH:mm") : ""; }
             catch { return ""; }
         }
 
@@ -145,7 +145,8 @@ namespace LobbyWarden
         private static string Clean(string name)
         {
             name = (name ?? "").Trim();
-            foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c.ToString(), "");
+            // also what other systems refuse, so a file can go to a friend as it is
+            foreach (char c in Path.GetInvalidFileNameChars().Concat("\\/:*?\"<>|")) name = name.Replace(c.ToString(), "");
             return name;
         }
 

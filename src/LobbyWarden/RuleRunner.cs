@@ -138,6 +138,7 @@ namespace LobbyWarden
                 // name list can load a name with no matching avatar. Costs nothing without a holder.
                 CrownKeepTick();
                 Round.ChargeHealTick();
+                ExtractionCommander.Button.Attach();   // the Commander on each extraction point
                 Hauler.Tick();
                 Spawner.KeepEnemies();
             }

@@ -184,6 +184,7 @@ public partial class StatsManager : MonoBehaviour
     public void SetItemPurchase(Item _item, int value) { itemsPurchased[_item.name] = value; }
     public void ItemRemove(string instanceName)
     {
+        this.item.Remove(instanceName);
         int i = instanceName.IndexOf('/'); string item = i < 0 ? instanceName : instanceName.Substring(0, i);
         if (itemsPurchased.TryGetValue(item, out int n)) itemsPurchased[item] = Mathf.Max(0, n - 1);
     }

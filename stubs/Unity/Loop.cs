@@ -188,9 +188,8 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> Tree(GameObject g, bool activeOnly)
         {
-            if (activeOnly && !g._self) yield break;
             yield return g;
-            foreach (var c in g._t._ch.ToArray()) foreach (var x in Tree(c._go, activeOnly)) yield return x;
+            foreach (var c in g._t._ch.ToArray()) if (!activeOnly || c._go._self) foreach (var x in Tree(c._go, activeOnly)) yield return x;
         }
         internal static void ActiveChanged(GameObject g, bool active)
         {

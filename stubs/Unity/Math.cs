@@ -159,16 +159,11 @@ namespace UnityEngine
         {
             get
             {
-                var q = Normalize(this);
-                float m12 = 2 * (q.y * q.z - q.w * q.x), m02 = 2 * (q.x * q.z + q.w * q.y), m22 = 1 - 2 * (q.x * q.x + q.y * q.y), m10 = 2 * (q.x * q.y + q.w * q.z), m11 = 1 - 2 * (q.x * q.x + q.z * q.z);
-                float a, b, c;
-                if (Math.Abs(m12) > 0.99999f)
-                {
-                    float m20 = 2 * (q.x * q.z - q.w * q.y), m00 = 1 - 2 * (q.y * q.y + q.z * q.z);
-                    a = m12 < 0 ? 90 : -90; b = (float)Math.Atan2(-m20, m00) * Mathf.Rad2Deg; c = 0;
-                }
-                else { a = (float)Math.Asin(-m12) * Mathf.Rad2Deg; b = (float)Math.Atan2(m02, m22) * Mathf.Rad2Deg; c = (float)Math.Atan2(m10, m11) * Mathf.Rad2Deg; }
-                return new Vector3(Mathf.Repeat(a, 360), Mathf.Repeat(b, 360), Mathf.Repeat(c, 360));
+                var q = Normalize(this); double x = q.x, y = q.y, z = q.z, w = q.w;
+                double m12 = 2 * (y * z - w * x), m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y), m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z), a, b, c;
+                if (Math.Abs(m12) > 0.9999999) { a = m12 < 0 ? 90 : -90; b = Math.Atan2(-2 * (x * z - w * y), 1 - 2 * (y * y + z * z)) * 180 / Math.PI; c = 0; }
+                else { a = Math.Asin(-m12) * 180 / Math.PI; b = Math.Atan2(m02, m22) * 180 / Math.PI; c = Math.Atan2(m10, m11) * 180 / Math.PI; }
+                return new Vector3(Mathf.Repeat((float)a, 360), Mathf.Repeat((float)b, 360), Mathf.Repeat((float)c, 360));
             }
             set => this = Euler(value);
         }

@@ -95,7 +95,6 @@ namespace UnityEngine
     {
         Vector3 _v, _w; bool _sleep;
         public Vector3 linearVelocity { get => _v; set { _v = value; if (value != Vector3.zero) _sleep = false; } }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => _w; set { _w = value; if (value != Vector3.zero) _sleep = false; } }
         public float mass { get; set; } = 1;
         public float linearDamping { get; set; }
