@@ -22,6 +22,20 @@ public abstract class Fresh : IDisposable
         new Harmony("x").UnpatchAll();
     }
 
+    // LobbyWarden started as BepInEx would, in a room (as its host or a guest) on a running level
+    // with the local player's avatar.
+    protected LobbyWarden.Plugin Warden(bool host = true)
+    {
+        Photon.Pun.StandIn.Join("room", host, host ? "Host" : "Guest");
+        StandIn.Level();
+        StandIn.Avatar();
+        var p = (LobbyWarden.Plugin)BepInEx.StandIn.Load(typeof(LobbyWarden.Plugin), Root);
+        UnityEngine.StandIn.Frame(5);
+        return p;
+    }
+
+    protected static bool Logged(string part) => BepInEx.StandIn.Log.Exists(l => l.Contains(part));
+
     public void Dispose()
     {
         Reset();

@@ -99,7 +99,7 @@ namespace LobbyWarden.ExtractionCommander
             float now = Time.unscaledTime;
             bool ready = Ready;
             if (!ready) _readyAt = -1f;
-            else if (_readyAt < 0f) { _readyAt = now; Plugin.Log.LogInfo("[COMMANDER] " + _ep.name + ": goal reached, waiting for a press"); }
+            else if (_readyAt < 0f) { _readyAt = now; if (!_sent) Plugin.Log.LogInfo("[COMMANDER] " + _ep.name + ": goal reached, waiting for a press"); }
             bool g = Grabbed(out PlayerAvatar who);
             if (g && !_grabbed) Press(who, ready);
             _grabbed = g;
