@@ -15,7 +15,7 @@ var plugins = new[]
 };
 foreach (var plugin in plugins) BepInEx.StandIn.Load(plugin, root);
 Photon.Pun.StandIn.Join("room", true, "Host");
-UnityEngine.StandIn.Frame(100);
+UnityEngine.StandIn.Frame(300);
 foreach (var info in Chainloader.PluginInfos.Values)
     Console.WriteLine("[Info   :   BepInEx] Loaded [" + info + "], settings in " + Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"));
 Console.WriteLine(BepInEx.StandIn.Log.Count + " log lines, " + BepInEx.StandIn.Log.Count(l => l.StartsWith("[Error")) + " errors");

@@ -513,6 +513,7 @@ namespace LobbyWarden
             "_cartList", "_cartListAt", "_notice", "_noticeEnd", "_hudText", "_hudPub", "_hudPubAt",
             "_gRaw", "_gNotice", "_gMode", "_gRemaining", "_gTotal", "_gNoticeEnd", "_gReadAt",
             "_inLevelFrom", "_prebaked", "_prebakeTry", "_commandAs", "_movingMask", "_levelId",
+            "_nextBig", "_nextSmall", "_labelLevelNo", "_labelGen",
         };
 
         /// <summary>The other busy carts, for the HUD.</summary>

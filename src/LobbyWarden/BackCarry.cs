@@ -272,8 +272,8 @@ namespace LobbyWarden
             {
                 return;
             }
-            // A ride is always locked, whatever op was sent.
-            bool locked = op == 'l' || ride;
+            // A ride is always locked, whatever op was sent, and so is every carry with CarryLock on.
+            bool locked = op == 'l' || ride || (Lock != null && Lock.Value);
             string who = Game.NameOf(carrier);
             if (op == 'd')
             {

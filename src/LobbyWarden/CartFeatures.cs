@@ -614,9 +614,8 @@ internal static class CartFeatures
                 }
                 var pv = avatar.GetComponent<Photon.Pun.PhotonView>();
                 // The owner is matched by ActorNumber, so the departing player is recognised by
-                // the number carried in the leave event.
-                if (pv == null || pv.Owner == null
-                    || pv.Owner.ActorNumber != leaver.ActorNumber)
+                // the number carried in the leave event (he is no longer in the room to look up).
+                if (pv == null || pv.OwnerActorNr != leaver.ActorNumber)
                 {
                     continue;
                 }

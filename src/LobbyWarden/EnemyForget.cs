@@ -37,12 +37,13 @@ namespace LobbyWarden
             return false;
         }
 
-        // Every script of one monster forgets the ignored players.
+        // Every script of one monster forgets the ignored players. The generic brain (Enemy) keeps
+        // its target: PlayerPowers.IgnoreTick reads it next and ends that chase properly.
         internal static void Forget(EnemyParent parent)
         {
             if (parent == null || !PlayerPowers.AnyIgnored()) return;
             foreach (MonoBehaviour m in parent.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m != null && m.GetType().Name.StartsWith("Enemy", StringComparison.Ordinal)) ForgetIn(m, parent.name);
+                if (m != null && !(m is Enemy) && m.GetType().Name.StartsWith("Enemy", StringComparison.Ordinal)) ForgetIn(m, parent.name);
         }
 
         // The monster scripts outside any monster (the director, thrown or left-behind parts):

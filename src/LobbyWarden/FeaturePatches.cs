@@ -72,6 +72,8 @@ namespace LobbyWarden
             PatchOne(h, typeof(EnemyVision), "VisionTrigger", "VisionTriggerPre", null);
             PatchOne(h, typeof(Enemy), "SetChaseTarget", "ChaseTargetPre", null);
             PatchOne(h, typeof(EnemyDirector), "SetInvestigate", "InvestigatePre", null);
+            // Before the guard below, which hides the ignored players this prefix looks for.
+            PatchOne(h, typeof(EnemyBirthdayBoy), "CheckForPoppedBalloons", "BirthdayPoppedPre", null);
             try  // every monster's own script - one guard covers all of them
             {
                 int n = 0;
@@ -155,7 +157,6 @@ namespace LobbyWarden
             PatchOne(h, typeof(EnemyShadow), "GetAnnoyed", "SkipIgnoredPre", null);          // ignored players never annoy the Loom
             PatchOne(h, typeof(EnemyShadow), "Update", null, "ShadowGuardPost");             // ...and a Loom after an ignored target leaves
             PatchOne(h, typeof(PlayerHealth), "HurtOther", "GodHurtOtherPre", null);
-            PatchOne(h, typeof(EnemyBirthdayBoy), "CheckForPoppedBalloons", "BirthdayPoppedPre", null);
             PatchOne(h, typeof(EnemyBombThrowerHead), "Update", "BombHeadForgetPre", null);
         }
 

@@ -626,7 +626,8 @@ namespace LobbyWarden
             {
                 // ExtractionSpot picked its point internally without handing it back. This repeats
                 // the same fallback order so the platform matches the spot already in pos.
-                if (ep == null) ep = ActiveExtraction() ?? ExtractionPoints().FirstOrDefault();
+                if (ep == null) ep = ActiveExtraction();
+                if (ep == null) ep = ExtractionPoints().FirstOrDefault();
                 if (ep == null) return true;
                 Vector3 centre = pos;
                 // A 2 m box is the default when the area has no collider.

@@ -74,7 +74,7 @@ internal static class Guard
             // report their mod list back over the same mod channel).
             foreach (Mods.PlayerMods p in Mods.All())
             {
-                if (p == null || p.IsMe) continue;
+                if (p == null || p.IsMe || _ignore.TryGetValue(p.Id, out float until) && Time.unscaledTime < until) continue;
                 // Clear does not empty _flaggedMods, so a mod that was flagged once is not flagged
                 // again after a Clear.
                 if (!_flaggedMods.TryGetValue(p.Id, out var done)) { done = new(); _flaggedMods[p.Id] = done; }

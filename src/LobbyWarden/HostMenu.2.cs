@@ -172,7 +172,7 @@ internal partial class HostMenu : MonoBehaviour
     {
         // The mods panel is narrow: never fit two columns of cards in
         // it, or the settings get squeezed to a sliver and are painted on top of each other.
-        if (!_tipKickBanOnly) return _rect.width - 36f - 214f - 10f - 22f;
+        if (!_tipKickBanOnly) return _rect.width - 36f - (Cfg.NavCollapsed != null && Cfg.NavCollapsed.Value ? 52f : 214f) - 10f - 22f;
         return _modPanelRect.width - 36f - 22f;
     }
 

@@ -162,8 +162,7 @@ internal partial class HostMenu : MonoBehaviour
                 int.TryParse(_cashText, out var cur);
                 var next = Mathf.Max(0, cur + step);
                 _cashText = next.ToString();
-                Extras.SetCash(next);
-                Say("Cash set to $" + next + "K");
+                Say(Extras.SetCash(next) ? "Cash set to $" + next + "K" : "Could not set the cash");
             }
         GUILayout.EndHorizontal();
         GUILayout.BeginHorizontal();

@@ -305,6 +305,7 @@ namespace LobbyWarden
             {
                 if (Tog("God", Actions.InSet(Actions.GodSet,p), tokW)) Actions.Toggle(Actions.GodSet,p);
                 TipLast("God mode for this player: hits from monsters and traps never reach him, his health is kept full and he is put back up at once if he still dies. Handled by the host, so it works without Lobby Warden too.");
+                if (Tog("No tumbling", Actions.InSet(PlayerPowers.NoTumble,p), tokW)) Actions.Toggle(PlayerPowers.NoTumble,p);
                 if (Tog("Enemies ignore", Actions.InSet(PlayerPowers.EnemiesIgnore,p), tokW)) Actions.Toggle(PlayerPowers.EnemiesIgnore,p);
                 TipLast("Monsters don't notice or attack this player at all.");
             }

@@ -69,7 +69,7 @@ namespace LobbyWarden
                     GUILayout.EndHorizontal();
                     GUILayout.BeginHorizontal();
                     if (Button("Tick all", Kind.Normal, GUILayout.Width(110)))
-                    {foreach (var pl in _players) if (pl != null) Tick(pl, true);_scopeSel = true;}
+                    {foreach (var pl in _players) if (pl != null && !Game.IsLocal(pl)) Tick(pl, true);_scopeSel = true;}
                     if (Button("Untick all", Kind.Normal, GUILayout.Width(124))) _sel.Clear();
                     GUILayout.EndHorizontal();
                     GUILayout.BeginHorizontal();

@@ -115,7 +115,7 @@ namespace LobbyWarden
                 LastJoinerActor = a;
                 Plugin.Log.LogInfo($"[LATE] {LastJoiner} joined; items "
                     + (AutoItems.Value ? "will be sent" : "not sent (off)")
-                    + ", map will be shared");
+                    + (AutoMap.Value ? ", map will be shared" : ", map not shared (off)"));
                 Lobby.PlayerJoined(a, LastJoiner);
                 LevelSync.PlayerJoined(a, LastJoiner);
                 JoinSync.PlayerJoined(a, LastJoiner);
@@ -132,7 +132,7 @@ namespace LobbyWarden
                 if (AutoItems.Value) SyncItems(p);
                 // The map goes into the host's own properties, so every guest sees the new stamp,
                 // not only the joiner.
-                SyncMap();
+                if (AutoMap.Value) SyncMap();
             }
 
             // Runs every tick but writes only when the signature has changed.

@@ -316,9 +316,9 @@ namespace LobbyWarden
                     // from 12.2 s.
                     float dt = now - j.ReadyAt;
                     if (!j.RoomsDone && dt >= 0.1f) { j.RoomsDone = true; LevelSync.SendNow(actor); }
-                    if (!j.ExtractionDone && dt >= 0.6f) { j.ExtractionDone = true; SendExtractionState(target, j.Name); }
+                    if (!j.ExtractionDone && dt >= 0.6f) { j.ExtractionDone = true; if (SendExtraction.Value) SendExtractionState(target, j.Name); }
                     if (!j.CheckDone && dt >= 1.0f) { j.CheckDone = true; CheckPlace(actor, j); }
-                    if (!j.PathsDone && dt >= 1.5f) { j.PathsDone = true; SendNavMesh(target, j.Name); }
+                    if (!j.PathsDone && dt >= 1.5f) { j.PathsDone = true; if (SendPaths.Value) SendNavMesh(target, j.Name); }
                     // The catch-up only starts once the paths were sent. It may take several
                     // ticks: Advance returns true when the plan is finished.
                     if (j.PathsDone && !j.CatchDone && dt >= 2.2f)
@@ -486,13 +486,13 @@ namespace LobbyWarden
         {
             try
             {
-                if (!Game.IsHost()) return true;
+                if (!Game.IsHost() || !GuardExtraction.Value) return true;
                 PhotonView v = PhotonView.Find(__0);
                 ExtractionPoint ep = v == null ? null : v.GetComponent<ExtractionPoint>();
                 if (ep == null) return true;
                 ExtractionPoint.State s = Game.StateOfExtraction(ep);
                 // Only idle or active points let the request through. Any other state is refused
-                // while this game is host.
+                // while this game is host and GuardExtractionRequests is on.
                 if (s == ExtractionPoint.State.Idle || s == ExtractionPoint.State.Active) return true;
                 Plugin.Log.LogInfo("[JOIN] ignored a request to start extraction point '" + ep.name
                     + "': it is not free (" + s + ")");

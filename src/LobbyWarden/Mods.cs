@@ -381,7 +381,7 @@ namespace LobbyWarden
                 bool first = true;
                 // Clean removes ';' and '|' from names and versions, so they cannot split an entry
                 // or the list.
-                foreach (var m in Mine()) { if (!first) sb.Append(';'); first = false; sb.Append(Clean(m.Name)).Append('|').Append(Clean(m.Version)); }
+                if (Rules.ShareModList.Value) foreach (var m in Mine()) { if (!first) sb.Append(';'); first = false; sb.Append(Clean(m.Name)).Append('|').Append(Clean(m.Version)); }
                 var o = new RaiseEventOptions { TargetActors = new[] { PhotonNetwork.MasterClient.ActorNumber } };
                 PhotonNetwork.RaiseEvent(HostListCode, sb.ToString(), o, SendOptions.SendReliable);
                 bool log = route != _hostSentTo;

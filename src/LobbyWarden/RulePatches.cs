@@ -675,12 +675,18 @@ namespace LobbyWarden
         {
             try
             {
-                if (!Rules.BoomstickOneShot.Value || !IsBoomstick(__instance)) return;
                 if (!Game.IsHost()) return;                          // the hit is the host's call
                 var hc = Game.Get<HurtCollider>(__instance, "hurtCollider", null);
-                // This is set on the host only, after each bullet RPC, and only while the switch
-                // is on; nothing here puts the old damage back.
-                if (hc != null) hc.enemyDamage = 99999;
+                if (hc == null) return;
+                // The gun's own damage is kept aside on the first one-shot and put back on the
+                // first bullet after the switch went off, like the drain values below.
+                int id = hc.GetInstanceID();
+                if (Rules.BoomstickOneShot.Value && IsBoomstick(__instance))
+                {
+                    if (!_dmgOrig.ContainsKey(id)) _dmgOrig[id] = hc.enemyDamage;
+                    hc.enemyDamage = 99999;
+                }
+                else if (_dmgOrig.TryGetValue(id, out int d)) { hc.enemyDamage = d; _dmgOrig.Remove(id); }
             }
             catch { }
         }
@@ -752,5 +758,6 @@ namespace LobbyWarden
         static readonly Dictionary<string, float> _tumbleLogAt = new Dictionary<string, float>();
         static readonly Dictionary<string, MethodInfo> _upMethods = new Dictionary<string, MethodInfo>();
         static readonly Dictionary<int, float[]> _gunOrig = new Dictionary<int, float[]>();
+        static readonly Dictionary<int, int> _dmgOrig = new Dictionary<int, int>();
     }
 }

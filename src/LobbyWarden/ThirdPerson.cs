@@ -262,7 +262,7 @@ namespace LobbyWarden
                 // Any missing link in this chain ends the lookup quietly.
                 Component arm = Game.Get<Component>(visuals, "playerAvatarRightArm");
                 Component orb = arm == null ? null : Game.Get<Component>(arm, "grabberOrb");
-                if (orb != null && !show) orb.gameObject.SetActive(false);
+                if (orb != null) orb.gameObject.SetActive(show);
             }
             catch { }
         }

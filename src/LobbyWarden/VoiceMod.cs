@@ -163,7 +163,7 @@ namespace LobbyWarden
                     // Leaving the room gives back every gain this PC still holds before the room
                     // list is cleared.
                     if (_applied.Count > 0) RestoreAll();
-                    _room.Clear(); _published = null;
+                    _room.Clear(); _published = null; _roomText = "";
                     return;
                 }
                 float now = Time.unscaledTime;

@@ -627,6 +627,7 @@ namespace LobbyWarden
                     }
                 }
                 PublishOwn();
+                ShowOwnToEverybody();
                 Paint();
             }
             catch (Exception e) { Once("tick", "[WINGS] " + e.Message); }
@@ -749,8 +750,6 @@ namespace LobbyWarden
         /// missed it at first gets it too.
         private static void ResendColours()
         {
-            // Runs before the throttle below because it keeps its own 3-second timer.
-            ShowOwnToEverybody();
             if (Time.unscaledTime < _resendNext) return;
             if (!PhotonNetwork.InRoom) return;
             // The interval is 1 s during the burst after new bodies and 6 s otherwise.
@@ -779,7 +778,7 @@ namespace LobbyWarden
             // the host's list, plus the wishes the players send themselves
             string sig = null;
             if (Game.IsHost())
-                sig = _published;
+                sig = ListSig();
             else
             {
                 Room r = PhotonNetwork.CurrentRoom;

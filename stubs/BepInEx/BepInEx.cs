@@ -1,6 +1,6 @@
 // Stand-in for BepInEx 5 (BepInEx, BepInEx.Logging, BepInEx.Bootstrap), a working replacement:
 // plug-ins are MonoBehaviours with Config, Logger and Info ready before Awake, listed in
-// Chainloader.PluginInfos; logs go to the console as "[Info   :Source] text". StandIn is the driver.
+// Chainloader.PluginInfos; logs, Unity's own too, go to the console as "[Info   :Source] text". StandIn is the driver.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -77,6 +77,7 @@ namespace BepInEx
                 ?? throw new ArgumentException(pluginType + " has no [BepInPlugin]");
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = pluginType.Assembly.Location };
             if (manager == null) { manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(manager); }
+            UnityLogSource.Hook();
             return (BaseUnityPlugin)manager.AddComponent(pluginType);
         }
 
@@ -113,6 +114,16 @@ namespace BepInEx.Logging
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+
+    // Unity's own log as BepInEx takes it in: each message of Application.logMessageReceived is
+    // written to the log under the source "Unity Log".
+    public class UnityLogSource
+    {
+        static readonly ManualLogSource unity = new ManualLogSource("Unity Log");
+        internal static void Hook() { Application.logMessageReceived -= OnUnityLogMessageReceived; Application.logMessageReceived += OnUnityLogMessageReceived; }
+        static void OnUnityLogMessageReceived(string message, string stackTrace, LogType type)
+            => unity.Log(type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, message);
     }
 
     public static class Logger

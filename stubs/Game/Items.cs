@@ -91,6 +91,8 @@ public partial class ItemDroneIndestructible : MonoBehaviour { internal ItemDron
 public partial class ItemVehicle : MonoBehaviour
 {
     public PlayerAvatar driver;
+    public int maxItems = 8;
+    public float maxValue = 50000f, maxSpeed = 6f;
     public static ItemVehicle GetVehicleForPlayer(PlayerAvatar _player)
     {
         if (_player == null) return null;
@@ -120,6 +122,7 @@ public partial class ChargingStation : MonoBehaviour
 {
     public float chargeFloat;
     public List<ItemBattery> itemsCharging = new List<ItemBattery>();
+    void Update() { ChargeAreaCheck(); }
     void ChargeAreaCheck() { }
 }
 

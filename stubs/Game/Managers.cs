@@ -28,7 +28,7 @@ public static partial class SemiFunc
     public static void MainMenuSetMultiplayer() { if (GameManager.instance != null) GameManager.instance.gameMode = 1; }
     public static void SaveFileLoad(string _saveFileName, List<string> _backups) { if (StatsManager.instance != null) StatsManager.instance.saveFileCurrent = _saveFileName; }
     public static void SaveFileCreate() { if (StatsManager.instance != null) StatsManager.instance.saveFileCurrent = "new save"; }
-    public static void StatSetRunCurrency(int _value) { if (StatsManager.instance != null) StatsManager.instance.RunStat("currency", _value); }
+    public static void StatSetRunCurrency(int _value) { StatsManager.instance.RunStat("currency", _value); }
     public static void StatSetRunLevel(int _value) { if (StatsManager.instance != null) StatsManager.instance.RunStat("level", _value); }
     public static int LayerMaskGetPhysGrabObject() => LayerMask.GetMask("PhysGrabObject");
     public static bool InputDown(InputKey _key) => Input.GetKeyDown(_key == InputKey.Jump ? KeyCode.Space : KeyCode.Q);

@@ -27,10 +27,11 @@ public partial class PlayerAvatar : MonoBehaviour
     void OnDestroy() { if (GameDirector.instance != null) GameDirector.instance.PlayerList.Remove(this); if (instance == this) instance = null; }
     void Update() { }
     public void OverridePupilSizeActivate(float _size, float _time) { overridePupilNetworkTime = _time; }
-    public void Spawn(Vector3 position, Quaternion rotation, bool _localSpawn)
+    public void Spawn(Vector3 position, Quaternion rotation, bool _localSpawn) { if (Net) photonView.RPC("SpawnRPC", RpcTarget.All, position, rotation, _localSpawn); else SpawnRPC(position, rotation, _localSpawn, default); }
+    [PunRPC] public void SpawnRPC(Vector3 position, Quaternion rotation, bool _localSpawn, PhotonMessageInfo _info)
     { transform.position = position; transform.rotation = rotation; isDisabled = false; deadSet = false; }
-    [PunRPC] public void SpawnRPC(Vector3 position, Quaternion rotation, bool _localSpawn, PhotonMessageInfo _info) { Spawn(position, rotation, _localSpawn); }
     [PunRPC] public void LoadingLevelAnimationCompletedRPC(PhotonMessageInfo _info) { levelAnimationCompleted = true; }
+    [PunRPC] public void UpdateMyPlayerVoiceChat(int photonViewID) { var v = PhotonView.Find(photonViewID); if (v != null) voiceChat = v.GetComponent<PlayerVoiceChat>(); }
     bool Net => SemiFunc.IsMultiplayer() && photonView != null;
     public void PlayerDeath(int enemyIndex) { if (Net) photonView.RPC("PlayerDeathRPC", RpcTarget.All, enemyIndex); else PlayerDeathRPC(enemyIndex, default); }
     [PunRPC] public void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info) { deadSet = true; PlayerDeathDone(); }
@@ -136,6 +137,7 @@ public enum InputKey { Jump, Tumble }
 public partial class Inventory : MonoBehaviour
 {
     public static Inventory instance;
+    void Awake() { instance = this; }
     List<InventorySpot> inventorySpots = new List<InventorySpot>();
     public int unequipCount;
     public List<InventorySpot> GetAllSpots() { return inventorySpots; }

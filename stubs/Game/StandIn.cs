@@ -6,8 +6,8 @@ using UnityEngine;
 public static partial class StandIn
 {
     // The managers of a running level: the run (this level current, a shop level beside it), the
-    // generator done, round, enemy, stats, session, meta and network managers, and the truck at
-    // the origin.
+    // generator done with its baked NavMesh surface, round, enemy, stats, session, meta and network
+    // managers, and the truck at the origin.
     public static Level Level(string name = "Level - Manor")
     {
         var g = new GameObject("Game Managers");
@@ -21,6 +21,7 @@ public static partial class StandIn
         run.levelLobby = Make("Level - Lobby"); run.levelMainMenu = Make("Level - Main Menu"); run.levelLobbyMenu = Make("Level - Lobby Menu");
         run.levelCurrent = level;
         g.AddComponent<LevelGenerator>().Generated = true;
+        g.AddComponent<Unity.AI.Navigation.NavMeshSurface>().navMeshData = new UnityEngine.AI.NavMeshData(0);
         GameDirector.instance.currentState = GameDirector.gameState.Main;
         new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
         return level;
@@ -29,7 +30,8 @@ public static partial class StandIn
     static Level Make(string name) { var l = ScriptableObject.CreateInstance<Level>(); l.name = name; return l; }
 
     // A player's avatar, owned by that Photon player (the local one when owner is null): health,
-    // tumble body, death head, grabber and voice chat; the local one also gets the controller.
+    // tumble body, death head, grabber (on the avatar, sharing its network view) and voice chat;
+    // the local one also gets the controller.
     public static PlayerAvatar Avatar(Photon.Realtime.Player owner = null, Vector3 at = default)
     {
         owner = owner ?? PhotonNetwork.LocalPlayer;
@@ -48,7 +50,7 @@ public static partial class StandIn
         a.tumble = Part<PlayerTumble>(go, "Tumble"); a.tumble.playerAvatar = a;
         a.tumble.rb = a.tumble.gameObject.AddComponent<Rigidbody>();
         a.playerDeathHead = Part<PlayerDeathHead>(go, "Death Head"); a.playerDeathHead.playerAvatar = a;
-        a.physGrabber = Part<PhysGrabber>(go, "Grabber"); a.physGrabber.playerAvatar = a; a.physGrabber.isLocal = local;
+        a.physGrabber = go.AddComponent<PhysGrabber>(); a.physGrabber.playerAvatar = a; a.physGrabber.isLocal = local;
         a.voiceChat = Part<PlayerVoiceChat>(go, "Voice"); a.voiceChat.playerAvatar = a;
         if (local)
         {

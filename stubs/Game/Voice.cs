@@ -21,6 +21,7 @@ public partial class MenuSliderMicrophone : MonoBehaviour
     internal AudioClip microphoneClip;
     internal string currentDeviceName = "";
     internal float micGain = 10f, micLevel;
+    void Update() { if (microphoneClip != null) MicrophonePreviewRead(); }   // the preview meter, read every frame
     void MicrophonePreviewRead() { }
     void MicrophonePreviewStop() { micLevel = 0f; }
 }

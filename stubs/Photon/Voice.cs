@@ -61,6 +61,16 @@ namespace Photon.Voice
 
 namespace Photon.Voice.Unity
 {
+    // Photon Voice's log output: each voice message goes to Unity's log at its level.
+    public class UnityLogger
+    {
+        public static void Log(LogType mode, UnityEngine.Object context, string level, string line, string format, object[] args)
+        {
+            var m = level + " " + line + ": " + string.Format(format, args ?? new object[0]);
+            if (mode == LogType.Error) Debug.LogError(m, context); else if (mode == LogType.Warning) Debug.LogWarning(m, context); else Debug.Log(m, context);
+        }
+    }
+
     public class PhotonVoiceCreatedParams
     {
         public LocalVoice Voice { get; set; }

@@ -160,7 +160,7 @@ namespace UnityEngine
         internal static void Clear()
         {
             _recs.Clear(); _last.Clear(); _boxes.Clear(); _events.Clear(); _drawn = new List<string>();
-            _focus = ""; _next = _click = _typeKey = _typeVal = null; _mouseHeld = false; _mouse = Far;
+            _focus = ""; _next = _click = _typeKey = _typeVal = null; _mouseHeld = false; _mouse = Far; _dragWin = 0; _pressed = default;
             GUIUtility.keyboardControl = 0; GUIUtility.hotControl = 0; Event.current = null; Input.Clear();
         }
 
@@ -282,10 +282,15 @@ namespace UnityEngine
         }
         static string TakeName() { var n = _next; _next = null; return n; }
 
+        static Rect _pressed;
         internal static bool Clickable(Rect r, string text)
         {
             TakeName();
             Rec(text, r, 1);
+            // A mouse press and release inside the control click it, as in the engine.
+            var ev = Event.current; var at = new Rect(Origin + r.position, r.size);
+            if (ev != null && ev.type == EventType.MouseDown && r.Contains(ev.mousePosition)) _pressed = at;
+            else if (ev != null && ev.type == EventType.MouseUp && _pressed == at && r.Contains(ev.mousePosition)) { _pressed = default; ev.Use(); changed = enabled; return enabled; }
             if (!_repaint || _click == null) return false;
             bool hit = false;
             if (!string.IsNullOrEmpty(text) && text == _click) hit = true;
@@ -347,11 +352,23 @@ namespace UnityEngine
             if (_boxes.Count > 1) _boxes.RemoveRange(1, _boxes.Count - 1);
             Push(clientRect.position, clientRect.width, clientRect.height);
             var g = Cur.G[0]; g.X = g.X0 = g.MaxX = style?.padding.left ?? 0; g.Y = g.Y0 = g.MaxY = style?.padding.top ?? 0; g.W -= style?.padding.horizontal ?? 0;
+            _winId = id; _winMove = Vector2.zero;
             try { func?.Invoke(id); }
-            finally { _boxes.Clear(); _boxes.AddRange(keep); }
+            finally { _boxes.Clear(); _boxes.AddRange(keep); _winId = 0; }
+            clientRect.position += _winMove;
             return clientRect;
         }
-        public static void DragWindow(Rect position) { }
+        // A press inside position starts moving the window being drawn; each drag moves it by its delta.
+        static int _winId, _dragWin;
+        static Vector2 _winMove;
+        public static void DragWindow(Rect position)
+        {
+            var e = Event.current;
+            if (e == null || _winId == 0) return;
+            if (e.type == EventType.MouseDown && position.Contains(e.mousePosition)) { _dragWin = _winId; e.Use(); }
+            else if (e.type == EventType.MouseDrag && _dragWin == _winId) { _winMove += e.delta; e.Use(); }
+            else if (e.rawType == EventType.MouseUp && _dragWin == _winId) _dragWin = 0;
+        }
         public static void FocusControl(string name) { _focus = name ?? ""; GUIUtility.keyboardControl = string.IsNullOrEmpty(name) ? 0 : 1000; }
         public static void SetNextControlName(string name) => _next = name;
         public static string GetNameOfFocusedControl() => _focus ?? "";
@@ -420,6 +437,8 @@ namespace UnityEngine
         // The next Repaint pass: the text field whose text, control name or nearest label before it
         // equals fieldOrLabel returns value and takes the keyboard focus.
         public static void Type(string fieldOrLabel, string value) { GUI._typeKey = fieldOrLabel; GUI._typeVal = value; }
+        // Where the text was drawn in the last Repaint pass, in screen points (the first one; null when none).
+        public static Rect? Where(string text) { var r = GUI._last.FirstOrDefault(x => x.Text == text); return r == null ? null : new Rect(r.Abs + r.Rect.position, r.Rect.size); }
         // Mouse press on the text drawn last pass, moved by (dx, dy) in steps, then released; returns
         // how many frames it takes.
         public static int Drag(string text, float dx, float dy, int steps = 10)
@@ -438,13 +457,16 @@ namespace UnityEngine
             return GUI._events.Count + 1;
         }
         // Mouse press and release at a fraction (0 left .. 1 right) across the first layout rect after
-        // the label drawn last pass (a custom slider), in the same container.
+        // the label drawn last pass (a custom slider), in the same container; the first such label that has one.
         public static void Slide(string label, float fraction)
         {
-            int i = GUI._last.FindIndex(x => x.Text == label);
-            var r = i < 0 ? null : GUI._last.Skip(i + 1).FirstOrDefault(x => x.Kind == 3 && x.Box == GUI._last[i].Box && x.Rect.x >= GUI._last[i].Rect.xMax - 1);
-            if (r == null) { Console.WriteLine("[StandIn] Slide: no control after \"" + label + "\""); return; }
-            GUI.MouseClick(r.Abs + new Vector2(r.Rect.x + Mathf.Clamp(fraction * r.Rect.width, 0f, r.Rect.width - 0.01f), r.Rect.center.y));
+            for (int i = 0; i < GUI._last.Count; i++)
+            {
+                if (GUI._last[i].Text != label) continue;
+                var r = GUI._last.Skip(i + 1).FirstOrDefault(x => x.Kind == 3 && x.Box == GUI._last[i].Box && x.Rect.x >= GUI._last[i].Rect.xMax - 1);
+                if (r != null) { GUI.MouseClick(r.Abs + new Vector2(r.Rect.x + Mathf.Clamp(fraction * r.Rect.width, 0f, r.Rect.width - 0.01f), r.Rect.center.y)); return; }
+            }
+            Console.WriteLine("[StandIn] Slide: no control after \"" + label + "\"");
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine (the engine is not rebuilt): scenes, NavMesh with straight-line
-// paths, UnityEvent, Application, Debug (to the console), Screen, Cursor, RectTransform, Canvas.
+// paths (and the AI package's NavMeshSurface), UnityEvent, Application, Debug (to the console),
+// Screen, Cursor, RectTransform, Canvas.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -222,5 +223,19 @@ namespace UnityEngine.AI
         public static bool FindClosestEdge(Vector3 p, out NavMeshHit hit, NavMeshQueryFilter f) => FindClosestEdge(p, out hit, f.areaMask);
         public static NavMeshDataInstance AddNavMeshData(NavMeshData d) { _data.Add(d); return new NavMeshDataInstance { _d = d }; }
         public static NavMeshBuildSettings GetSettingsByID(int id) => _settings.FirstOrDefault(s => s.agentTypeID == id) is var s && s.agentTypeID == id ? s : new NavMeshBuildSettings { agentTypeID = -1 };
+    }
+}
+
+// The AI Navigation package's surface, which LobbyWarden finds by its name: its baked map and the sources a bake collects.
+namespace Unity.AI.Navigation
+{
+    using UnityEngine;
+    using UnityEngine.AI;
+    public class NavMeshSurface : MonoBehaviour
+    {
+        public NavMeshData navMeshData { get; set; }
+        public NavMeshBuildSettings GetBuildSettings() => NavMesh.GetSettingsByID(0);
+        public List<NavMeshBuildSource> CollectSources() => new List<NavMeshBuildSource>();
+        public Bounds CalculateWorldBounds(List<NavMeshBuildSource> sources) => new Bounds(transform.position, Vector3.one * 100);
     }
 }
