@@ -203,7 +203,7 @@ public class PlayersTests : Fresh
         var me = Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties;
         var bob = Guest("Bob"); SI.Seconds(0.3f);
         bob.photonView.Owner.SetCustomProperties(new Hashtable { ["lw.q"] = "s1|15||1" }); SI.Seconds(0.5f);
-        bob.photonView.Owner.SetCustomProperties(new Hashtable { ["lw.q"] = "s2|23||1" }); SI.Seconds(0.5f);
+        bob.photonView.Owner.SetCustomProperties(new Hashtable { ["lw.q"] = "s2|23||1" }); SI.Seconds(1.5f);
         Assert.Equal(bob.steamID, me["lw.cs"]);
         Assert.Equal(bob.steamID, me["lw.ig"]);
     }

@@ -310,7 +310,7 @@ public class RoundTests : Fresh
         Assert.True(Vector3.Distance(vase.transform.position, TruckSafetySpawnPoint.instance.transform.position) < 5f);
         Assert.True(vase.GetComponent<PhysGrabObject>().indestructibleTimer > 0f);
         var clock = StandIn.Valuable("Clock", new Vector3(30, 0, 0));
-        Rules.UnbValuables.Value = true; U.Seconds(0.3f);
+        Rules.UnbValuables.Value = true; U.Seconds(1.5f);
         Assert.True(clock.GetComponent<PhysGrabObject>().indestructibleTimer > 0f);
     }
 

@@ -308,8 +308,7 @@ namespace UnityEngine
         internal static float _dt, _udt;
         internal static bool _inFixed;
         static float _scale = 1;
-        // The clocks run on across a reset, as in one game process: the plug-ins' statics keep their times.
-        internal static void Reset() { _dt = _udt = 0; frameCount = 0; _scale = 1; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; _inFixed = false; }
+        internal static void Reset() { _t = _ut = _real = _fixed = 0; _dt = _udt = 0; frameCount = 0; _scale = 1; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; _inFixed = false; }
         internal static void Advance()
         {
             frameCount++; _udt = StandIn.Step; var d = Math.Min(0.02, maximumDeltaTime) * _scale; _dt = (float)d;
