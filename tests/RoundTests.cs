@@ -5,21 +5,11 @@ using LobbyWarden;
 using UnityEngine;
 using Xunit;
 using U = UnityEngine.StandIn;
-using Commander = LobbyWarden.ExtractionCommander.Button;
 
 // L21-L28: extraction points, the Extraction Commander, filling the extraction, level travel,
 // monsters, doors, the spawn menu and valuables.
 public class RoundTests : Fresh
 {
-    // The Commander patches once per process; every test starts with no patch at all.
-    public RoundTests() { Traverse.Create(typeof(Commander)).Field("_patched").SetValue(false); }
-
-    static void Menu(params string[] clicks)
-    {
-        U.Press(KeyCode.F1); U.Frame(2);
-        foreach (var c in clicks) { U.Click(c); U.Frame(2); }
-    }
-
     static string Screen(ExtractionPoint ep) => string.Join(" ", ep.GetComponentsInChildren<TMPro.TextMeshPro>(true).Take(3).Select(t => t.text));
 
     // L21: the points listed with their state and goal; one opened, finished, then stopped.

@@ -668,7 +668,7 @@ namespace LobbyWarden
             ModGate.Apply(h); RoomCache.Apply(h); JoinSync.Apply(h); LobbyGuard.Apply(h); VoiceSuppress.Apply(h);
             BackCarry.Apply(h); Fixes.Apply(h); Spawner.Apply(h); Lobby.Apply(h); OrbTools.Apply(h); Wings.Apply(h);
             PublicSave.Apply(h); Slots.Apply(h); CartPatches.Apply(h); BeamGuard.Apply(h); ExtraShop.Apply(h);
-            DestroyList.Apply(h); MoreTools.Apply(h); LevelEndWait.Apply(h); RulePatches.Apply(h);
+            DestroyList.Apply(h); MoreTools.Apply(h); LevelEndWait.Apply(h); ExtractionCommander.Button.Apply(h); RulePatches.Apply(h);
             KeepInventory.Apply();
             // typing in the menu is no game input
             MethodInfo typing = AccessTools.Method(typeof(SemiFunc), "NoTextInputsActive");

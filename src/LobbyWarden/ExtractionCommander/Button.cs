@@ -15,7 +15,6 @@ namespace LobbyWarden.ExtractionCommander
         // Until this unscaled time nothing is held (Round's Finish presses through it).
         internal static float BypassUntil;
         private const float CancelWindow = 3f;
-        private static bool _patched;
 
         private ExtractionPoint _ep;
         private Component _box;                    // what players grab to press
@@ -28,20 +27,18 @@ namespace LobbyWarden.ExtractionCommander
         internal static void Attach()
         {
             if (ECfg.Enabled == null || !Game.IsHost() || !Game.InLevel()) return;
-            Patch();
             foreach (ExtractionPoint ep in Game.ExtractionPoints())
                 if (ep != null && ep.GetComponent<Button>() == null) ep.gameObject.AddComponent<Button>();
         }
 
-        private static void Patch()
+        // At the start: the game's step out of Haul goes through StateSetPre.
+        internal static void Apply(Harmony h)
         {
-            if (_patched) return;
-            _patched = true;
             try
             {
                 var m = AccessTools.Method(typeof(ExtractionPoint), "StateSet");
                 if (m == null) { Plugin.Log.LogWarning("[COMMANDER] ExtractionPoint.StateSet not found: the haul is not held"); return; }
-                new Harmony("lobbywarden").Patch(m, prefix: new HarmonyMethod(typeof(Button), nameof(StateSetPre)));
+                h.Patch(m, prefix: new HarmonyMethod(typeof(Button), nameof(StateSetPre)));
             }
             catch (Exception e) { Plugin.Log.LogWarning("[COMMANDER] hold: " + e.Message); }
         }
