@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -16,15 +17,8 @@ namespace LobbyWarden
         {
             if (joiner == null) return 0;
             int n = 0;
-            foreach (PlayerAvatar p in Game.Players())
-            {
-                PhotonView v = p.photonView;
-                if (v == null || v.Owner == null || v.Owner.ActorNumber == joiner.ActorNumber) continue;
-                v.RPC(Loaded, joiner);
-                int voice = VoiceOf(p);
-                if (voice != 0) v.RPC(VoiceLink, joiner, voice);
-                n++;
-            }
+            foreach (PlayerAvatar p in Others(joiner)) { p.photonView.RPC(Loaded, joiner); n++; }
+            VoicesToJoiner(joiner);
             return n;
         }
 
@@ -44,15 +38,22 @@ namespace LobbyWarden
         {
             if (joiner == null) return 0;
             int n = 0;
+            foreach (PlayerAvatar p in Others(joiner))
+            {
+                int voice = VoiceOf(p);
+                if (voice != 0) { p.photonView.RPC(VoiceLink, joiner, voice); n++; }
+            }
+            return n;
+        }
+
+        // the players with a network view other than the joiner
+        private static IEnumerable<PlayerAvatar> Others(Player joiner)
+        {
             foreach (PlayerAvatar p in Game.Players())
             {
                 PhotonView v = p.photonView;
-                int voice = VoiceOf(p);
-                if (v == null || voice == 0 || v.Owner == null || v.Owner.ActorNumber == joiner.ActorNumber) continue;
-                v.RPC(VoiceLink, joiner, voice);
-                n++;
+                if (v != null && v.Owner != null && v.Owner.ActorNumber != joiner.ActorNumber) yield return p;
             }
-            return n;
         }
 
         // The view id of a player's voice object: his own link, else the game's list by owner; 0 if none.
