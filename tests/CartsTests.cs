@@ -10,10 +10,6 @@ using U = UnityEngine.StandIn;
 // L42-L44: the cart runner, the cart protections, carrying on the back.
 public class CartsTests : Fresh
 {
-    void Menu(string tab) { U.Press(KeyCode.F1); U.Frame(2); U.Click(tab); U.Frame(2); }
-
-    void Click(string text) { U.Click(text); U.Frame(2); }
-
     // The menu takes no second F1 within 0.7 s of the last.
     static void Close() { U.Seconds(0.8f); U.Press(KeyCode.F1); U.Frame(2); }
 

@@ -35,8 +35,6 @@ public class LooksTests : Fresh
         Assert.True(Logged("[CAM] third person off"));
     }
 
-    static void Menu(string tab) { U.Press(KeyCode.F1); U.Frame(2); U.Click(tab); U.Frame(2); }
-
     static PlayerAvatar Bob(bool mod = true, string nick = "Bob")
     {
         var h = new Hashtable();

@@ -13,14 +13,12 @@ public class MenuTests : Fresh
 {
     static string Cfg() => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "lobbywarden.cfg"));
     static bool NoTextInput() => (bool)AccessTools.Method(typeof(SemiFunc), "NoTextInputsActive").Invoke(null, null);
-    static void Open(string tab = null) { U.Press(KeyCode.F1); U.Frame(2); if (tab != null) { U.Click(tab); U.Frame(2); } }
-
     // L2
     [Fact]
     public void MenuKeyOpensTheHostTabsAndClosingSavesItsPlace()
     {
         Warden();
-        Open();
+        Menu();
         Assert.Contains("SPAWN", U.Drawn);
         Assert.Contains("HOST   Players 1/6   Manor", U.Drawn);
         U.Frame(U.Drag("LOBBY WARDEN", 100, 50));
@@ -40,7 +38,7 @@ public class MenuTests : Fresh
     public void ThemePastelLightnessScaleOpacityAndLanguageChangeTheMenu()
     {
         Warden();
-        Open("SETTINGS");
+        Menu("SETTINGS");
         var menu = Traverse.Create(GameObject.Find("LobbyWarden").GetComponent<HostMenu>());
         Color Accent() => menu.Field("_th").Field("Accent").GetValue<Color>();
         Color Bg() => menu.Field("_win").Field("normal").Field("background").GetValue<Texture2D>().GetPixel(25, 25);
@@ -72,7 +70,7 @@ public class MenuTests : Fresh
     public void SearchListsAnOptionAndOpensItsTab()
     {
         Warden();
-        Open("SETTINGS");
+        Menu("SETTINGS");
         U.Type("htsearch", "Set level"); U.Frame(2);
         Assert.Contains("Home  -  Jump to another run level", U.Drawn);
         U.Type("Set level", "token"); U.Frame(2);
@@ -97,7 +95,7 @@ public class MenuTests : Fresh
     public void EverySettingHotkeyRebindResetAndCardOrderReachTheCfg()
     {
         Warden();
-        Open("SETTINGS");
+        Menu("SETTINGS");
         U.Click("Every setting"); U.Frame(2);
         U.Type("Search", "ColourTheme"); U.Frame(2);
         U.Click("Gold"); U.Frame(2);
@@ -125,7 +123,7 @@ public class MenuTests : Fresh
     {
         Warden();
         StandIn.Avatar(Photon.Pun.StandIn.AddPlayer("Bob"), Vector3.one);
-        Open("PLAYERS");
+        Menu("PLAYERS");
         U.Click("Open standalone Players panel"); U.Frame(10);
         U.Press(KeyCode.F1); U.Frame(2);
         Assert.DoesNotContain("HOME", U.Drawn);
@@ -148,7 +146,7 @@ public class MenuTests : Fresh
     public void GuestGetsTheGuestTabsAndHisOwnPanel()
     {
         Warden(host: false);
-        Open();
+        Menu();
         Assert.Contains("GUEST", U.Drawn);
         Assert.Contains("MY TOOLS", U.Drawn);
         Assert.DoesNotContain("SPAWN", U.Drawn);
@@ -166,7 +164,7 @@ public class MenuTests : Fresh
         U.Seconds(1.5f);
         Assert.Contains("50 fps   20.0 ms", U.Drawn);
         Assert.Contains("ping 20 ms   worst frame 20 ms", U.Drawn);
-        Open();
+        Menu();
         U.Frame(U.Drag("LOBBY WARDEN", 0, 300));
         U.Frame(U.Drag("50 fps   20.0 ms", 300, 200));
         Assert.Contains("OverlayX = 310", Cfg());
@@ -197,7 +195,7 @@ public class MenuTests : Fresh
     public void ProfilesSaveLoadOverwriteDeleteAllOffAndDefaults()
     {
         Warden();
-        Open("MOD PROFILES");
+        Menu("MOD PROFILES");
         string file = Path.Combine(BepInEx.Paths.ConfigPath, "LobbyWarden", "profiles", "race.txt");
         U.Type("Name", "race"); U.Frame(2);
         U.Click("Save profile"); U.Frame(2);
@@ -231,7 +229,7 @@ public class MenuTests : Fresh
         U.Seconds(5.1f);
         Assert.Contains("MOD CONFLICTS FOUND", U.Drawn);
         Assert.Contains("Both mods change 2 game methods.", U.Drawn);
-        Open();
+        Menu();
         Assert.True(Logged("[CONFLICT] Bigtweaks (Medium risk) overlaps with Lobby Warden"));
         Assert.Contains("Bigtweaks  -  Medium risk: Both mods change 2 game methods.", U.Drawn);
         U.Click("Mod conflicts found (1) -"); U.Frame(2);
@@ -248,7 +246,7 @@ public class MenuTests : Fresh
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "lobbywarden.cfg"), "[Menu]\nWidth = 700\n");
         Warden();
-        Open("LATE JOIN");
+        Menu("LATE JOIN");
         Assert.NotEqual(U.Where("Late join").Value.y, U.Where("Lock lobby for players to join").Value.y);
         U.Click("«"); U.Frame(3);
         Assert.Contains("NavCollapsed = true", Cfg());
@@ -276,7 +274,7 @@ public class MenuTests : Fresh
     public void EscClearsAHotkeyButKeepsTheMenuKey()
     {
         Warden();
-        Open("SETTINGS");
+        Menu("SETTINGS");
         U.Click("F1"); U.Frame(2); U.Press(KeyCode.Escape); U.Frame(2);
         U.Press(KeyCode.G); U.Frame(2);
         Assert.DoesNotContain("PLAYER SLOT VIEWER", U.Drawn);
@@ -290,7 +288,7 @@ public class MenuTests : Fresh
     public void GuestSearchFindsOnlyGuestTabs()
     {
         Warden(host: false);
-        Open();
+        Menu();
         U.Type("htsearch", "Kick"); U.Frame(2);
         Assert.Contains("Nothing found", U.Drawn);
         U.Type("Kick", "God mode"); U.Frame(2);
@@ -306,7 +304,7 @@ public class MenuTests : Fresh
         string dir = Path.Combine(BepInEx.Paths.ConfigPath, "LobbyWarden", "profiles");
         Directory.CreateDirectory(dir);
         File.WriteAllLines(Path.Combine(dir, "friend.txt"), new[] { "Menu\tColourTheme\tIce", "Menu\tGone\t1", "junk", "#live\t0,0" });
-        Open("MOD PROFILES");
+        Menu("MOD PROFILES");
         U.Click("Save profile"); U.Frame(2);
         Assert.Contains("Type a name for the profile first.", U.Drawn);
         U.Click("Load"); U.Frame(2);

@@ -14,8 +14,6 @@ public class PlayersTests : Fresh
     static PlayerAvatar Guest(string nick, Vector3 at = default, Hashtable props = null) => StandIn.Avatar(PI.AddPlayer(nick, props), at);
     // The properties of a guest running Lobby Warden 2.2.0 and these mods.
     static Hashtable Mods(string list) => new Hashtable { ["lw.v"] = "2.2.0", ["lw.n"] = 1, ["lw.m.0"] = list };
-    static void Click(string text, int index = 0) { SI.Click(text, index); SI.Frame(2); }
-    static void Menu(string tab) { SI.Press(KeyCode.F1); SI.Frame(2); Click(tab); }
     static int Health(PlayerAvatar p) => Game.Get<int>(p.playerHealth, "health", -1);
 
     // L11: Kill, Revive, Heal and Crown on Bob's card (after the Actions card's buttons and my

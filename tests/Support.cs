@@ -80,6 +80,15 @@ public abstract class Fresh : IDisposable
         return p;
     }
 
+    // The menu opened with its key, then each text clicked in turn.
+    protected static void Menu(params string[] clicks)
+    {
+        UnityEngine.StandIn.Press(UnityEngine.KeyCode.F1); UnityEngine.StandIn.Frame(2);
+        foreach (var c in clicks) Click(c);
+    }
+
+    protected static void Click(string text, int index = 0) { UnityEngine.StandIn.Click(text, index); UnityEngine.StandIn.Frame(2); }
+
     protected static bool Logged(string part) => BepInEx.StandIn.Log.Exists(l => l.Contains(part));
 
     public void Dispose()

@@ -11,12 +11,6 @@ using U = UnityEngine.StandIn;
 // L16-L20: mod lists, anticheat and lobby guard, voice monitor, per-player voice, own microphone.
 public class VoiceTests : Fresh
 {
-    static void Menu(params string[] clicks)
-    {
-        U.Press(KeyCode.F1); U.Frame(2);
-        foreach (var c in clicks) { U.Click(c); U.Frame(4); }
-    }
-
     static bool Shown(string part) => U.Drawn.Any(d => d.Contains(part));
 
     // A remote player with an avatar; with a mod, a Lobby Warden user who shares that one mod.
@@ -156,7 +150,7 @@ public class VoiceTests : Fresh
     {
         Warden();
         var vera = Guest("Vera", null, 2);
-        Menu("PLAYERS", "Cheating/voice moderation", "-  MODS PER PLAYER");
+        Menu("PLAYERS", "Cheating/voice moderation", "-  MODS PER PLAYER"); U.Frame(2);   // a card title takes a press and a release
         U.Slide("Vera", 0.25f); U.Frame(3);
         Assert.Equal(0.25f, vera.voiceChat.voiceGain, 3);
         Assert.Equal(vera.steamID + ",50,0,0", Vm);

@@ -19,10 +19,6 @@ public class WorldTests : Fresh
 
     static int Hp(PlayerAvatar p) => F<int>(p.playerHealth, "health");
 
-    void Menu(string tab) { U.Press(KeyCode.F1); U.Frame(2); U.Click(tab); U.Frame(2); }
-
-    void Click(string text) { U.Click(text); U.Frame(2); }
-
     // L29: the Team upgrades tab gives, takes, gives all and clears; the max-upgrades key.
     [Fact]
     public void UpgradesGivenTakenAllClearedAndKey()
