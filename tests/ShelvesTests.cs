@@ -161,27 +161,23 @@ public class ShelvesTests : Fresh
         return l;
     }
 
-    [Fact] // S7
+    [Fact] // S7; slip: a lamp that was off when its item came in stays off when it leaves
     public void ItemLampIsOffWhileInside()
     {
         Shop(); Start(); Open();
-        var lamp = Item(Find(Corner, "WALLS/RIGHT/Not Connected/ESS Shelf corner-fridge"), "Item Light", true);
+        var shelf = Find(Corner, "WALLS/RIGHT/Not Connected/ESS Shelf corner-fridge");
+        var lamp = Item(shelf, "Item Light", true);
+        var dark = Item(shelf, "Light", false);
         UnityEngine.StandIn.Seconds(0.5f);
         Assert.False(lamp.activeSelf);
+        dark.SetActive(true); // switched on by something else while it stands inside
+        UnityEngine.StandIn.Seconds(0.5f);
+        Assert.False(dark.activeSelf);
         lamp.transform.parent.position += new Vector3(0f, 50f, 0f);
+        dark.transform.parent.position += new Vector3(0f, 50f, 0f);
         UnityEngine.StandIn.Seconds(0.5f);
         Assert.True(lamp.activeSelf);
-    }
-
-    [Fact] // slip: a lamp that was off when the item came in stays off when it leaves
-    public void ItemLampThatWasOffStaysOff()
-    {
-        Shop(); Start(); Open();
-        var lamp = Item(Find(Corner, "WALLS/RIGHT/Not Connected/ESS Shelf corner-fridge"), "Light", false);
-        UnityEngine.StandIn.Seconds(0.5f);
-        lamp.transform.parent.position += new Vector3(0f, 50f, 0f);
-        UnityEngine.StandIn.Seconds(0.5f);
-        Assert.False(lamp.activeSelf);
+        Assert.False(dark.activeSelf);
     }
 
     [Fact] // slip: the 2nd New Year shelf floats gold, silver and black balloons, two colours an end

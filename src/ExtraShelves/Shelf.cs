@@ -29,6 +29,7 @@ namespace ExtraShelves
         private float _glow;
         private readonly Dictionary<ItemAttributes, GameObject[]> _dimmed =
             new Dictionary<ItemAttributes, GameObject[]>();
+        private readonly HashSet<GameObject> _wasOn = new HashSet<GameObject>();
         /// <summary>
         /// Shared by every shelf. Filled and emptied within one GuardItemLamps call. At most 256
         /// colliders are seen per test; extra ones are missed.
@@ -243,10 +244,11 @@ namespace ExtraShelves
                 if (!_dimmed.TryGetValue(attrs, out var lamps))
                 {
                     // The lamp list is cached on first sight. Lamps added to the item while it
-                    // stays are not found. Only the lamps that are on are kept, so only those come
-                    // back on when it leaves.
-                    lamps = System.Array.FindAll(LampsOf(attrs.transform), l => l.activeSelf); // probe a (possibly networked) transform once
+                    // stays are not found. Only the lamps that are on now come back on when it
+                    // leaves.
+                    lamps = LampsOf(attrs.transform); // probe a (possibly networked) transform once
                     _dimmed[attrs] = lamps;
+                    _wasOn.UnionWith(System.Array.FindAll(lamps, l => l.activeSelf));
                 }
                 for (int k = 0; k < lamps.Length; k++)
                 {
@@ -279,7 +281,7 @@ namespace ExtraShelves
                 var lamps = _dimmed[key];
                 for (int k = 0; k < lamps.Length; k++)
                 {
-                    if (lamps[k] != null)
+                    if (_wasOn.Remove(lamps[k]) && lamps[k] != null)
                     {
                         lamps[k].SetActive(true); // back on when it leaves the box
                     }
