@@ -123,8 +123,8 @@ public class CartsTests : Fresh
         Assert.Equal("Cart stopped.", Autopilot.Press(Autopilot.Job.ToTruck));
     }
 
-    // L42 rules: a player lying in a driven cart rides along in his spot without bumping the cart;
-    // after the trip his collisions with the cart come back.
+    // L42 rules: a player lying in a driven cart rides along in his spot without bumping the cart,
+    // also on a second trip right after the first; once he climbs out his collisions come back.
     [Fact]
     public void LyingPlayerRidesAlong()
     {
@@ -140,7 +140,12 @@ public class CartsTests : Fresh
         var cap = cart.GetComponent<CapsuleCollider>();
         Assert.True(Physics.GetIgnoreCollision(cap, bit));
         Assert.True(Vector3.Distance(bob.tumble.transform.position, cart.inCart.position) < 0.1f);
-        U.Press(KeyCode.L); U.Seconds(4);
+        U.Press(KeyCode.L); U.Frame();
+        PlayerAvatar.instance.transform.position = new Vector3(-10, 0, 0);
+        U.Press(KeyCode.J); U.Seconds(3.5f);
+        Assert.False(Logged("cart 1: arrived"));
+        Assert.True(Physics.GetIgnoreCollision(cap, bit));
+        bob.tumble.isTumbling = false; U.Seconds(4);
         Assert.False(Physics.GetIgnoreCollision(cap, bit));
     }
 

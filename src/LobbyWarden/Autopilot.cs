@@ -357,6 +357,7 @@ namespace LobbyWarden
                         if (mine != null && bit != null && mine != bit)
                         {
                             Physics.IgnoreCollision(mine, bit, true);
+                            PinRestore.Retake(mine, bit);
                             // Each ignored pair is recorded so PinRestore can switch it back on;
                             // that is one entry per cart collider times body collider.
                             l.Off.Add(new KeyValuePair<Collider, Collider>(mine, bit));

@@ -32,6 +32,10 @@ namespace LobbyWarden
             _pending.Add(new Pending { Pairs = new List<KeyValuePair<Collider, Collider>>(pairs), At = Time.time, Tum = tum, Cart = cart, Local = local, Turn = turn });
         }
 
+        // A pair that a new trip switches off again is that trip's from then on: no earlier restore switches it back on.
+        internal static void Retake(Collider a, Collider b)
+        { foreach (Pending p in _pending) p.Pairs.RemoveAll(kv => kv.Key == a && kv.Value == b); }
+
         // every frame
         internal static void Tick()
         {
