@@ -13,8 +13,9 @@ using U = UnityEngine.StandIn;
 // L45-L49: third-person camera, wings, own tools, game fixes, enemies ignore and hearts.
 public class LooksTests : Fresh
 {
-    // L45: the key puts the camera behind and above me with the grabber and flashlight in third
-    // person and the orb hidden; pressed again, all comes back, the orb too.
+    // L45: the key chosen on the Me tab (choosing it does not press it) puts the camera behind and
+    // above me with the grabber and flashlight in third person and the orb hidden; pressed again,
+    // all comes back, the orb too.
     [Fact]
     public void ThirdPersonKeyMovesCameraAndBack()
     {
@@ -22,13 +23,16 @@ public class LooksTests : Fresh
         var me = StandIn.Looks(PlayerAvatar.instance);
         var cam = StandIn.Rig(new Vector3(0, 1.5f, 0));
         var orb = me.playerAvatarVisuals.playerAvatarRightArm.grabberOrb.gameObject;
-        ThirdPerson.Key.Value = KeyCode.F6;
-        U.Press(KeyCode.F6); U.Frame(2);
+        Menu("ME", "None");   // the Third person key row
+        U.Press(KeyCode.F9); U.Frame(2);
+        Assert.Equal(KeyCode.F9, ThirdPerson.Key.Value);
+        Assert.False(ThirdPerson.On.Value);
+        U.Press(KeyCode.F9); U.Frame(2);
         Assert.Equal(new Vector3(0, 2.1f, -3.2f), cam.transform.position);
         Assert.True(me.physGrabber.thirdPerson && me.flashlightController.thirdPerson);
         Assert.Equal(0.5f, me.playerAvatarVisuals.showSelfTimer);
         Assert.False(orb.activeSelf);
-        U.Press(KeyCode.F6); U.Frame(2);
+        U.Press(KeyCode.F9); U.Frame(2);
         Assert.Equal(new Vector3(0, 1.5f, 0), cam.transform.position);
         Assert.False(me.physGrabber.thirdPerson || me.flashlightController.thirdPerson);
         Assert.True(orb.activeSelf);
@@ -133,8 +137,9 @@ public class LooksTests : Fresh
     }
 
     // L47: on the Me tab Never tire, One shot and the grabber without overcharge do what they
-    // say; with the menu closed the fly key lifts me off with noclip (no gravity, my colliders
-    // off, W flies along the camera at the fly speed), and pressed again puts me back.
+    // say; the fly key chosen under Settings (choosing it does not press it), with the menu closed,
+    // lifts me off with noclip (no gravity, my colliders off, W flies along the camera at the fly
+    // speed), and pressed again puts me back.
     [Fact]
     public void OwnToolsTireOneShotOverchargeFly()
     {
@@ -151,14 +156,17 @@ public class LooksTests : Fresh
         Assert.True(Game.Get<bool>(monster, "dead"));
         SemiFunc.EnemyOvercharge(me.physGrabber, 5f);
         Assert.Equal(0f, me.physGrabber.overCharge);
+        Click("SETTINGS"); Click("None");   // the Fly key row
+        U.Press(KeyCode.V); U.Frame(2);
+        Assert.Equal(KeyCode.V, Rules.FlyKey.Value);
+        Assert.False(Powers.Fly || Powers.Noclip);
         U.Press(KeyCode.F1); U.Frame();
         StandIn.Rig(new Vector3(0, 1.5f, 0));
-        Rules.FlyKey.Value = KeyCode.F7;
-        U.Press(KeyCode.F7); U.Frame();
+        U.Press(KeyCode.V); U.Frame();
         U.Hold(KeyCode.W, true); U.Frame(2); U.Hold(KeyCode.W, false);
         Assert.False(pc.rb.useGravity || pc.col.enabled);
         Assert.Equal(Vector3.forward * Cfg.FlightSpeed.Value, pc.rb.linearVelocity);
-        U.Press(KeyCode.F7); U.Frame();
+        U.Press(KeyCode.V); U.Frame();
         Assert.True(pc.rb.useGravity && pc.col.enabled);
     }
 

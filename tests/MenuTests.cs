@@ -104,15 +104,20 @@ public class MenuTests : Fresh
         Assert.Contains("ColourTheme = Gold", Cfg());
         Assert.Contains("Anticheat = true", Cfg());
         U.Click("Menu"); U.Frame(2);
-        U.Click("F1"); U.Frame(2);
-        U.Press(KeyCode.F5); U.Frame(2);
-        Assert.Contains("MenuKey = F5", Cfg());
+        U.Click("F1"); U.Seconds(1);   // past the guard of the press that opened the menu
+        U.Press(KeyCode.F6); U.Frame(2);
+        Assert.Contains("MenuKey = F6", Cfg());
+        Assert.Contains("LOBBY WARDEN", U.Drawn);   // choosing it does not close the menu
+        Click("None", 5);   // the overlay key row
+        U.Press(KeyCode.O); U.Frame(2);
+        Assert.Contains("PerfOverlay = O", Cfg());
+        Assert.True(Rules.PerfOverlay.Value);   // still on, as by default
         U.Slide("Background lightness", 0.5f); U.Frame(3);
         U.Click("Reset slider settings"); U.Frame(2);
         Assert.Contains("1 slider setting(s) back to default", U.Drawn);
-        U.Press(KeyCode.F5); U.Frame(40);
+        U.Press(KeyCode.F6); U.Frame(40);
         Assert.DoesNotContain("LOBBY WARDEN", U.Drawn);
-        U.Press(KeyCode.F5); U.Frame(2); U.Click("HOME"); U.Frame(2);
+        U.Press(KeyCode.F6); U.Frame(2); U.Click("HOME"); U.Frame(2);
         U.Frame(U.Drag("-  WORLD", 0, -600));
         Assert.Contains("|Charger and batteries|World|Go to a level|", Cfg());
     }
@@ -224,7 +229,8 @@ public class MenuTests : Fresh
     public void AnotherModsPatchesOnOurMethodsShowAsAConflict()
     {
         Warden();
-        var ours = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains("lobbywarden")).Take(2).ToList();
+        Slots.Enabled.Value = true;
+        var ours = new[] { AccessTools.Method(typeof(InventorySpot), "Update"), AccessTools.Method(typeof(InventoryUI), "Awake") };
         foreach (var m in ours) new Harmony("com.someone.bigtweaks").Patch(m, postfix: new HarmonyMethod(typeof(MenuTests), nameof(Nop)));
         U.Seconds(5.1f);
         Assert.Contains("MOD CONFLICTS FOUND", U.Drawn);
@@ -232,6 +238,7 @@ public class MenuTests : Fresh
         Menu();
         Assert.True(Logged("[CONFLICT] Bigtweaks (Medium risk) overlaps with Lobby Warden"));
         Assert.Contains("Bigtweaks  -  Medium risk: Both mods change 2 game methods.", U.Drawn);
+        Assert.Contains("      - More inventory slots   (Me)", U.Drawn);
         U.Click("Mod conflicts found (1) -"); U.Frame(2);
         Assert.Contains("Mod conflicts found (1) +", U.Drawn);
         Assert.DoesNotContain("Bigtweaks  -  Medium risk: Both mods change 2 game methods.", U.Drawn);

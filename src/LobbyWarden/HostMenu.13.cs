@@ -391,7 +391,7 @@ namespace LobbyWarden
             {
                 // The first case-insensitive label match wins. Entries without a tab are skipped,
                 // so a later entry with a tab can still match.
-                foreach (Found f in AllFound())
+                foreach (Found f in SearchIndex.Concat(AllFound()))
                     if (f != null && string.Equals(f.Label, label, StringComparison.OrdinalIgnoreCase)
                         && !string.IsNullOrEmpty(f.Tab)) return f.Tab;
             }

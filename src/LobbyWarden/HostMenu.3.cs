@@ -28,8 +28,9 @@ namespace LobbyWarden
                         if (k == KeyCode.None || k == KeyCode.Mouse0 || k == KeyCode.Mouse1) continue;
                         if (!InputCompat.GetKeyDown(k)) continue;
                         // Escape cancels a menu-key rebind and keeps the old key, but clears any
-                        // other binding to None.
-                        if (_rebindMenu) { if (k != KeyCode.Escape) Plugin.MenuKey.Value = k; _rebindMenu = false; }
+                        // other binding to None. A new menu key counts as just toggled, so OnGUI's
+                        // KeyDown of the same press does not toggle the menu.
+                        if (_rebindMenu) { if (k != KeyCode.Escape) Plugin.MenuKey.Value = k; _rebindMenu = false; _toggleAt = Time.unscaledTime; }
                         else { _rebind.Value = k == KeyCode.Escape ? KeyCode.None : k; _rebind = null; }
                         // Only the first key pressed in a frame is taken.
                         break;

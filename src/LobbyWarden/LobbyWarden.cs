@@ -678,8 +678,9 @@ namespace LobbyWarden
             JoinSound.Load(this);
             GameObject go = new GameObject("LobbyWarden");
             DontDestroyOnLoad(go);
-            go.AddComponent<HostMenu>(); go.AddComponent<FeatureRunner>(); go.AddComponent<RuleRunner>();
-            go.AddComponent<CarryRunner>(); go.AddComponent<VoiceRunner>(); go.AddComponent<VoiceModRunner>();
+            // The menu runs after the runners that read hotkeys, so a key chosen in it is not also pressed for them.
+            go.AddComponent<FeatureRunner>(); go.AddComponent<RuleRunner>();
+            go.AddComponent<CarryRunner>(); go.AddComponent<VoiceRunner>(); go.AddComponent<VoiceModRunner>(); go.AddComponent<HostMenu>();
             Log.LogInfo("Lobby Warden 2.2.0 started");
         }
     }
