@@ -529,10 +529,11 @@ namespace LobbyWarden
     internal static class KeepInventory
     {
         /// <summary>
-        /// _dead is one flag for this game, not per player. Any death sets it, and revive, the main
-        /// menu or a new level clears it.
+        /// _dead is one flag for this game: any death sets it, and revive, the main menu or a new
+        /// level clears it. _deadIds holds the steam ids of the players who died, whose slots are kept.
         /// </summary>
         private static bool _dead, _logged;
+        private static readonly HashSet<string> _deadIds = new HashSet<string>();
         private const string Id = "lobbywarden.keepinventory";
 
         /// <summary>
@@ -549,6 +550,8 @@ namespace LobbyWarden
                 Harmony h = new Harmony(Id);
                 Hook(h, typeof(PlayerAvatar), "PlayerDeath", null, nameof(DeathPost), null);
                 Hook(h, typeof(PlayerAvatar), "ReviveRPC", null, nameof(RevivePost), null);
+                Hook(h, typeof(PlayerAvatar), "PlayerDeath", null, nameof(DeathIdPost), null);
+                Hook(h, typeof(PlayerAvatar), "ReviveRPC", null, nameof(ReviveIdPost), null);
                 Hook(h, typeof(PlayerAvatar), "PlayerDeathDone", null, null, nameof(DeathDoneTranspiler));
                 Hook(h, typeof(StatsManager), "PlayerInventoryUpdate", nameof(StatsPre), null, null);
                 Type mmo = typeof(PlayerAvatar).Assembly.GetType("MainMenuOpen");
@@ -572,7 +575,19 @@ namespace LobbyWarden
         }
 
         // a new level has started: nobody counts as dead any more
-        internal static void OnLevelStart() { _dead = false; }
+        internal static void OnLevelStart() { _dead = false; _deadIds.Clear(); }
+
+        private static void DeathIdPost(PlayerAvatar __instance)
+        {
+            try { string id = Game.Get<string>(__instance, "steamID"); if (!string.IsNullOrEmpty(id)) _deadIds.Add(id); }
+            catch { }
+        }
+
+        private static void ReviveIdPost(PlayerAvatar __instance)
+        {
+            try { string id = Game.Get<string>(__instance, "steamID"); if (id != null) _deadIds.Remove(id); }
+            catch { }
+        }
 
         internal static void DeathPost()
         {
@@ -586,7 +601,7 @@ namespace LobbyWarden
             catch { }
         }
         internal static void RevivePost() { _dead = false; }
-        internal static void MenuPost() { _dead = false; }
+        internal static void MenuPost() { _dead = false; _deadIds.Clear(); }
 
         // every ForceUnequip call in PlayerDeathDone is replaced by one that skips it while the rule is on
         internal static IEnumerable<CodeInstruction> DeathDoneTranspiler(IEnumerable<CodeInstruction> instructions)
@@ -619,8 +634,8 @@ namespace LobbyWarden
             try
             {
                 // The empty-name updates that clear slots are skipped only while the rule is on
-                // and a death has been seen. Updates with a real item name always pass.
-                if (On && _dead && string.IsNullOrEmpty(itemName)) return false;
+                // and a death of that player has been seen. Updates with a real item name always pass.
+                if (On && _dead && string.IsNullOrEmpty(itemName) && _deadIds.Contains(_steamID)) return false;
             }
             catch { }
             return true;
