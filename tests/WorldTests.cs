@@ -234,7 +234,8 @@ public class WorldTests : Fresh
         Assert.True(Logged("[BOUGHT] 'Item Gun Shotgun': the game had 0, bought and not used 1 - put back"));
     }
 
-    // L33: "Keep inventory" keeps the slots of a player who dies: nothing dropped, nothing cleared.
+    // L33: "Keep inventory" keeps the slots of a player who dies: nothing dropped, nothing cleared;
+    // only his: the others' slots clear as usual.
     [Fact]
     public void InventoryKeptThroughDeath()
     {
@@ -248,6 +249,11 @@ public class WorldTests : Fresh
         StatsManager.instance.PlayerInventoryUpdate(me.steamID, "", 0);
         Assert.Equal(0, inv.unequipCount);
         Assert.Equal("Item Gun Handgun", StatsManager.instance.playerInventory[me.steamID][0]);
+        // a living player's own clear still goes through while I am dead
+        var bob = StandIn.Avatar(P.AddPlayer("Bob"));
+        StatsManager.instance.PlayerInventoryUpdate(bob.steamID, "Item Gun Handgun", 1);
+        StatsManager.instance.PlayerInventoryUpdate(bob.steamID, "", 1);
+        Assert.Equal("", StatsManager.instance.playerInventory[bob.steamID][1]);
     }
 
     // L34: the crush list names what stands in the active extraction's crush zone (loot, players,
