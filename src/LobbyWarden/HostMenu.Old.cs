@@ -1,9 +1,9 @@
-// Left out of the build (LobbyWarden.csproj): old bodies of Players > People and of the Me tab that call members defined nowhere; TargetPages and MePages (HostMenu.18.cs) draw these pages now.
+// Left out of the build (LobbyWarden.csproj): old bodies of Players > People and of the Me tab that call members defined nowhere; TargetPages and MePages (HostMenu.TargetPages.cs) draw these pages now.
 namespace LobbyWarden
 {
 internal partial class HostMenu
 {
-    // HostMenu.5.cs, DrawPlayers: the "People" sub-page, after the other sub-pages return.
+    // HostMenu.Pages.cs, DrawPlayers: the "People" sub-page, after the other sub-pages return.
     private void DrawPeople()
     {
         var me = Game.Me();
@@ -152,7 +152,7 @@ internal partial class HostMenu
             });
     }
 
-    // HostMenu.10.cs: the old body of DrawMe.
+    // HostMenu.Settings.cs: the old body of DrawMe.
         private void DrawMe()
         {
             // With no local avatar the voice card is skipped and Body size is drawn instead.

@@ -261,7 +261,7 @@ internal partial class HostMenu : MonoBehaviour
             return;
         }
 
-        // The four cards are drawn by TargetPages (HostMenu.18.cs).
+        // The four cards are drawn by TargetPages (HostMenu.TargetPages.cs).
         var pages = new TargetPages { Host = this, me = Game.Me() };
         Card("Players (" + _players.Count(p => p != null) + ")", pages.PlayersBody);
         Card("Actions for " + Who(), pages.MoveBody);

@@ -205,7 +205,7 @@ namespace LobbyWarden
 
         private void DrawMe()
         {
-            // The Me cards are drawn by MePages (HostMenu.18.cs).
+            // The Me cards are drawn by MePages (HostMenu.TargetPages.cs).
             var pages = new MePages { Host = this, me = Game.Me() };
             Card("You", pages.StatusBody);
             pages.CheatsTab();
