@@ -7,13 +7,13 @@ using Xunit;
 using P = Photon.Pun.StandIn;
 using U = UnityEngine.StandIn;
 
-// L42-L44: the cart runner, the cart protections, carrying on the back.
+// The cart runner, the cart protections, carrying on the back.
 public class CartsTests : Fresh
 {
     // The menu takes no second F1 within 0.7 s of the last.
     static void Close() { U.Seconds(0.8f); U.Press(KeyCode.F1); U.Frame(2); }
 
-    // L42: the runner switched on in the menu makes the cart map early; J calls the cart, which
+    // The runner switched on in the menu makes the cart map early; J calls the cart, which
     // drives the stand-in's straight path to the host under the progress line, shared with guests.
     [Fact]
     public void CartComesToMe()
@@ -32,7 +32,7 @@ public class CartsTests : Fresh
         Assert.True(Vector3.Distance(cart.transform.position, PlayerAvatar.instance.transform.position) < 2.5f);
     }
 
-    // L42: K drives to the extraction, presses it and waits in front; U drives onto it.
+    // K drives to the extraction, presses it and waits in front; U drives onto it.
     [Fact]
     public void CartOpensTheExtractionAndDrivesIn()
     {
@@ -52,7 +52,7 @@ public class CartsTests : Fresh
         Assert.True(Vector3.Distance(cart.transform.position, ep.transform.position) < 1f);
     }
 
-    // L42: two carts numbered by place; the second is picked with I and sent to the truck while
+    // Two carts numbered by place; the second is picked with I and sent to the truck while
     // the first still rolls to the host, and both keep their numbers; the menu stops them all.
     [Fact]
     public void SeveralCartsKeepTheirNumbers()
@@ -76,7 +76,7 @@ public class CartsTests : Fresh
         Close();
     }
 
-    // L42: a guest allowed the cart asks for it in his player data, and the host's cart rolls to him.
+    // A guest allowed the cart asks for it in his player data, and the host's cart rolls to him.
     [Fact]
     public void GuestAsksForTheCart()
     {
@@ -92,7 +92,7 @@ public class CartsTests : Fresh
         Assert.True(Logged("[AUTO] cart 1 (empty) -> rolling to you at (0.0, 0.0, 10.0)"));
     }
 
-    // L42: a guest's J goes to the host as a request, and the guest draws the host's cart line.
+    // A guest's J goes to the host as a request, and the guest draws the host's cart line.
     [Fact]
     public void GuestSendsKeysAndSeesTheLine()
     {
@@ -106,7 +106,7 @@ public class CartsTests : Fresh
         Assert.Contains("|9|", (string)Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties["lw.q"]);
     }
 
-    // L42 rules: the runner answers when it is off or has no cart, keeps the cart it drives
+    // Rules: the runner answers when it is off or has no cart, keeps the cart it drives
     // dynamic, and the same job again stops it.
     [Fact]
     public void RunnerRefusesAndToggles()
@@ -123,7 +123,7 @@ public class CartsTests : Fresh
         Assert.Equal("Cart stopped.", Autopilot.Press(Autopilot.Job.ToTruck));
     }
 
-    // L42 rules: a player lying in a driven cart rides along in his spot without bumping the cart,
+    // Rules: a player lying in a driven cart rides along in his spot without bumping the cart,
     // also on a second trip right after the first; once he climbs out his collisions come back.
     [Fact]
     public void LyingPlayerRidesAlong()
@@ -149,7 +149,7 @@ public class CartsTests : Fresh
         Assert.False(Physics.GetIgnoreCollision(cap, bit));
     }
 
-    // L43: switched on in the menu, a monster in a cart's bin is crushed, and a cart the game
+    // Switched on in the menu, a monster in a cart's bin is crushed, and a cart the game
     // would destroy comes back to the truck instead.
     [Fact]
     public void CartCrushesAndIsRescued()
@@ -167,7 +167,7 @@ public class CartsTests : Fresh
         Assert.True(cart != null && cart.transform.position.magnitude < 2f);
     }
 
-    // L43 rules: a cart the runner drives runs over a monster in its way, also with the impact
+    // Rules: a cart the runner drives runs over a monster in its way, also with the impact
     // switch off.
     [Fact]
     public void DrivenCartRunsOverAMonster()
@@ -181,7 +181,7 @@ public class CartsTests : Fresh
         Assert.True(Game.Get<bool>(duck.GetComponentInChildren<EnemyHealth>(), "dead"));
     }
 
-    // L43 rules: a hauler in a death pit and a cart fallen out of the level go back to the truck.
+    // Rules: a hauler in a death pit and a cart fallen out of the level go back to the truck.
     [Fact]
     public void PitAndFallenCartGoBackToTheTruck()
     {
@@ -198,7 +198,7 @@ public class CartsTests : Fresh
         Assert.True(hauler.transform.position.magnitude < 2f && cart.transform.position.magnitude < 2f);
     }
 
-    // L43 rules: "Hauler: no cap" opens the size and item caps, holds the value cap at the set
+    // Rules: "Hauler: no cap" opens the size and item caps, holds the value cap at the set
     // thousands, leaves the speed, and gives every cap back when switched off.
     [Fact]
     public void HaulerCapsOpenedAndGivenBack()
@@ -215,7 +215,7 @@ public class CartsTests : Fresh
         Assert.Equal((8, 50000f), (v.maxItems, v.maxValue));
     }
 
-    // L43: the items a leaver had equipped are put by the truck.
+    // The items a leaver had equipped are put by the truck.
     [Fact]
     public void LeaversItemsGoBackToTheTruck()
     {
@@ -233,7 +233,7 @@ public class CartsTests : Fresh
         Assert.True(Logged("[CART] returned 1 item(s) of a player who left"));
     }
 
-    // L43: the stabilizer carries the load of a held cart, and loose items follow a slow cart.
+    // The stabilizer carries the load of a held cart, and loose items follow a slow cart.
     [Fact]
     public void StabilizerCarriesTheLoad()
     {
@@ -254,7 +254,7 @@ public class CartsTests : Fresh
         Assert.True(gold.rb.linearVelocity.x > 0.1f);
     }
 
-    // L43: with the cart bank on, valuables put in a cart go into one hidden money box, the menu
+    // With the cart bank on, valuables put in a cart go into one hidden money box, the menu
     // and the cart's screen show the bank, and a cosmetic box is parked far away.
     [Fact]
     public void CartBanksValuablesAndParksBoxes()
@@ -287,7 +287,7 @@ public class CartsTests : Fresh
 
     static void HoldKey(KeyCode k) { U.Hold(k, true); U.Seconds(0.8f); U.Hold(k, false); U.Frame(); }
 
-    // L44: with the rule switched on in the menu, the host holds X looking at a standing player:
+    // With the rule switched on in the menu, the host holds X looking at a standing player:
     // he is knocked over and pulled onto the host's back, and the room hears of it.
     [Fact]
     public void HostCarriesAPlayerOnHisBack()
@@ -310,7 +310,7 @@ public class CartsTests : Fresh
 
     static int Count(string part) => BepInEx.StandIn.Log.Count(l => l.Contains(part));
 
-    // L44 rules: a carried player who stands up gets off; with "Locked on the back" he is knocked
+    // Rules: a carried player who stands up gets off; with "Locked on the back" he is knocked
     // over again and stays on.
     [Fact]
     public void LockedOnTheBack()
@@ -334,7 +334,7 @@ public class CartsTests : Fresh
         Assert.True(bob.tumble.isTumbling && bob.tumble.tumbleOverride);
     }
 
-    // L44 rules: a dead player's head looked at goes on the back, and comes off when he lives again.
+    // Rules: a dead player's head looked at goes on the back, and comes off when he lives again.
     [Fact]
     public void DeadPlayersHeadOnTheBack()
     {
@@ -353,7 +353,7 @@ public class CartsTests : Fresh
         Assert.True(Logged("Bob (head) is off the back: the player is alive again"));
     }
 
-    // L44: the host holds R looking at a player to ride on his back, and holds R again to get off.
+    // The host holds R looking at a player to ride on his back, and holds R again to get off.
     [Fact]
     public void HostRidesOnAPlayer()
     {
@@ -369,7 +369,7 @@ public class CartsTests : Fresh
         Assert.True(Logged("Host is off the back"));
     }
 
-    // L44: a guest allowed to carry asks the host over his player data and gets another player
+    // A guest allowed to carry asks the host over his player data and gets another player
     // on his back; one not allowed is refused.
     [Fact]
     public void GuestAsksTheHostToCarry()
@@ -386,7 +386,7 @@ public class CartsTests : Fresh
         Assert.True(Logged("[CARRY] Bob carries Carl on the back"));
     }
 
-    // L44: a guest the host allows to carry holds X looking at a player: the ask goes into his
+    // A guest the host allows to carry holds X looking at a player: the ask goes into his
     // player data for the host.
     [Fact]
     public void GuestAsksWithHisKey()
@@ -403,7 +403,7 @@ public class CartsTests : Fresh
         Assert.EndsWith(":p:" + host.tumble.physGrabObject.photonView.ViewID, (string)Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties["lw.cq"]);
     }
 
-    // L44: the CarryFriend bridge answers a hello with its settings and carries on a CarryFriend ask.
+    // The CarryFriend bridge answers a hello with its settings and carries on a CarryFriend ask.
     [Fact]
     public void CarryFriendBridgeAnswers()
     {

@@ -9,7 +9,7 @@ using Xunit;
 using U = UnityEngine.StandIn;
 using P = Photon.Pun.StandIn;
 
-// L38-L41: the lobby (size, lock, join any time, status box, invite, join sound), late joiners,
+// The lobby (size, lock, join any time, status box, invite, join sound), late joiners,
 // the room cache and public saves, extra inventory slots.
 public class LobbyTests : Fresh
 {

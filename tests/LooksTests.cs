@@ -10,10 +10,10 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 using P = Photon.Pun.StandIn;
 using U = UnityEngine.StandIn;
 
-// L45-L49: third-person camera, wings, own tools, game fixes, enemies ignore and hearts.
+// Third-person camera, wings, own tools, game fixes, enemies ignore and hearts.
 public class LooksTests : Fresh
 {
-    // L45: the key chosen on the Me tab (choosing it does not press it) puts the camera behind and
+    // The key chosen on the Me tab (choosing it does not press it) puts the camera behind and
     // above me with the grabber and flashlight in third person and the orb hidden; pressed again,
     // all comes back, the orb too.
     [Fact]
@@ -48,7 +48,7 @@ public class LooksTests : Fresh
 
     static GameObject Painted(PlayerAvatar a) => a.playerAvatarVisuals.bodyTopUpTransform.Find("LW Wings")?.gameObject;
 
-    // L46: the host ticks "Wings pink" on Bob's card: list and place go to the room, the game's
+    // The host ticks "Wings pink" on Bob's card: list and place go to the room, the game's
     // wings are switched on and sent pink, Bob gets the painted copy and the game's upgrade, and the
     // player without the mod gets the upgrade's sound switched off for him.
     [Fact]
@@ -71,7 +71,7 @@ public class LooksTests : Fresh
         Assert.Null(Painted(carl));
     }
 
-    // L46 on a guest with the mod: the host's list in the room puts flapping painted wings on Bob
+    // On a guest with the mod: the host's list in the room puts flapping painted wings on Bob
     // and mutes his wing sound; my own wish from the Looks tab goes out in my player properties
     // and, as I have the game's wings, in the game's message to everybody.
     [Fact]
@@ -95,7 +95,7 @@ public class LooksTests : Fresh
         Assert.Contains(P.Rpcs, r => r.View == me.photonView && r.Method == "UpgradeTumbleWingsVisualsActiveRPC" && r.Target == RpcTarget.All && !(bool)r.Args[1]);
     }
 
-    // L46 rules: the host carries out a guest's own wish (blue, the painted copy hidden while the
+    // Rules: the host carries out a guest's own wish (blue, the painted copy hidden while the
     // game's wings are up) and the wings he gave Carl; the host's colour wins over a wish; ticked
     // off and the wish withdrawn, the list is emptied and the copy taken off.
     [Fact]
@@ -120,7 +120,7 @@ public class LooksTests : Fresh
         Assert.Null(Painted(bob));
     }
 
-    // L46 in single player (no room): my own pick on the Me tab paints my wings and keeps
+    // In single player (no room): my own pick on the Me tab paints my wings and keeps
     // their sound off, as outside a room the host's list still runs.
     [Fact]
     public void OfflineHostPaintsOwnWings()
@@ -136,7 +136,7 @@ public class LooksTests : Fresh
         Assert.False(me.upgradeTumbleWingsLogic.soundWingsLoop.playing);
     }
 
-    // L47: on the Me tab Never tire, One shot and the grabber without overcharge do what they
+    // On the Me tab Never tire, One shot and the grabber without overcharge do what they
     // say; the fly key chosen under Settings (choosing it does not press it), with the menu closed,
     // lifts me off with noclip (no gravity, my colliders off, W flies along the camera at the fly
     // speed), and pressed again puts me back.
@@ -170,7 +170,7 @@ public class LooksTests : Fresh
         Assert.True(pc.rb.useGravity && pc.col.enabled);
     }
 
-    // L48: a late joiner is added to the monster sights that exist; when he leaves, a Tumbler
+    // A late joiner is added to the monster sights that exist; when he leaves, a Tumbler
     // holding him escapes, a Valuable Thrower goes idle and a revive item lets go of him.
     [Fact]
     public void FixesSeeLateJoinersAndLetGoOfLeavers()
@@ -197,7 +197,7 @@ public class LooksTests : Fresh
         Assert.True(Logged("a new player was registered with 2 monster sight(s)"));
     }
 
-    // L48: at most about ten pupil messages a second; the mic gain row's hover keeps the slider's
+    // At most about ten pupil messages a second; the mic gain row's hover keeps the slider's
     // pointer hidden; a grabber waits for its player's Steam id before it reads its identity.
     [Fact]
     public void FixesPupilSliderAndGrabIdentity()
@@ -224,7 +224,7 @@ public class LooksTests : Fresh
         Assert.Null(late.Current);
     }
 
-    // L48: a stale grab beam is cut and a grabber who left taken off a grab box (BeamGuard); a
+    // A stale grab beam is cut and a grabber who left taken off a grab box (BeamGuard); a
     // Mentalist attack with its Mentalist gone is ended (MentalistGuard).
     [Fact]
     public void BeamGuardAndMentalistGuard()
@@ -249,7 +249,7 @@ public class LooksTests : Fresh
         Assert.Equal(FloaterAttackLogic.FloaterAttackState.end, attack.state);
     }
 
-    // L49: Bob ticked "Enemies ignore" on his card: a monster that holds him forgets him
+    // Bob ticked "Enemies ignore" on his card: a monster that holds him forgets him
     // (EnemyForget), and a duck he grabs lets go and shows hearts on my screen.
     [Fact]
     public void EnemiesForgetBobAndDuckShowsHearts()
@@ -271,7 +271,7 @@ public class LooksTests : Fresh
         Assert.Contains("\u2665", U.Drawn);
     }
 
-    // L48 voice: Bob talks and his voice arrives but does not play: after 4 s his playback is
+    // Voice: Bob talks and his voice arrives but does not play: after 4 s his playback is
     // restarted; a second stream of his replaces the old one; his character, whose voice object
     // was replaced, is linked to the new one; after a voice drop my microphone is restarted.
     [Fact]
@@ -306,7 +306,7 @@ public class LooksTests : Fresh
         Assert.Equal(1, PlayerVoiceChat.instance.GetComponent<Photon.Voice.Unity.Recorder>().Restarts);
     }
 
-    // L48 stale voice objects: after a rejoin my voice object made for the old connection is
+    // Stale voice objects: after a rejoin my voice object made for the old connection is
     // thrown away when the next level's network manager starts.
     [Fact]
     public void FixesDropStaleVoiceAfterRejoin()
@@ -323,7 +323,7 @@ public class LooksTests : Fresh
         Assert.True(old == null);
     }
 
-    // L48 log hygiene: a voice message is written once through Unity's log with its time, mode,
+    // Log hygiene: a voice message is written once through Unity's log with its time, mode,
     // level and line; the kinematic-velocity warning is dropped, other warnings kept; Log and
     // Warning lines carry no stack trace.
     [Fact]
@@ -341,7 +341,7 @@ public class LooksTests : Fresh
         Assert.Equal(StackTraceLogType.None, Application.GetStackTraceLogType(LogType.Warning));
     }
 
-    // L48 with NoItemSpawnLimit loaded: bought items the truck has no spot for are stacked on the
+    // With NoItemSpawnLimit loaded: bought items the truck has no spot for are stacked on the
     // truck's spot of their size instead of being left outside.
     [Fact]
     public void FixesStackBoughtItemsInTheTruck()
@@ -362,7 +362,7 @@ public class LooksTests : Fresh
         Assert.True(Logged("[FIX] 2 bought item(s) did not fit the truck's spots"));
     }
 
-    // L49 rules: a monster script outside any monster forgets an ignored player too
+    // Rules: a monster script outside any monster forgets an ignored player too
     // (EnemyForget.FollowUps); the Birthday Boy forgets a balloon popped next to him, not one
     // popped next to me.
     [Fact]
@@ -387,7 +387,7 @@ public class LooksTests : Fresh
         Assert.Equal(new[] { new Vector3(1, 0, 0) }, balloons.Keys);
     }
 
-    // L45 rules: while the game overrides the camera it gets its camera back at the head, and
+    // Rules: while the game overrides the camera it gets its camera back at the head, and
     // after, a wall behind me holds the camera in front of it.
     [Fact]
     public void ThirdPersonYieldsToTheGameAndWalls()

@@ -7,13 +7,12 @@ using UnityEngine;
 using Xunit;
 using U = UnityEngine.StandIn;
 
-// L2-L10: the host menu, its look, search, settings pages, panels, overlay, slot viewer,
+// The host menu, its look, search, settings pages, panels, overlay, slot viewer,
 // profiles and conflict warnings.
 public class MenuTests : Fresh
 {
     static string Cfg() => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "lobbywarden.cfg"));
     static bool NoTextInput() => (bool)AccessTools.Method(typeof(SemiFunc), "NoTextInputsActive").Invoke(null, null);
-    // L2
     [Fact]
     public void MenuKeyOpensTheHostTabsAndClosingSavesItsPlace()
     {
@@ -33,7 +32,6 @@ public class MenuTests : Fresh
         Assert.Contains("Y = 74", Cfg());
     }
 
-    // L3
     [Fact]
     public void ThemePastelLightnessScaleOpacityAndLanguageChangeTheMenu()
     {
@@ -65,7 +63,6 @@ public class MenuTests : Fresh
         Assert.Contains("Start  -  Jump to another run level", U.Drawn);
     }
 
-    // L4
     [Fact]
     public void SearchListsAnOptionAndOpensItsTab()
     {
@@ -90,7 +87,6 @@ public class MenuTests : Fresh
         Assert.Contains("Status text size", U.Drawn);
     }
 
-    // L5
     [Fact]
     public void EverySettingHotkeyRebindResetAndCardOrderReachTheCfg()
     {
@@ -122,7 +118,6 @@ public class MenuTests : Fresh
         Assert.Contains("|Charger and batteries|World|Go to a level|", Cfg());
     }
 
-    // L6
     [Fact]
     public void PlayersPanelOpensFromTheMenuAndThenWithItsOwnKey()
     {
@@ -146,7 +141,7 @@ public class MenuTests : Fresh
         Assert.Contains("Bob", U.Drawn);
     }
 
-    // L2, L6 for a guest: the guest tabs, and his own panel without the tabs the host did not grant.
+    // For a guest: the guest tabs, and his own panel without the tabs the host did not grant.
     [Fact]
     public void GuestGetsTheGuestTabsAndHisOwnPanel()
     {
@@ -161,7 +156,6 @@ public class MenuTests : Fresh
         Assert.Equal(new[] { "Players", "My tools", "Looks", "Upgrades", "Mods" }, U.Drawn.SkipWhile(t => t != "X").Skip(1).Take(5));
     }
 
-    // L7
     [Fact]
     public void PerfOverlayShowsFpsAndPingMovesWithTheMenuOpenAndLogs()
     {
@@ -181,7 +175,6 @@ public class MenuTests : Fresh
         Assert.Contains("PerfOverlay = false", Cfg());
     }
 
-    // L8
     [Fact]
     public void SlotViewerListsWhatEachPlayerCarries()
     {
@@ -195,7 +188,6 @@ public class MenuTests : Fresh
         Assert.DoesNotContain("PLAYER SLOT VIEWER", U.Drawn);
     }
 
-    // L9
     [Fact]
     public void ProfilesSaveLoadOverwriteDeleteAllOffAndDefaults()
     {
@@ -222,7 +214,6 @@ public class MenuTests : Fresh
         Assert.Contains("My profiles (0)".ToUpperInvariant(), string.Join("|", U.Drawn));
     }
 
-    // L10
     static void Nop() { }
 
     [Fact]

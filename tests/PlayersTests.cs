@@ -8,7 +8,7 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 using SI = UnityEngine.StandIn;
 using PI = Photon.Pun.StandIn;
 
-// L11-L15: players and moderation, from the host's menu (F1) and the guests' requests.
+// Players and moderation, from the host's menu (F1) and the guests' requests.
 public class PlayersTests : Fresh
 {
     static PlayerAvatar Guest(string nick, Vector3 at = default, Hashtable props = null) => StandIn.Avatar(PI.AddPlayer(nick, props), at);
@@ -16,7 +16,7 @@ public class PlayersTests : Fresh
     static Hashtable Mods(string list) => new Hashtable { ["lw.v"] = "2.2.0", ["lw.n"] = 1, ["lw.m.0"] = list };
     static int Health(PlayerAvatar p) => Game.Get<int>(p.playerHealth, "health", -1);
 
-    // L11: Kill, Revive, Heal and Crown on Bob's card (after the Actions card's buttons and my
+    // Kill, Revive, Heal and Crown on Bob's card (after the Actions card's buttons and my
     // card's); the crown goes back to Bob when the game moves it.
     [Fact]
     public void KillReviveHealAndCrownOnAPlayerCard()
@@ -39,7 +39,7 @@ public class PlayersTests : Fresh
         Assert.True(Logged("[CROWN] the game had taken the crown away"));
     }
 
-    // L11 ticked and team: the panel's "Tick all" ticks the others only (never me), so its Kill
+    // Ticked and team: the panel's "Tick all" ticks the others only (never me), so its Kill
     // spares me; Home's "Revive the whole team" brings everybody back.
     [Fact]
     public void PanelTickAllKillsTheOthersAndTheTeamIsRevived()
@@ -57,7 +57,7 @@ public class PlayersTests : Fresh
         Assert.False(Game.IsDead(bob) || Game.IsDead(ann));
     }
 
-    // L12: the whole team to the truck and to the extraction point by the game's spawn RPC
+    // The whole team to the truck and to the extraction point by the game's spawn RPC
     // (checked on arrival), then brought to me. A teleported player is not flagged for 5 s.
     [Fact]
     public void TeamToTheTruckTheExtractionAndToMe()
@@ -81,7 +81,7 @@ public class PlayersTests : Fresh
         Assert.True(Vector3.Distance(bob.transform.position, PlayerAvatar.instance.transform.position) < 2);
     }
 
-    // L12 guest: he moves only himself, and only once he allows it.
+    // Guest: he moves only himself, and only once he allows it.
     [Fact]
     public void AGuestMovesHimselfToTheTruckOnceHeAllowsIt()
     {
@@ -96,7 +96,7 @@ public class PlayersTests : Fresh
         Assert.True(Logged("[TP] guest (self only) to truck"));
     }
 
-    // L13: God keeps Bob's health full, No tumbling and Cart can't hit stop knock-overs (his own
+    // God keeps Bob's health full, No tumbling and Cart can't hit stop knock-overs (his own
     // tumble key still works), enemies lose sight of him, Repeat kill kills him.
     [Fact]
     public void PowersOnAPlayerCard()
@@ -120,7 +120,7 @@ public class PlayersTests : Fresh
         Assert.True(Game.IsDead(bob));
     }
 
-    // L14: Kick tells Bob (event 199) and closes his connection; Ann is banned for good, kicked
+    // Kick tells Bob (event 199) and closes his connection; Ann is banned for good, kicked
     // again when she comes back, then unbanned; bans and history are on disk.
     [Fact]
     public void KickBanRekickAndUnban()
@@ -145,7 +145,7 @@ public class PlayersTests : Fresh
         foreach (var line in new[] { "|Kicked|Bob|", "|Banned|Ann|", "|Unbanned|Ann|" }) Assert.Contains(line, history);
     }
 
-    // L15: the rights I tick on Bob's card are published in my player properties; his request
+    // The rights I tick on Bob's card are published in my player properties; his request
     // (his "lw.q" property) is refused before and carried out after.
     [Fact]
     public void RightsArePublishedAndARequestIsCarriedOutOnceAllowed()
@@ -163,7 +163,7 @@ public class PlayersTests : Fresh
         Assert.True(Vector3.Distance(bob.transform.position, TruckSafetySpawnPoint.instance.transform.position) < 2);
     }
 
-    // L15 guest: once the host's properties list him, his Teleport tab asks the host through his
+    // Guest: once the host's properties list him, his Teleport tab asks the host through his
     // own request property.
     [Fact]
     public void AnAllowedGuestSendsHisRequest()

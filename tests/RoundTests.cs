@@ -6,13 +6,13 @@ using UnityEngine;
 using Xunit;
 using U = UnityEngine.StandIn;
 
-// L21-L28: extraction points, the Extraction Commander, filling the extraction, level travel,
+// Extraction points, the Extraction Commander, filling the extraction, level travel,
 // monsters, doors, the spawn menu and valuables.
 public class RoundTests : Fresh
 {
     static string Screen(ExtractionPoint ep) => string.Join(" ", ep.GetComponentsInChildren<TMPro.TextMeshPro>(true).Take(3).Select(t => t.text));
 
-    // L21: the points listed with their state and goal; one opened, finished, then stopped.
+    // The points listed with their state and goal; one opened, finished, then stopped.
     [Fact]
     public void ExtractionPointsListedOpenedFinishedAndStopped()
     {
@@ -33,7 +33,7 @@ public class RoundTests : Fresh
         Assert.Equal(ExtractionPoint.State.Cancel, Game.StateOfExtraction(b));
     }
 
-    // L22: the haul waits at its goal for a press on the box; the press sends it after the
+    // The haul waits at its goal for a press on the box; the press sends it after the
     // cancel window; the box screen tells what to do.
     [Fact]
     public void CommanderHoldsTheHaulUntilTheBoxIsPressed()
@@ -56,7 +56,7 @@ public class RoundTests : Fresh
         Assert.Equal(ExtractionPoint.State.Success, Game.StateOfExtraction(ep));
     }
 
-    // L23: the extraction filled with money and cosmetic crates, and its surplus cleared.
+    // The extraction filled with money and cosmetic crates, and its surplus cleared.
     [Fact]
     public void ExtractionFilledWithMoneyAndCratesThenCleared()
     {
@@ -73,7 +73,7 @@ public class RoundTests : Fresh
         Assert.Equal(0, RoundDirector.instance.extractionPointSurplus);
     }
 
-    // L24: next level, save, cash, run level, the next map picked (sticky) and swapped now.
+    // Next level, save, cash, run level, the next map picked (sticky) and swapped now.
     [Fact]
     public void LevelTravelFromTheMenu()
     {
@@ -96,7 +96,7 @@ public class RoundTests : Fresh
         Assert.Equal("Level - Manor", RunManager.instance.levelCurrent.name);
     }
 
-    // L24: the run level set (everyone to the shop), a level gone to and the scene reloaded,
+    // The run level set (everyone to the shop), a level gone to and the scene reloaded,
     // each after its "Yes, go".
     [Fact]
     public void RunLevelSetAndLevelsGoneTo()
@@ -115,7 +115,7 @@ public class RoundTests : Fresh
         Assert.Equal(3, BepInEx.StandIn.Log.Count(l => l.Contains("[CACHE] level change")));
     }
 
-    // L25: monsters listed by their friendly names; one killed, all brought to me, the respawn
+    // Monsters listed by their friendly names; one killed, all brought to me, the respawn
     // speed applied and the director refreshed.
     [Fact]
     public void MonstersHandledFromTheMenu()
@@ -136,7 +136,7 @@ public class RoundTests : Fresh
         Assert.Equal(1f, Rules.RespawnSpeed.Value);
     }
 
-    // L25 rows: one monster brought, one despawned, one removed, the rest wiped out.
+    // Rows: one monster brought, one despawned, one removed, the rest wiped out.
     [Fact]
     public void MonstersDespawnedRemovedAndWiped()
     {
@@ -154,7 +154,7 @@ public class RoundTests : Fresh
         Assert.True(Game.Get<bool>(c.GetComponentInChildren<EnemyHealth>(), "dead"));
     }
 
-    // L26: every door smashed.
+    // Every door smashed.
     [Fact]
     public void EveryDoorSmashed()
     {
@@ -166,7 +166,7 @@ public class RoundTests : Fresh
         Assert.True(Logged("[WORLD] destroyed 3 door(s)"));
     }
 
-    // L28: valuables brought to me by filter and amount.
+    // Valuables brought to me by filter and amount.
     [Fact]
     public void ValuablesBroughtToMe()
     {
@@ -182,7 +182,7 @@ public class RoundTests : Fresh
         Assert.Equal(25f, big.transform.position.x);
     }
 
-    // L27: the spawn list built from the game's setups; an entry spawned N times, several at once,
+    // The spawn list built from the game's setups; an entry spawned N times, several at once,
     // the boomstick; the last one and then everything cleared.
     [Fact]
     public void SpawnMenuSpawnsChosenEntries()
@@ -208,7 +208,7 @@ public class RoundTests : Fresh
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<EnemyParent>());
     }
 
-    // L22 options: only the host may press, an early press fills up to the goal, a second press
+    // Options: only the host may press, an early press fills up to the goal, a second press
     // calls it off, and nobody pressing sends it after N s.
     [Fact]
     public void CommanderHostOnlySendEarlyCancelAndAuto()
@@ -237,7 +237,7 @@ public class RoundTests : Fresh
         Assert.Equal(ExtractionPoint.State.Success, Game.StateOfExtraction(ep));
     }
 
-    // L21 undo: Stop during a Finish puts back the goal it lowered, or the money it found, and the
+    // Undo: Stop during a Finish puts back the goal it lowered, or the money it found, and the
     // Finish never presses on.
     [Fact]
     public void StopDuringFinishPutsTheGoalBack()
@@ -258,7 +258,7 @@ public class RoundTests : Fresh
         Assert.DoesNotContain(BepInEx.StandIn.Log, l => l.Contains("[EXT] finish:") && l.Contains(", button "));
     }
 
-    // L12 to the extraction: a destroyed active point is passed over for the first live one.
+    // To the extraction: a destroyed active point is passed over for the first live one.
     [Fact]
     public void TeleportToExtractionSkipsADestroyedActivePoint()
     {
@@ -272,7 +272,7 @@ public class RoundTests : Fresh
         Assert.True(Logged("[TP] extraction 'Extraction Point B': standing next to the platform"));
     }
 
-    // L27 rules: our monsters kept from despawning; what I look at deleted.
+    // Rules: our monsters kept from despawning; what I look at deleted.
     [Fact]
     public void SpawnedMonstersStayAndLookedAtIsDeleted()
     {
@@ -288,7 +288,7 @@ public class RoundTests : Fresh
         Assert.True(vase == null);
     }
 
-    // L28 rules: a loot group moved to the truck, shielded while it moves; an unbreakable class.
+    // Rules: a loot group moved to the truck, shielded while it moves; an unbreakable class.
     [Fact]
     public void LootGroupMovedShieldedAndUnbreakable()
     {
@@ -304,7 +304,7 @@ public class RoundTests : Fresh
         Assert.True(clock.GetComponent<PhysGrabObject>().indestructibleTimer > 0f);
     }
 
-    // L22 off: the Commander switched off in the menu lets the held haul go and hides its box.
+    // Off: the Commander switched off in the menu lets the held haul go and hides its box.
     [Fact]
     public void CommanderSwitchedOffLetsTheHaulGo()
     {
@@ -322,7 +322,7 @@ public class RoundTests : Fresh
         Assert.Empty(ep.GetComponentsInChildren<TMPro.TextMeshPro>());
     }
 
-    // L27 map: upgrades scattered over the level's path points from the Rules tab.
+    // Map: upgrades scattered over the level's path points from the Rules tab.
     [Fact]
     public void UpgradesScatteredOnTheMap()
     {

@@ -1,4 +1,4 @@
-// ExtraShelves: one test a job (S1-S7), each started through the plug-in's Awake on a shop scene
+// ExtraShelves: one test a job, each started through the plug-in's Awake on a shop scene
 // built here, then the rules and error paths the jobs rest on.
 using System;
 using System.Collections.Generic;
@@ -60,7 +60,7 @@ public class ShelvesTests : Fresh
 
     static string Published() => (string)PhotonNetwork.CurrentRoom.CustomProperties[Placer.RoomKey];
 
-    [Fact] // S1
+    [Fact]
     public void HostPlacesShelvesAndMakesRoom()
     {
         Shop(); Start(); Open();
@@ -76,7 +76,7 @@ public class ShelvesTests : Fresh
         Assert.Equal(new Vector3(-3.386f, 0.026f, 6.199f), Find(Center, "ITEM STANDS/Upgrade Stand").localPosition);
     }
 
-    [Fact] // S2
+    [Fact]
     public void GuestBuildsTheHostsListInItsOrder()
     {
         Shop(); Start(); Open();
@@ -94,7 +94,7 @@ public class ShelvesTests : Fresh
         Assert.False(Find(Corner, "PROPS/Shop Radio").gameObject.activeSelf);
     }
 
-    [Fact] // S3
+    [Fact]
     public void ThemeOutOfSeasonFallsBackToTheDate()
     {
         var closed = Themes.IsOpen(ShelfTheme.Spring) ? ShelfTheme.NewYear : ShelfTheme.Spring;
@@ -103,7 +103,7 @@ public class ShelvesTests : Fresh
         Assert.Contains(BepInEx.StandIn.Log, l => l.Contains(Themes.LockText(closed)));
     }
 
-    [Fact] // S4
+    [Fact]
     public void LookSettingsShapeTheShelf()
     {
         Shop(); Start(cfg: "[Shelves]\nLamps = false\nStep = false\nLog = true\n"); Open();
@@ -119,7 +119,7 @@ public class ShelvesTests : Fresh
     static int Pieces(string id) =>
         int.Parse(Regex.Match(BepInEx.StandIn.Log.Last(l => l.Contains("[SHELF] " + id + ":")), @"(\d+) pieces").Groups[1].Value);
 
-    [Fact] // S5
+    [Fact]
     public void SettingChangeRestylesAtOnce()
     {
         Shop(); var plugin = Start(cfg: "[Shelves]\nTheme = Classic\nLog = true\n"); Open();
@@ -132,7 +132,7 @@ public class ShelvesTests : Fresh
         Assert.Equal(ShelfTheme.Halloween, theme);
     }
 
-    [Fact] // S6
+    [Fact]
     public void HalloweenShelfMoves()
     {
         Shop(); Start(cfg: "[Shelves]\nTheme = Halloween\n"); Open();
@@ -161,7 +161,7 @@ public class ShelvesTests : Fresh
         return l;
     }
 
-    [Fact] // S7; slip: a lamp that was off when its item came in stays off when it leaves
+    [Fact] // a lamp that was off when its item came in stays off when it leaves
     public void ItemLampIsOffWhileInside()
     {
         Shop(); Start(); Open();

@@ -8,7 +8,7 @@ using Xunit;
 using Net = Photon.Pun.StandIn;
 using U = UnityEngine.StandIn;
 
-// L16-L20: mod lists, anticheat and lobby guard, voice monitor, per-player voice, own microphone.
+// Mod lists, anticheat and lobby guard, voice monitor, per-player voice, own microphone.
 public class VoiceTests : Fresh
 {
     static bool Shown(string part) => U.Drawn.Any(d => d.Contains(part));
@@ -20,7 +20,7 @@ public class VoiceTests : Fresh
         return StandIn.Avatar(p, new Vector3(x, 0, 0));
     }
 
-    [Fact] // L16
+    [Fact]
     public void ModListsSharedReadAndShownPerPlayer()
     {
         Warden();
@@ -40,7 +40,7 @@ public class VoiceTests : Fresh
         Assert.True(Logged("[MODS] network: Carl sent a message with code 150"));
     }
 
-    [Fact] // L16, issue 5: the list a guest sends the host names his mods only while he shares them
+    [Fact] // the list a guest sends the host names his mods only while he shares them
     public void GuestTellsHostHisModsOnlyWhenShared()
     {
         Warden(host: false);
@@ -52,7 +52,7 @@ public class VoiceTests : Fresh
         Assert.Contains("Lobby Warden|", (string)Net.Events.Last(e => e.Code == 176).Content);
     }
 
-    [Fact] // L16: the host reads a list sent to him alone, for as long as he is in that room
+    [Fact] // the host reads a list sent to him alone, for as long as he is in that room
     public void HostReadsListsSentToHim()
     {
         Warden();
@@ -66,7 +66,7 @@ public class VoiceTests : Fresh
         Assert.True(Shown("Bob") && Shown("no mod list shared"));
     }
 
-    [Fact] // L17
+    [Fact]
     public void FlagWordRaisesFlag()
     {
         Warden();
@@ -77,7 +77,7 @@ public class VoiceTests : Fresh
         Assert.True(Shown("Bob   running 'CheatMenu'") && Shown("[!] CheatMenu 1.0"));
     }
 
-    [Fact] // L17: a guest's control mod may not kill, revive or heal others unless the host allows it
+    [Fact] // a guest's control mod may not kill, revive or heal others unless the host allows it
     public void ModGateBlocksControlModsUnlessAllowed()
     {
         Warden();
@@ -93,7 +93,7 @@ public class VoiceTests : Fresh
         Assert.True(carl.isDisabled);
     }
 
-    [Fact] // L17: ModGate lets through a call on one's own avatar and one from a clean player; a revive is gated too
+    [Fact] // ModGate lets through a call on one's own avatar and one from a clean player; a revive is gated too
     public void ModGateLetsOwnAndCleanCallsThrough()
     {
         Warden();
@@ -109,7 +109,7 @@ public class VoiceTests : Fresh
         Assert.False(bob.isDisabled);
     }
 
-    [Fact] // L17: a fake kick and a host steal are stopped and their senders banned
+    [Fact] // a fake kick and a host steal are stopped and their senders banned
     public void LobbyGuardStopsFakeKickAndHostSteal()
     {
         Warden();
@@ -127,7 +127,7 @@ public class VoiceTests : Fresh
         Assert.Contains(Net.Events, e => e.Code == 199 && e.Options.TargetActors[0] == carl.photonView.OwnerActorNr);
     }
 
-    [Fact] // L18
+    [Fact]
     public void VoiceMonitorShowsLoudnessAndPeaks()
     {
         Warden();
@@ -145,7 +145,7 @@ public class VoiceTests : Fresh
 
     static string Vm => (string)Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties["lw_vm"];
 
-    [Fact] // L19: the host's choice, published for the room
+    [Fact] // the host's choice, published for the room
     public void HostSetsVolumeAndMutePerPlayer()
     {
         Warden();
@@ -172,7 +172,7 @@ public class VoiceTests : Fresh
 
     static void Room(string vm) => Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "lw_vm", vm } });
 
-    [Fact] // L19, issue 5: a guest plays a mate as the host set him for the room, again after rejoining
+    [Fact] // a guest plays a mate as the host set him for the room, again after rejoining
     public void GuestAppliesHostListAlsoAfterRejoining()
     {
         Warden(host: false);
@@ -190,7 +190,7 @@ public class VoiceTests : Fresh
         Assert.Equal(0.75f, bob.voiceChat.voiceGain);
     }
 
-    [Fact] // L19: a guest's own volume wins, the host's mute stays on top of it
+    [Fact] // a guest's own volume wins, the host's mute stays on top of it
     public void GuestOwnVolumeUnderHostMute()
     {
         Warden(host: false);
@@ -215,7 +215,7 @@ public class VoiceTests : Fresh
         return sent;
     }
 
-    [Fact] // L20
+    [Fact]
     public void OwnMicNoiseIsFilteredOnItsWayOut()
     {
         Warden();
@@ -230,7 +230,7 @@ public class VoiceTests : Fresh
     [BepInEx.BepInPlugin("someauthor.repo.noisesuppression", "Other noise filter", "1.0")]
     public class OtherFilter : BepInEx.BaseUnityPlugin { }
 
-    [Fact] // L20: switched off, or with another noise filter loaded, the voice goes out as it is
+    [Fact] // switched off, or with another noise filter loaded, the voice goes out as it is
     public void OwnMicUnfilteredWhenOffOrAnotherFilterLoaded()
     {
         Warden();
@@ -248,7 +248,7 @@ public class VoiceTests : Fresh
         Assert.True(Shown("Another noise suppression mod is loaded too"));
     }
 
-    [Fact] // L20: the level meter in the game's microphone settings shows the filtered level
+    [Fact] // the level meter in the game's microphone settings shows the filtered level
     public void MicSettingsMeterShowsFilteredLevel()
     {
         Warden();
@@ -261,7 +261,7 @@ public class VoiceTests : Fresh
         Assert.True(Shown("Filtering the microphone test in the game's settings."));
     }
 
-    [Fact] // L20: the mic test plays back what goes out, and is off again at every start
+    [Fact] // the mic test plays back what goes out, and is off again at every start
     public void MicTestPlaysOwnFilteredVoiceBack()
     {
         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Root, "BepInEx", "config"));
@@ -280,7 +280,7 @@ public class VoiceTests : Fresh
         Assert.False(test.Source.isPlaying);
     }
 
-    [Fact] // L16: only what the game never sends is put down to a mod
+    [Fact] // only what the game never sends is put down to a mod
     public void NetworkTrafficNamesOnlyWhatIsNotTheGames()
     {
         Warden();

@@ -4,7 +4,7 @@ using HarmonyLib;
 using LobbyWarden;
 using Xunit;
 
-// L1: the start binds every part's settings, applies every patch and adds every runner.
+// The start binds every part's settings, applies every patch and adds every runner.
 public class WardenTests : Fresh
 {
     [Fact]

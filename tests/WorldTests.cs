@@ -8,7 +8,7 @@ using Xunit;
 using P = Photon.Pun.StandIn;
 using U = UnityEngine.StandIn;
 
-// L29-L37: upgrades, charger and items, soul orbs, loot on the map, kept items, crush list,
+// Upgrades, charger and items, soul orbs, loot on the map, kept items, crush list,
 // physics, revive rules, cosmetic tokens.
 public class WorldTests : Fresh
 {
@@ -19,7 +19,7 @@ public class WorldTests : Fresh
 
     static int Hp(PlayerAvatar p) => F<int>(p.playerHealth, "health");
 
-    // L29: the Team upgrades tab gives, takes, gives all and clears; the max-upgrades key.
+    // The Team upgrades tab gives, takes, gives all and clears; the max-upgrades key.
     [Fact]
     public void UpgradesGivenTakenAllClearedAndKey()
     {
@@ -40,7 +40,7 @@ public class WorldTests : Fresh
         Assert.Equal(0, Lvl(bob, "Range"));
     }
 
-    // L29 rules: the host's cap and per-upgrade limits clamp menu grants and the game's own upgrades.
+    // Rules: the host's cap and per-upgrade limits clamp menu grants and the game's own upgrades.
     [Fact]
     public void HostCapsClampUpgrades()
     {
@@ -58,7 +58,7 @@ public class WorldTests : Fresh
         Assert.Equal(2, Lvl(bob, "Speed"));
     }
 
-    // L29 team share: a used upgrade is copied to the others, not an 'Own only' one nor a menu grant;
+    // Team share: a used upgrade is copied to the others, not an 'Own only' one nor a menu grant;
     // a late joiner is brought up to the team's level.
     [Fact]
     public void TeamShareCopiesUpgrades()
@@ -81,7 +81,7 @@ public class WorldTests : Fresh
         Assert.Equal(0, Lvl(carl, "Range"));
     }
 
-    // L29 own caps: a guest's "Keep my own caps" holds his levels under his cap, whatever the host sends.
+    // Own caps: a guest's "Keep my own caps" holds his levels under his cap, whatever the host sends.
     [Fact]
     public void GuestOwnCapsHold()
     {
@@ -100,7 +100,7 @@ public class WorldTests : Fresh
         Assert.True(Logged("[OWNCAP] Throw: the lobby has 6, kept at my cap 2"));
     }
 
-    // L30: the Home tab's charger card: the station stays full and heals who stands by it, truck
+    // The Home tab's charger card: the station stays full and heals who stands by it, truck
     // batteries are put on charge (not a skipped item), then every battery stays full.
     [Fact]
     public void ChargerAndBatteries()
@@ -127,7 +127,7 @@ public class WorldTests : Fresh
         Assert.Equal(100f, outside.batteryLife);
     }
 
-    // L30 rules (config only): the boomstick kills in one shot and drains nothing, both back to the
+    // Rules (config only): the boomstick kills in one shot and drains nothing, both back to the
     // gun's own values once off, other guns untouched; a blast sets off the grenades near it.
     [Fact]
     public void BoomstickAndGrenadeChain()
@@ -156,7 +156,7 @@ public class WorldTests : Fresh
         Assert.False(F<bool>(far, "isActive"));
     }
 
-    // L30 own: a guest's "never run empty" keeps his own batteries full, nobody else's.
+    // Own: a guest's "never run empty" keeps his own batteries full, nobody else's.
     [Fact]
     public void GuestKeepsOnlyOwnBatteriesFull()
     {
@@ -171,7 +171,7 @@ public class WorldTests : Fresh
         Assert.Equal(10f, theirs.batteryLife);
     }
 
-    // L31: the Valuables tab's soul orb switches: no drop ceiling, no explosion, touching orbs merge.
+    // The Valuables tab's soul orb switches: no drop ceiling, no explosion, touching orbs merge.
     [Fact]
     public void SoulOrbsUnlimitedMergedNotExploding()
     {
@@ -192,7 +192,7 @@ public class WorldTests : Fresh
         Assert.Equal(350f, F<float>(b.GetComponent<ValuableObject>(), "dollarValueCurrent"));
     }
 
-    // L32: all loot is on the map from the round's start (on by default), also loot that comes
+    // All loot is on the map from the round's start (on by default), also loot that comes
     // later; the Map tab's switch takes the mod's marks off again and puts them back.
     [Fact]
     public void AllLootOnTheMap()
@@ -214,7 +214,7 @@ public class WorldTests : Fresh
         Assert.True(Logged("[LOOTMAP] switched on: 2 valuable(s) put on the map"));
     }
 
-    // L33: with "Spawned items stay" a spawned item counts as bought, and a bought item the game
+    // With "Spawned items stay" a spawned item counts as bought, and a bought item the game
     // lost is put back before the truck is filled.
     [Fact]
     public void SpawnedAndBoughtItemsKept()
@@ -234,7 +234,7 @@ public class WorldTests : Fresh
         Assert.True(Logged("[BOUGHT] 'Item Gun Shotgun': the game had 0, bought and not used 1 - put back"));
     }
 
-    // L33: "Keep inventory" keeps the slots of a player who dies: nothing dropped, nothing cleared;
+    // "Keep inventory" keeps the slots of a player who dies: nothing dropped, nothing cleared;
     // only his: the others' slots clear as usual.
     [Fact]
     public void InventoryKeptThroughDeath()
@@ -256,7 +256,7 @@ public class WorldTests : Fresh
         Assert.Equal("", StatsManager.instance.playerInventory[bob.steamID][1]);
     }
 
-    // L34: the crush list names what stands in the active extraction's crush zone (loot, players,
+    // The crush list names what stands in the active extraction's crush zone (loot, players,
     // monsters); the switch hides it.
     [Fact]
     public void ExtractionCrushList()
@@ -283,7 +283,7 @@ public class WorldTests : Fresh
         Assert.DoesNotContain("CRUSH LIST", U.Drawn);
     }
 
-    // L35: the Rules tab's physics values and far-loot sleep, running in the background, and the
+    // The Rules tab's physics values and far-loot sleep, running in the background, and the
     // Me tab's eye effect; physics off puts the old values back.
     [Fact]
     public void PhysicsSleepBackgroundAndEyes()
@@ -308,7 +308,7 @@ public class WorldTests : Fresh
 
     static void Dies(PlayerAvatar a, Photon.Realtime.Player who) => P.Rpc(a.photonView, "PlayerDeathRPC", who, -1);
 
-    // L36: the Home tab's auto-revive brings a dead player back after its delay, next to me, with its
+    // The Home tab's auto-revive brings a dead player back after its delay, next to me, with its
     // health; revive on location brings back one whose head lies in the truck.
     [Fact]
     public void AutoReviveAndReviveOnLocation()
@@ -336,7 +336,7 @@ public class WorldTests : Fresh
         Assert.True(Logged("[RULES] revive on location: Bob's head is at the truck"));
     }
 
-    // L36: a player who dies in the shop is revived after the set seconds; the game's "all dead"
+    // A player who dies in the shop is revived after the set seconds; the game's "all dead"
     // restart is held meanwhile.
     [Fact]
     public void ReviveInTheShop()
@@ -355,7 +355,7 @@ public class WorldTests : Fresh
         Assert.True(Logged("[SHOP] revive: Bob was dead for 1.0 s in the shop - revived"));
     }
 
-    // L37: the Shop options tab gives and takes cosmetic tokens of a rarity, and a typed token
+    // The Shop options tab gives and takes cosmetic tokens of a rarity, and a typed token
     // machine speed runs the machine's states that much faster.
     [Fact]
     public void CosmeticTokensAndMachineSpeed()
@@ -376,7 +376,7 @@ public class WorldTests : Fresh
         Assert.Equal(before - 0.5f, F<float>(machine, "stateTimer"), 3);
     }
 
-    // L33 rule "keep bought items": what was used is not put back, only what the game lost; off, nothing.
+    // Rule "keep bought items": what was used is not put back, only what the game lost; off, nothing.
     [Fact]
     public void KeepBoughtPutsBackOnlyUnused()
     {
@@ -397,7 +397,7 @@ public class WorldTests : Fresh
         Assert.Empty(items.purchasedItems);
     }
 
-    // L31 rule: orbs whose sum would pass the highest merged value stay apart.
+    // Rule: orbs whose sum would pass the highest merged value stay apart.
     [Fact]
     public void OrbsPastTheMergeCeilingStayApart()
     {
@@ -409,7 +409,7 @@ public class WorldTests : Fresh
         Assert.Equal(250f, F<float>(b.GetComponent<ValuableObject>(), "dollarValueCurrent"));
     }
 
-    // L36 rule: with everybody dead nobody is auto-revived: the game ends the level.
+    // Rule: with everybody dead nobody is auto-revived: the game ends the level.
     [Fact]
     public void NoAutoReviveWhenEverybodyIsDead()
     {
