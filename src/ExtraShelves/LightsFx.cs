@@ -213,10 +213,10 @@ namespace ExtraShelves
         }
         _level[i] = (byte)wanted;
         Vector2 at = Uv( (second ? _cell2[i] : _cell[i]) + lv );
-        int at2 = i * _perBulb;
+        int start = i * _perBulb;
         for ( int k = 0; k < _perBulb; k++ )
         {
-          _uv[at2 + k] = at;
+          _uv[start + k] = at;
         }
         dirty = true;
       }

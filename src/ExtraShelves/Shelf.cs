@@ -44,7 +44,7 @@ namespace ExtraShelves
         private int _variant; // variant & 1, handed to every restyle
 
         internal static Shelf Create(Transform parent, Vector3 position, Quaternion rotation,
-            string spotId, ShelfLook look, bool withSpots, int variant)
+            string spotId, ShelfLook look, bool withVolumes, int variant)
         {
             var go = new GameObject("ESS Shelf " + spotId);
             go.transform.SetParent(parent, false);
@@ -60,7 +60,7 @@ namespace ExtraShelves
             s._phase = spotId.Length * 0.37f % 1f;
 
             ShelfModel.BuildBody(go.transform, look.Step);
-            if (withSpots)
+            if (withVolumes)
             {
                 ShelfModel.BuildVolumes(go.transform);
             }
@@ -210,7 +210,7 @@ namespace ExtraShelves
                 {
                     if (_lamps[i] != null)
                     {
-                        _lamps[i].intensity = 2.4f * gain;
+                        _lamps[i].intensity = ShelfModel.LampIntensity * gain;
                     }
                 }
             }

@@ -195,26 +195,26 @@ namespace ExtraShelves
             const float frontX = -0.6f;
             const float backX = Back - Side;
             // Board colliders run from x -0.6 to the back panel's front face at 0.5223. That makes
-            // cy -0.03885 and depth 1.1223.
-            const float cy = (frontX + backX) * 0.5f;
+            // boardCx -0.03885 and depth 1.1223.
+            const float boardCx = (frontX + backX) * 0.5f;
             const float depth = backX - frontX;
             Collider(body, new Vector3(cx, Base * 0.5f, 0f), new Vector3(bw, Base, 2f * HalfLength));
             // Board1 is split so z 0.661 to 1.983 stays open. Boards 2 and 3 stop at Dividers[0],
             // which leaves the tall bay open. Only Board4 spans the whole width.
-            Board(body, Board1, Dividers[3], Inner, cy, depth);
-            Board(body, Board1, Dividers[0], Dividers[2], cy, depth);
-            Board(body, Board2, Dividers[0], Inner, cy, depth);
-            Board(body, Board3, Dividers[0], Inner, cy, depth);
-            Board(body, Board4, -Inner, Inner, cy, depth);
+            Board(body, Board1, Dividers[3], Inner, boardCx, depth);
+            Board(body, Board1, Dividers[0], Dividers[2], boardCx, depth);
+            Board(body, Board2, Dividers[0], Inner, boardCx, depth);
+            Board(body, Board3, Dividers[0], Inner, boardCx, depth);
+            Board(body, Board4, -Inner, Inner, boardCx, depth);
             Collider(body, new Vector3(Back - Side * 0.5f, (Base + HeaderBottom) * 0.5f, 0f),
                 new Vector3(Side, HeaderBottom - Base, 2f * HalfLength));
             // The tall bay is centred at z -2.69125 and is 1.4165 wide (Inner + Dividers[0]).
             // BuildFrame repeats this, so change both places together.
-            float ttop = (Dividers[0] - Inner) * 0.5f;
+            float tallCz = (Dividers[0] - Inner) * 0.5f;
             float tz = Inner - -Dividers[0];
-            Collider(body, new Vector3(-0.5835f, Base + TallLip * 0.5f, ttop),
+            Collider(body, new Vector3(-0.5835f, Base + TallLip * 0.5f, tallCz),
                 new Vector3(Side * 2f, TallLip, tz));
-            Collider(body, new Vector3(TallBarX, TallBarY, ttop), new Vector3(0.05f, 0.05f, tz));
+            Collider(body, new Vector3(TallBarX, TallBarY, tallCz), new Vector3(0.05f, 0.05f, tz));
             if (step)
             {
                 Collider(body, new Vector3(-1.1735f, StepH * 0.5f, 0f),
@@ -239,9 +239,9 @@ namespace ExtraShelves
         /// The centre is lowered by half the thickness so the board's upper face lands exactly at
         /// top.
         /// </summary>
-        private static void Board(GameObject body, float top, float z0, float z1, float cy, float depth)
+        private static void Board(GameObject body, float top, float z0, float z1, float cx, float depth)
         {
-            Collider(body, new Vector3(cy, top - BoardThick * 0.5f, (z0 + z1) * 0.5f),
+            Collider(body, new Vector3(cx, top - BoardThick * 0.5f, (z0 + z1) * 0.5f),
                 new Vector3(depth, BoardThick, z1 - z0));
         }
 
@@ -329,18 +329,17 @@ namespace ExtraShelves
                 b.Box(Layer.Solid, pal.Frame, new Vector3(Front + BoardThick * 0.5f, (Base + HeaderBottom) * 0.5f, dz),
                     new Vector3(BoardThick, HeaderBottom - Base, BoardThick));
             }
-            float ttop = (Dividers[0] - Inner) * 0.5f;
+            float tallCz = (Dividers[0] - Inner) * 0.5f;
             float tz = Inner - -Dividers[0];
-            var tallTopW = Base + TallLip * 0.5f;
-            b.Box(Layer.Solid, pal.Trim, new Vector3(-0.5835f, tallTopW, ttop), new Vector3(Side * 2f, TallLip, tz));
+            b.Box(Layer.Solid, pal.Trim, new Vector3(-0.5835f, Base + TallLip * 0.5f, tallCz), new Vector3(Side * 2f, TallLip, tz));
             b.Add(MeshKit.Cylinder, Layer.Shiny, new Color(0.78f, 0.80f, 0.84f),
-                new Vector3(TallBarX, TallBarY, ttop), Quaternion.Euler(90f, 0f, 0f), new Vector3(Side, tz, Side));
+                new Vector3(TallBarX, TallBarY, tallCz), Quaternion.Euler(90f, 0f, 0f), new Vector3(Side, tz, Side));
             // Each bracket is inset BoardThick from one end of the bar and runs from the bar back
             // to the back panel.
             for (int side = -1; side <= 1; side += 2)
             {
                 b.Box(Layer.Shiny, new Color(0.60f, 0.62f, 0.66f),
-                    new Vector3((TallBarX + Back) * 0.5f, TallBarY, ttop + side * (tz * 0.5f - BoardThick)),
+                    new Vector3((TallBarX + Back) * 0.5f, TallBarY, tallCz + side * (tz * 0.5f - BoardThick)),
                     new Vector3(Back - TallBarX, Side, BoardThick));
             }
             b.Box(Layer.Solid, pal.Header, new Vector3(cx, (HeaderBottom + CapBottom) * 0.5f, 0f),
@@ -355,14 +354,14 @@ namespace ExtraShelves
             {
                 // The visual step must stay in line with the step colliders in BuildBody.
                 var stepCol = Darker(pal.Frame, 0.85f);
-                float risebCx = -1.1735f;
-                b.Box(Layer.Solid, stepCol, new Vector3(risebCx, StepH * 0.5f, 0f),
+                float riserCx = -1.1735f;
+                b.Box(Layer.Solid, stepCol, new Vector3(riserCx, StepH * 0.5f, 0f),
                     new Vector3(0.5f, StepH, 2f * HalfLength));
                 // The stripes are 0.3 apart, starting at -3.2895 and continuing while z is below
                 // 3.3395, which gives 23 stripes.
                 for (float z = -HalfLength + StepGap * 0.5f; z < HalfLength - 0.1f; z += StepGap)
                 {
-                    b.Box(Layer.Shiny, new Color(0.62f, 0.64f, 0.68f), new Vector3(risebCx, StepH + 0.004f, z),
+                    b.Box(Layer.Shiny, new Color(0.62f, 0.64f, 0.68f), new Vector3(riserCx, StepH + 0.004f, z),
                         new Vector3(0.44f, 0.008f, 0.02f));
                 }
                 float slopeA = Mathf.Atan2(StepH, StepSlope) * Mathf.Rad2Deg;

@@ -112,14 +112,14 @@ namespace ExtraShelves
             // consecutive levels, plus the span from the last level up to 3.05, becomes one band.
             float[] zc = { 2.644f, 1.322f, 0f, -1.322f, -2.644f };
             float[][] col = {
-                new float[] { .4286f, .9375f, 1.4646f, 1.9736f, 2.4836f },
-                new float[] { .4286f, 1.4646f, 1.9736f, 2.4836f },
-                new float[] { .4286f, .9375f, 1.4646f, 1.9736f, 2.4836f },
-                new float[] { .4286f, .9375f, 1.4646f, 1.9736f, 2.4836f },
-                new float[] { .4286f, 2.4836f } };
+                new float[] { ShelfModel.Base, ShelfModel.Board1, ShelfModel.Board2, ShelfModel.Board3, ShelfModel.Board4 },
+                new float[] { ShelfModel.Base, ShelfModel.Board2, ShelfModel.Board3, ShelfModel.Board4 },
+                new float[] { ShelfModel.Base, ShelfModel.Board1, ShelfModel.Board2, ShelfModel.Board3, ShelfModel.Board4 },
+                new float[] { ShelfModel.Base, ShelfModel.Board1, ShelfModel.Board2, ShelfModel.Board3, ShelfModel.Board4 },
+                new float[] { ShelfModel.Base, ShelfModel.Board4 } };
             // Every band gets at least two flakes. An amount of 0.5 gives 3 per band and 1.0 gives
             // 6; across the 21 bands that is 63 or 126 flakes.
-            int perColumn = Mathf.Max(2, Mathf.RoundToInt(6f * amount));
+            int perBand = Mathf.Max(2, Mathf.RoundToInt(6f * amount));
             for (int c = 0; c < zc.Length; c++)
             {
                 float[] ys = col[c];
@@ -128,8 +128,8 @@ namespace ExtraShelves
                     float lo = ys[i] + 0.02f;
                     // Example: the first band runs from 0.4486 to 0.8775, which is the next level
                     // less 0.06. The top band always ends at 3.02.
-                    float hi = (i + 1 < ys.Length ? ys[i + 1] - 0.03f : 3.05f) - 0.03f;
-                    for (int j = 0; j < perColumn; j++)
+                    float hi = (i + 1 < ys.Length ? ys[i + 1] - 0.03f : ShelfModel.HeaderBottom) - 0.03f;
+                    for (int j = 0; j < perBand; j++)
                     {
                         var p = new Vector3(-0.56f + (float)rng.NextDouble() * 1f,
                                             Mathf.Lerp(lo, hi, (float)rng.NextDouble()),

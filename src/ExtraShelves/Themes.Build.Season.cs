@@ -117,11 +117,11 @@ namespace ExtraShelves
             }
             if (look.On(ShelfTheme.Easter, "Sign"))
             {
-                Color[] won = { C(1,0.55f,0.72f), C(0.45f,0.8f,1), C(1,0.9f,0.35f), C(0.5f,0.95f,0.55f), C(0.8f,0.6f,1) };
+                Color[] word = { C(1,0.55f,0.72f), C(0.45f,0.8f,1), C(1,0.9f,0.35f), C(0.5f,0.95f,0.55f), C(0.8f,0.6f,1) };
                 SignBoard(b, 0.96f, 0.18f, C(0.25f, 0.3f, 0.45f));
                 SignBoard(b, -0.18f, -1.13f, C(0.25f, 0.3f, 0.45f));
-                DotText(b, "HAPPY", 0.94f, SignY1, 0.026f, won);
-                DotText(b, "EASTER", -0.2f, SignY1, 0.026f, won);
+                DotText(b, "HAPPY", 0.94f, SignY1, 0.026f, word);
+                DotText(b, "EASTER", -0.2f, SignY1, 0.026f, word);
             }
             // Three balloons, 0.5, 0.54 and 0.58 tall. The colour steps three per balloon, shifted
             // by the variant.
@@ -171,8 +171,8 @@ namespace ExtraShelves
                     // their 1.3 d height. A step adds 0.3.
                     float y = (lay ? d * 0.5f : d * 0.65f) + (look.Step ? 0.3f : 0f);
                     // at the foot of the shelf, or up on the step when there is one
-                    float egg = look.Step ? -0.9235f - Rn(r, 0.12f, 0.38f) : -0.6235f - Rn(r, 0.1f, 0.28f);
-                    PaintedEgg(b, new Vector3(egg, y, z), d, q, r);
+                    float eggX = look.Step ? -0.9235f - Rn(r, 0.12f, 0.38f) : -0.6235f - Rn(r, 0.1f, 0.28f);
+                    PaintedEgg(b, new Vector3(eggX, y, z), d, q, r);
                 }
             }
         }

@@ -381,7 +381,7 @@ namespace ExtraShelves
         // --- halloween ------------------------------------------------
         static void Halloween(Baker b, ShelfLook look, System.Random r)
         {
-            Color orange = C(0.95f, 0.45f, 0.05f), green = C(0.25f, 0.35f, 0.1f), lime = C(1f, 0.75f, 0.2f);
+            Color orange = C(0.95f, 0.45f, 0.05f), green = C(0.25f, 0.35f, 0.1f), glow = C(1f, 0.75f, 0.2f);
             // true adds the ledge row, which Christmas leaves off.
             if (look.On(ShelfTheme.Halloween, "Lights")) LedString(b, new[] { C(1, 0.5f, 0.05f), C(0.7f, 0.25f, 1f), C(0.4f, 1f, 0.2f) }, look, true);
             if (look.On(ShelfTheme.Halloween, "Pumpkins"))
@@ -396,11 +396,11 @@ namespace ExtraShelves
                     // Only the first two are 0.36, and the conditional draws from r only for the
                     // rest.
                     float d = i < 2 ? 0.36f : Rn(r, 0.22f, 0.3f), yaw = Rn(r, -25f, 25f);
-                    Pumpkin(b, new Vector3(X, Stage, gz[i]), d, orange, green, lime, yaw);
+                    Pumpkin(b, new Vector3(X, Stage, gz[i]), d, orange, green, glow, yaw);
                     // The hat rests at 0.74 of the pumpkin's size. On other variants a half-size
                     // pumpkin sits there instead, turned the other way.
                     if (i < 2 && look.Variant == 0) WitchHat(b, new Vector3(X, Stage + d * 0.74f, gz[i]), d);
-                    else if (i < 2) Pumpkin(b, new Vector3(X, Stage + d * 0.72f, gz[i]), d * 0.5f, ShelfModel.Darker(orange, 0.92f), green, lime, -yaw);
+                    else if (i < 2) Pumpkin(b, new Vector3(X, Stage + d * 0.72f, gz[i]), d * 0.5f, ShelfModel.Darker(orange, 0.92f), green, glow, -yaw);
                 }
             }
             // Ghost is built on the floating baker, Cauldron on the main one.
@@ -1031,7 +1031,7 @@ namespace ExtraShelves
         internal static void Segments(Baker b, Layer layer, Color c, string text, float zCenter, float yCenter, float height)
         {
             // Example: height 0.36 gives a width of 0.198, a bar of 0.0468 and a step of 0.3132.
-            float w = height * 0.55f, gap = height * 0.13f;   // digit width and bar thickness
+            float w = height * 0.55f, thick = height * 0.13f;   // digit width and bar thickness
             float step = w + height * 0.32f;
             // The first digit sits half the total run toward +z from zCenter, and the text reads
             // toward -z. Four digits at 0.36 start at +0.47.
@@ -1043,13 +1043,13 @@ namespace ExtraShelves
                 float zc = zTop0 - i * step;
                 // The position is zc - u, so a positive u moves to -z, the digit's right. Bits 1
                 // and 2 are the right side, 4 and 5 the left.
-                Seg(b, layer, c, m, 0, x, zc, yCenter, 0f, height * 0.5f, w, gap, true);
-                Seg(b, layer, c, m, 1, x, zc, yCenter, w * 0.5f, height * 0.25f, height * 0.5f, gap, false);
-                Seg(b, layer, c, m, 2, x, zc, yCenter, w * 0.5f, -height * 0.25f, height * 0.5f, gap, false);
-                Seg(b, layer, c, m, 3, x, zc, yCenter, 0f, -height * 0.5f, w, gap, true);
-                Seg(b, layer, c, m, 4, x, zc, yCenter, -w * 0.5f, -height * 0.25f, height * 0.5f, gap, false);
-                Seg(b, layer, c, m, 5, x, zc, yCenter, -w * 0.5f, height * 0.25f, height * 0.5f, gap, false);
-                Seg(b, layer, c, m, 6, x, zc, yCenter, 0f, 0f, w, gap, true);
+                Seg(b, layer, c, m, 0, x, zc, yCenter, 0f, height * 0.5f, w, thick, true);
+                Seg(b, layer, c, m, 1, x, zc, yCenter, w * 0.5f, height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 2, x, zc, yCenter, w * 0.5f, -height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 3, x, zc, yCenter, 0f, -height * 0.5f, w, thick, true);
+                Seg(b, layer, c, m, 4, x, zc, yCenter, -w * 0.5f, -height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 5, x, zc, yCenter, -w * 0.5f, height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 6, x, zc, yCenter, 0f, 0f, w, thick, true);
             }
         }
 

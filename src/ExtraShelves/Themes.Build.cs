@@ -64,7 +64,7 @@ namespace ExtraShelves
             if (look.On(ShelfTheme.Classic, "Tags"))
             {
                 // little price tags along the front of each board
-                float[] rows = { 0.4286f, 0.9375f, 1.4646f, 1.9736f, 2.4836f };
+                float[] rows = { ShelfModel.Base, ShelfModel.Board1, ShelfModel.Board2, ShelfModel.Board3, ShelfModel.Board4 };
                 Color[] tagC = { C(0.85f, 0.15f, 0.12f), C(0.15f, 0.55f, 0.85f), C(0.2f, 0.7f, 0.3f) };
                 // The spacing shrinks as Amount grows and is floored at 0.5. Amount 1 gives 0.44
                 // and 15 tags per row; 0.5 or less gives 0.88.
@@ -77,8 +77,8 @@ namespace ExtraShelves
             }
 
             // The backboard is shared, so it is built once when either piece is on.
-            bool marqueeSel = look.On(ShelfTheme.Classic, "Neon"), rings = look.On(ShelfTheme.Classic, "Marquee");
-            if (marqueeSel || rings)
+            bool neon = look.On(ShelfTheme.Classic, "Neon"), marquee = look.On(ShelfTheme.Classic, "Marquee");
+            if (neon || marquee)
             {
                 // The sign behind both pieces: a dark backboard on the header.
                 float neonX = -0.6415f;
@@ -88,7 +88,7 @@ namespace ExtraShelves
                 // ...and the same strip across the bottom.
                 b.Box(Layer.Shiny, C(0.75f, 0.77f, 0.8f), new Vector3(neonX - 0.002f, 3.162f, 0f), new Vector3(0.034f, 0.016f, 3.13f));
             }
-            if (marqueeSel)
+            if (neon)
             {
                 // EXTRA SHOP in neon tubes on the header, centred, with a pink underline.
                 float nH = 0.3f, neonX = -0.6735f, nL = NeonWidth("EXTRA", nH), sL = NeonWidth("SHOP", nH);
@@ -98,7 +98,7 @@ namespace ExtraShelves
                 NeonText(b, "SHOP", neonX, nZ - nL - nGap, textY, nH, NeonPink);
                 NeonTube(b, new Vector3(neonX, tubeY, nZ), new Vector3(neonX, tubeY, nZ - nL - nGap - sL), NeonPink, 0.014f);
             }
-            if (rings)
+            if (marquee)
             {
                 // A frame of chasing bulbs round the sign: along the top, down one side, along the
                 // bottom and up the other side, numbered in one run so the chase goes all the way round.
