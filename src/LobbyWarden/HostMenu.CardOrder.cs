@@ -15,8 +15,8 @@ partial class HostMenu : MonoBehaviour
     private string _upgText = "1", _spawnText = "1";
     private string _lobbyText = "6";
     private int _lobbyTyped = 6;
-    private float _winW = 1100f, _winH = 700f;
-    private Rect _rect = new Rect(24, 24, 1100, 700);
+    private float _winW = FixedW, _winH = FixedH;
+    private Rect _rect = new Rect(24, 24, FixedW, FixedH);
     private string _tabName = "Home";
     private Rect _modPanelRect = new Rect(60, 40, 920f, 720f);
     private string _modPanelTab = "Players";

@@ -536,7 +536,7 @@ internal partial class HostMenu : MonoBehaviour
         return on;
     }
 
-    bool Tick22(bool on)
+    bool TickBox(bool on)
     {
         // Bare box (used on the picked players' rows): same look as Check(), no label.
         Rect r = GUILayoutUtility.GetRect(30f, 30f, GUILayout.Width(30f), GUILayout.Height(30f));
@@ -549,7 +549,7 @@ internal partial class HostMenu : MonoBehaviour
             else RFill(new Rect(box.x + 6f, box.y + 6f, 10f, 10f), Col(0.98f, 0.98f, 0.98f, 1f), 5);
         }
         if (GUI.Button(r, GUIContent.none, GUIStyle.none)) on = !on;
-        return on;                                           // the caller reads it: `ticked = Tick22(ticked)`
+        return on;                                           // the caller reads it: `ticked = TickBox(ticked)`
     }
 
     /// <summary>

@@ -517,9 +517,9 @@ namespace LobbyWarden
             if (handling)
             {
                 // A negative config value means the default position of 10.
-                float w = Cfg.PerfOverlayX.Value >= 0 ? Cfg.PerfOverlayX.Value : 10f;
+                float x1 = Cfg.PerfOverlayX.Value >= 0 ? Cfg.PerfOverlayX.Value : 10f;
                 float y = Cfg.PerfOverlayY.Value >= 0 ? Cfg.PerfOverlayY.Value : 10f;
-                var r = new Rect(w, y, _ovW, _ovH);
+                var r = new Rect(x1, y, _ovW, _ovH);
                 // A press that also lands on the main window goes to the menu, not to the overlay.
                 if (e.type == EventType.MouseDown && e.button == 0 && r.Contains(e.mousePosition) && !MenuHas(e.mousePosition))
                 { _ovDrag = true; _ovDragOff = e.mousePosition - new Vector2(r.x, r.y); e.Use(); return; }

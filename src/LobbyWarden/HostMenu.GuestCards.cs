@@ -98,8 +98,8 @@ namespace LobbyWarden
                 // The setter runs only when the switch actually changes, not on every GUI pass.
                 // Fly and Noclip go through their Set methods for the same reason.
                 if (ns != Powers.InfStamina) Powers.InfStamina = ns;
-                bool b3 = SwVar("Grabber doesn't overcharge on enemies", "Hold a monster without your beam charging up.", Powers.NoOvercharge);
-                if (b3 != Powers.NoOvercharge) Powers.NoOvercharge = b3;
+                bool oc = SwVar("Grabber doesn't overcharge on enemies", "Hold a monster without your beam charging up.", Powers.NoOvercharge);
+                if (oc != Powers.NoOvercharge) Powers.NoOvercharge = oc;
                 TipLast("From the deeper levels on, the game charges your grab beam up every time you hold a monster, until it throws it off. This keeps the beam calm, like on level 1. Only your own beam: nobody else notices it and the host does not need the mod.");
                 bool nf = SwVar("Fly", "Space up, Ctrl down, Shift faster (" + Rules.FlyKey.Value + "). Only you; the host does not have to allow it.", Powers.Fly);
                 if (nf != Powers.Fly) Powers.SetFly(nf);
@@ -207,10 +207,10 @@ namespace LobbyWarden
                     GUILayout.BeginVertical(_cardSt);
                     GUILayout.BeginHorizontal();
                     string gpk = PKey(p);
-                    bool gpf = !_plClosed.Contains(gpk);
+                    bool unfolded = !_plClosed.Contains(gpk);
                     // Players start unfolded. A click reopens a closed player (Remove succeeds) or
                     // else closes an open one (Add).
-                    if (FoldButton(gpf) && !_plClosed.Remove(gpk)) _plClosed.Add(gpk);
+                    if (FoldButton(unfolded) && !_plClosed.Remove(gpk)) _plClosed.Add(gpk);
                     var gnm = Game.NameOf(p) + (isM ? "  (host)" : "");
                     GUILayout.Label(gnm, Fit(_h2, gnm, 194f), GUILayout.Width(200), GUILayout.Height(30));
                     // Colour by health share, with dead always red. With max 100: 25 or less is
@@ -237,7 +237,7 @@ namespace LobbyWarden
                     GUILayout.EndHorizontal();
                     // A folded player still ends its vertical group before skipping, so Begin/End
                     // calls stay paired for IMGUI.
-                    if (!gpf) { GUILayout.EndVertical(); continue; }
+                    if (!unfolded) { GUILayout.EndVertical(); continue; }
                     if (_guestAllowed)
                     {
                         FlowBegin("Teleport");

@@ -10,20 +10,20 @@ internal partial class HostMenu : MonoBehaviour {
     // A small number box laid out in a row.
     int NumField(string ctl, ref string buf, int value, int min, int max, float width) {
         bool focused = GUI.GetNameOfFocusedControl() == ctl;
-        bool valid = int.TryParse(buf, out int gt);
+        bool valid = int.TryParse(buf, out int parsed);
         // Resync the box from value when it is not focused, or when its text would clamp to
         // something other than value (value was changed elsewhere, e.g. by a chip). While focused,
         // a partial or empty entry is kept, so typing "1" on the way to "12" with min 2 is not
         // overwritten.
-        if (!focused || (valid && Mathf.Clamp(gt, min, max) != value)) buf = value.ToString();
+        if (!focused || (valid && Mathf.Clamp(parsed, min, max) != value)) buf = value.ToString();
         GUI.SetNextControlName(ctl);
         // At most 4 characters, so the parse below cannot overflow an int.
-        string n2 = GUILayout.TextField(buf, 4, _field, GUILayout.Width(width), GUILayout.Height(30f));
-        if (n2 != buf) {
+        string typed = GUILayout.TextField(buf, 4, _field, GUILayout.Width(width), GUILayout.Height(30f));
+        if (typed != buf) {
             var b = new System.Text.StringBuilder();
             // Only digits survive, so a minus sign cannot be typed and the result is never
             // negative.
-            foreach (char c in n2) if (c >= '0' && c <= '9') b.Append(c);
+            foreach (char c in typed) if (c >= '0' && c <= '9') b.Append(c);
             buf = b.ToString();
             // Empty text fails to parse and leaves value unchanged. Above max, the text itself is
             // rewritten: "1500" with max 999 becomes "999". Below min, only value is clamped and
@@ -52,8 +52,8 @@ internal partial class HostMenu : MonoBehaviour {
         bool pair = inner >= 480f;
         // Example: colW 600 gives inner 560, a pair, tw = min(330, 276) = 276 and rowW = 560.
         // Single tiles stay within 200..330, so a very narrow column still gets a 200-wide tile.
-        float tw = pair ? Mathf.Min(330f, (inner - 8f) / 2f) : Mathf.Clamp(inner, 200f, 330f);
-        float rowW = pair ? tw * 2f + 8f : tw;
+        float tw = pair ? Mathf.Min(330f, (inner - TileGap) / 2f) : Mathf.Clamp(inner, 200f, 330f);
+        float rowW = pair ? tw * 2f + TileGap : tw;
 
         // Follow the current player count until the field is in use.
         if (GUI.GetNameOfFocusedControl() != "lobbySize")
@@ -75,7 +75,7 @@ internal partial class HostMenu : MonoBehaviour {
             tiles[i]();
             // In pair mode the next tile shares this row. The extra step at the end of the loop
             // then skips it, so i moves by two. An odd last tile is drawn alone.
-            if (pair && i + 1 < tiles.Count) { GUILayout.Space(8f); tiles[i + 1](); }
+            if (pair && i + 1 < tiles.Count) { GUILayout.Space(TileGap); tiles[i + 1](); }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.Space(6f);
@@ -176,13 +176,13 @@ internal partial class HostMenu : MonoBehaviour {
     // A small number box drawn into a known rect (the tile has its own look).
     int NumFieldR(Rect r, string ctl, ref string buf, int value, int min, int max) {
         bool focused = GUI.GetNameOfFocusedControl() == ctl;
-        bool valid = int.TryParse(buf, out int gt);
-        if (!focused || (valid && Mathf.Clamp(gt, min, max) != value)) buf = value.ToString();
+        bool valid = int.TryParse(buf, out int parsed);
+        if (!focused || (valid && Mathf.Clamp(parsed, min, max) != value)) buf = value.ToString();
         GUI.SetNextControlName(ctl);
-        string n2 = GUI.TextField(r, buf, 4, _field);
-        if (n2 != buf) {
+        string typed = GUI.TextField(r, buf, 4, _field);
+        if (typed != buf) {
             var b = new System.Text.StringBuilder();
-            foreach (char c in n2) if (c >= '0' && c <= '9') b.Append(c);
+            foreach (char c in typed) if (c >= '0' && c <= '9') b.Append(c);
             buf = b.ToString();
             if (int.TryParse(buf, out int q)) {
                 if (q > max) { q = max; buf = q.ToString(); }

@@ -128,8 +128,8 @@ namespace LobbyWarden
                 if (panel) { if (!_plOpen.Remove(key)) _plOpen.Add(key); }
                 else       { if (!_plClosed.Remove(key)) _plClosed.Add(key); }
             }
-            // The whole-block tick: clicking gives or removes every tool for this player at once.
-            bool tick = Tick22(IsTicked(p));
+            // The whole-block tick: clicking adds this player to the ticked ones, or takes him out.
+            bool tick = TickBox(IsTicked(p));
             // Tick is called only when the click changed the state, never every frame.
             if (tick != IsTicked(p)) Tick(p, tick);
             string name = (isMe?T("You - "):"")

@@ -57,11 +57,11 @@
                         // less only the word is shown.
                         when = t > 0f ? Lang.T("Extraction") + " (" + Mathf.CeilToInt(t) + ")" : Lang.T("Extraction");
                     } else {
-                        int unload = Game.Get(haulEx, "haulCurrent", 0);
+                        int hauled = Game.Get(haulEx, "haulCurrent", 0);
                         int goal = haulEx.haulGoal;
                         // A negative haulCurrent is shown as $0. Without a positive goal the label
                         // gets no suffix.
-                        if (goal > 0) when = "$" + Mathf.Max(0, unload).ToString("N0") + " / $" + goal.ToString("N0");
+                        if (goal > 0) when = "$" + Mathf.Max(0, hauled).ToString("N0") + " / $" + goal.ToString("N0");
                     }
                 } catch { when = ""; }
                 // Only the fixed text goes through Lang.T. The point's name and the status suffix
@@ -120,8 +120,8 @@
                 if (Button("Clear (0)", Kind.Warn, GUILayout.Width(110))) {
                     Say(Round.SetSurplus(0, null) ? "Extraction cash cleared" : "Could not clear it");
                 }
-                string unload = " $" + Round.Surplus().ToString("N0");
-                GUILayout.Label(Lang.T("now") + unload, _h2);
+                string surplus = " $" + Round.Surplus().ToString("N0");
+                GUILayout.Label(Lang.T("now") + surplus, _h2);
                 GUILayout.EndHorizontal();
 
                 GUILayout.Space(4);
@@ -201,15 +201,15 @@
         void DrawRoundPage() {
             Card("Round", () => {
                 // This one width is shared by the three buttons in each row.
-                float half = EqW(3, PageW());
+                float third = EqW(3, PageW());
                 GUILayout.BeginHorizontal();
-                if (Button("Launch to the next level", Kind.Info, GUILayout.Width(half))) {
+                if (Button("Launch to the next level", Kind.Info, GUILayout.Width(third))) {
                     Say(Extras.NextLevel() ? "Going to the next level..." : "That did not work (details in the log)");
                 }
-                if (Button("Save run", Kind.Good, GUILayout.Width(half))) {
+                if (Button("Save run", Kind.Good, GUILayout.Width(third))) {
                     Say(Round.SaveRun());
                 }
-                if (Button("Back to lobby", Kind.Bad, GUILayout.Width(half))) {
+                if (Button("Back to lobby", Kind.Bad, GUILayout.Width(third))) {
                     // The lobby is taken as the first level whose Group is "Other". If none is
                     // found, GoToLevel is not called and "Failed" is shown.
                     Game.LevelEntry lobby = System.Linq.Enumerable.FirstOrDefault(Game.Levels(), x => x.Group == "Other");
@@ -218,12 +218,11 @@
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal();
-                if (Button("Wipe out all monsters", Kind.Bad, GUILayout.Width(half))) {
+                if (Button("Wipe out all monsters", Kind.Bad, GUILayout.Width(third))) {
                     Say("Killed " + Actions.KillMonsters() + " monster(s)");
                 }
-                if (Button("Smash every door", Kind.Bad, GUILayout.Width(half))) {
-                    System.Action<string> cb = m => Say(m);
-                    StartCoroutine(Round.DestroyDoorsRoutine(cb));
+                if (Button("Smash every door", Kind.Bad, GUILayout.Width(third))) {
+                    StartCoroutine(Round.DestroyDoorsRoutine(m => Say(m)));
                 }
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
@@ -334,7 +333,7 @@
                         if (Chip(gg, _levelFilter == gg, GUILayout.Width(100))) _levelFilter = gg;
                     GUILayout.FlexibleSpace();
                     GUILayout.EndHorizontal();
-                    string group2 = null; int col = 0; bool rowOpen = false;
+                    string curGroup = null; int col = 0; bool rowOpen = false;
                     // Example: a 940 px window gives (940 - 260) / 170 = 4 buttons per row. There
                     // are never fewer than 2, even in a narrow window.
                     int perRow = Mathf.Max(2, Mathf.FloorToInt((_rect.width - 260f) / 170f));
@@ -342,12 +341,12 @@
                         if (!string.IsNullOrEmpty(_levelFilter) && lv.Group != _levelFilter) continue;
                         // A new group header is drawn whenever Group changes. A group whose levels
                         // are not next to each other in _levels gets its header more than once.
-                        if (lv.Group != group2) {
+                        if (lv.Group != curGroup) {
                             // Every BeginHorizontal must be matched by an EndHorizontal in the
                             // same frame. rowOpen tracks the open row so each row is closed on a
                             // group change, on a full row, or after the loop.
                             if (rowOpen) { GUILayout.EndHorizontal(); rowOpen = false; }
-                            group2 = lv.Group; col = 0; GUILayout.Label(group2, _h2);
+                            curGroup = lv.Group; col = 0; GUILayout.Label(curGroup, _h2);
                         }
                         if (!rowOpen) { GUILayout.BeginHorizontal(); rowOpen = true; }
                         if (Button(lv.Label, Kind.Normal, GUILayout.Width(160))) _pendingLevel = lv;

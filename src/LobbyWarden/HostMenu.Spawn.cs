@@ -28,7 +28,7 @@ namespace LobbyWarden
                 // The card collector is set aside while these two cards draw. The finally restores
                 // it and clears _fixedCards even if a card throws, so the next frame does not
                 // start with it missing.
-                List<CardRec> fake = _collect; _collect = null; _fixedCards = true;
+                List<CardRec> savedCollect = _collect; _collect = null; _fixedCards = true;
                 try
                 {
                     Card("Spawn", delegate
@@ -48,12 +48,12 @@ namespace LobbyWarden
                     }
                     GUILayout.Space(10f);
                     string[] kindNames = { "All", "Items", "Valuables", "Enemies", "Cosmetic boxes" };
-                    // kindNames, kindVals and kindSt are parallel arrays and must stay the same
+                    // kindNames, kindVals and kindCols are parallel arrays and must stay the same
                     // length and order. -1 means every kind.
                     int[] kindVals = { -1, (int)Spawner.Kind.Item, (int)Spawner.Kind.Valuable, (int)Spawner.Kind.Enemy, (int)Spawner.Kind.Crate };
-                    Color[] kindSt = { _th.Accent, Col(0.82f, 0.84f, 0.9f, 1f), _th.Accent, _th.Bad, _th.Warn };
+                    Color[] kindCols = { _th.Accent, Col(0.82f, 0.84f, 0.9f, 1f), _th.Accent, _th.Bad, _th.Warn };
                     for (int i = 0; i < kindNames.Length; i++)
-                        if (ChipCol(kindNames[i], _spawnKind == kindVals[i], kindSt[i], GUILayout.Width(100f))) _spawnKind = kindVals[i];
+                        if (ChipCol(kindNames[i], _spawnKind == kindVals[i], kindCols[i], GUILayout.Width(100f))) _spawnKind = kindVals[i];
                     if (Button("Reload list", Kind.Normal, GUILayout.Width(110f))) _spawnReload = true;
                     GUILayout.EndHorizontal();
                     // Category filter sits on its own row, same chip style as the type filter above.
@@ -62,16 +62,16 @@ namespace LobbyWarden
                         GUILayout.BeginHorizontal();
                         // Lets it wrap to more rows once there are more categories than fit.
                         if (Chip("All types", _itemCat == "")) _itemCat = "";
-                        int _group = 0;
+                        int inRow = 0;
                         foreach (string cat in Extras.ItemCategories)
                         {
                             // Every seventh chip starts a new line instead of running off the window.
-                            if (_group == 7) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); _group = 0; }
+                            if (inRow == 7) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); inRow = 0; }
                             // A category filters only items, so picking one while "All" is active
                             // narrows the kind to items. Otherwise the other kinds would still
                             // show.
                             if (ChipCol(cat, _itemCat == cat, ColourFor(cat))) { _itemCat = cat; if (_spawnKind == -1) _spawnKind = (int)Spawner.Kind.Item; }
-                            _group++;
+                            inRow++;
                         }
                         GUILayout.EndHorizontal();
                     }
@@ -106,8 +106,7 @@ namespace LobbyWarden
                             // list, not the filtered view. Picked entries hidden by the current
                             // search still spawn, and two entries with the same kind and label
                             // both spawn.
-                            List<Spawner.Entry> picked = _spawnList.Where(x => _spawnSel.Contains(((int)x.Kind) + "|" + x.Label)).ToList();
-                            StartCoroutine(SpawnMany(picked));
+                            StartCoroutine(SpawnMany(_spawnList.Where(x => _spawnSel.Contains(((int)x.Kind) + "|" + x.Label)).ToList()));
                         }
                         if (Button("Clear selection", Kind.Normal, GUILayout.Width(170f))) _spawnSel.Clear();
                     }
@@ -150,7 +149,7 @@ namespace LobbyWarden
                     GUILayout.EndHorizontal();
                 });
                 }
-                finally { _fixedCards = false; _collect = fake; }
+                finally { _fixedCards = false; _collect = savedCollect; }
             }
             string q = (_search ?? "").Trim().ToLowerInvariant();
             // Rebuild only when the inputs change, never per frame.
@@ -291,11 +290,11 @@ namespace LobbyWarden
             // The first match wins, so order matters: "shotgun" is tested before "gun" so it gets
             // the brown, and "laser" and "gun" step aside for carts, mines and grenades. Matching
             // is case-sensitive, so callers pass an already lowercased name.
-            c = default; bool cartt = l.Contains("cart");
+            c = default; bool isCart = l.Contains("cart");
             if (l.Contains("shotgun")) { c = new Color(0.72f, 0.48f, 0.28f); return true; }
-            if (l.Contains("photon") || (l.Contains("laser") && !cartt && !l.Contains("mine"))) { c = new Color(0.95f, 0.86f, 0.25f); return true; }
+            if (l.Contains("photon") || (l.Contains("laser") && !isCart && !l.Contains("mine"))) { c = new Color(0.95f, 0.86f, 0.25f); return true; }
             if (l.Contains("tranq")) { c = new Color(0.95f, 0.86f, 0.25f); return true; }
-            if ((l.Contains("gun") || l.Contains("pistol") || l.Contains("revolver")) && !cartt && !l.Contains("grenade")) { c = new Color(0.95f, 0.86f, 0.25f); return true; }
+            if ((l.Contains("gun") || l.Contains("pistol") || l.Contains("revolver")) && !isCart && !l.Contains("grenade")) { c = new Color(0.95f, 0.86f, 0.25f); return true; }
             if (l.Contains("inflatable")) { c = new Color(1f, 0.55f, 0.8f); return true; }
             if (l.Contains("sledge") || l.Contains("hammer")) { c = new Color(0.72f, 0.48f, 0.28f); return true; }
             if (l.Contains("sword")) { c = new Color(0.72f, 0.48f, 0.28f); return true; }

@@ -179,8 +179,7 @@ namespace LobbyWarden
 
                 if (Host._upgMulti)
                 {
-                    int n = Host._upgSel.Count;
-                    GUILayout.Label(n + " selected", Host._h2, GUILayout.Width(110));
+                    GUILayout.Label(Host._upgSel.Count + " selected", Host._h2, GUILayout.Width(110));
 
                     if (Host.Button("Select all", Kind.Info, GUILayout.Width(110)))
                     {
@@ -410,11 +409,11 @@ namespace LobbyWarden
                 int mine = 3 + Mathf.Clamp(Slots.Extra.Value, 0, 7);
                 // This is the total for the config's default extra count. It falls back to 3 when
                 // that default is not an int.
-                int theirs = 3 + (Slots.Extra.DefaultValue is int def ? def : 0);
+                int defTotal = 3 + (Slots.Extra.DefaultValue is int def ? def : 0);
                 // _curKey holds this setting's config key only while this one slider is drawn, and
                 // is reset to null right after it.
                 Host._curKey = Slots.Extra.Definition.Key;
-                int chose = Mathf.RoundToInt(Host.Slide("Slots in total", mine, 3, 10, "0", theirs));
+                int chose = Mathf.RoundToInt(Host.Slide("Slots in total", mine, 3, 10, "0", defTotal));
                 Host._curKey = null;
                 // The setting is written back only when the slider moved. For example, picking 6
                 // in total stores 3 extra. The stored value is kept within 1 to 7.

@@ -39,8 +39,7 @@ namespace LobbyWarden
                 TipLast("Turn this on to tick as many upgrades as you like, then hand the whole lot out in one go. A ticked upgrade is lit up and marked with a star.");
                 if (_upgMulti)
                 {
-                    int n = _upgSel.Count;
-                    GUILayout.Label(n + " selected", _h2, GUILayout.Width(110));
+                    GUILayout.Label(_upgSel.Count + " selected", _h2, GUILayout.Width(110));
                     if (Button("Select all", Kind.Info, GUILayout.Width(110)))
                     {
                         // Cleared first so the selection ends up exactly matching the list of
@@ -137,8 +136,8 @@ namespace LobbyWarden
                     {
                         // A count of 0 means nothing was placed. The spawner's note then explains
                         // why.
-                        int when = Spawner.ScatterUpgrades(Rules.UpgradesPerLevel.Value);
-                        Say(when > 0 ? "Scattered " + when + " upgrade(s) - " + Spawner.LastScatterNote : "Nothing scattered: " + Spawner.LastScatterNote);
+                        int n = Spawner.ScatterUpgrades(Rules.UpgradesPerLevel.Value);
+                        Say(n > 0 ? "Scattered " + n + " upgrade(s) - " + Spawner.LastScatterNote : "Nothing scattered: " + Spawner.LastScatterNote);
                     }
                 });
             }, () =>
@@ -228,8 +227,7 @@ namespace LobbyWarden
                 GUILayout.BeginHorizontal();
                 if (Button("Sync map now", Kind.Info))
                 {
-                    int n = LateSync.SyncMap();
-                    Say(n + " explored room(s) shared");
+                    Say(LateSync.SyncMap() + " explored room(s) shared");
                 }
                 TipLast("Shares which rooms you explored with everyone who has Lobby Warden.");
                 GUILayout.EndHorizontal();
@@ -431,18 +429,18 @@ namespace LobbyWarden
                         // joined.
                         string label = System.Text.RegularExpressions.Regex.Replace(key, "(?<=[a-z])(?=[A-Z])", " ");
                         if (have.Contains(label.ToLowerInvariant())) continue;
-                        string wa = e.Description != null ? e.Description.Description : "";
+                        string what = e.Description != null ? e.Description.Description : "";
                         // Only the text before the first full stop is kept. A stop at position 0,
                         // or no stop at all, keeps the whole text. It is then capped at 70
                         // characters plus "...", so at most 73.
-                        int cut = wa.IndexOf('.');
-                        if (cut > 0) wa = wa.Substring(0, cut);
-                        if (wa.Length > 70) wa = wa.Substring(0, 70) + "...";
+                        int cut = what.IndexOf('.');
+                        if (cut > 0) what = what.Substring(0, cut);
+                        if (what.Length > 70) what = what.Substring(0, 70) + "...";
                         string tab;
                         // A section with no tab mapped lands on "Settings", grouped under "Every
                         // setting".
                         if (!SectionTab.TryGetValue(e.Definition.Section, out tab)) tab = "Settings";
-                        _autoFound.Add(new Found { Tab = tab, Sub = (tab == "Settings" ? "Every setting" : null), Label = label, Key = key, What = wa });
+                        _autoFound.Add(new Found { Tab = tab, Sub = (tab == "Settings" ? "Every setting" : null), Label = label, Key = key, What = what });
                     }
                 }
                 catch { }

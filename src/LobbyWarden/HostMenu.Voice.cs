@@ -231,7 +231,7 @@ namespace LobbyWarden
 
         /// <summary>Tip for the mute icon: only for you, or as host for everyone with the mod.</summary>
         private static string TipMute(bool mute) => !Game.IsHost() ? (!mute ? "Mute this player only for you. The others still hear him." : "Muted only for you. Click: unmute.") : (!mute ? "Mute this player for you and everyone with Lobby Warden." : "Muted for you and everyone with Lobby Warden. Click: unmute.");
-        /// <summary>Tip for the vibration icon: cut the noise of the recording.</summary>
+        /// <summary>Tip for the voice bars icon: cut the noise of the recording.</summary>
         private static string TipSup(bool sup) => !Game.IsHost() ? (!sup ? "Voice suppression for this player, only for you: noise, clicks and fans taken out, the voice kept natural." : "Voice suppression on for this player, only for you. Click: off.") : (!sup ? "Voice suppression for this player: noise, clicks and fans taken out for you and everyone with Lobby Warden, the voice kept natural." : "Voice suppression on for this player (the voice is kept natural). Click: off.");
         /// <summary>Volume, mute and noise cut per player; the host's settings reach everyone with the mod.</summary>
         private void VoiceModCard()
