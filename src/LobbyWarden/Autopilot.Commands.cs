@@ -74,7 +74,7 @@ namespace LobbyWarden
                 // The notice goes last because the guest splits into at most four parts, so a '|'
                 // inside the notice stays part of it.
                 string raw = (active || n.Length > 0)
-                    ? ((int)(active ? _hudMode : Hud.None)) + "|" + Mathf.RoundToInt(_hudRemaining)
+                    ? (active ? _hudMode : Hud.None) + "|" + Mathf.RoundToInt(_hudRemaining)
                         + "|" + Mathf.RoundToInt(_hudTotal) + "|" + n
                     : "";
                 // A change that comes within half a second of the last send is not lost. _hudPub
@@ -371,7 +371,7 @@ namespace LobbyWarden
                 // The ray starts 2 m above a point 4 m out and reaches 4 m down. It only finds
                 // floor from 2 m above to 2 m below that height, and the next check narrows this
                 // to 1.5 m.
-                var from = ep.transform.position + f.normalized * 4f + Vector3.up * 2f;
+                var from = ep.transform.position + f.normalized * FrontDistance + Vector3.up * 2f;
                 if (!Physics.Raycast(from, Vector3.down, out var hit, 4f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore)
                     || Mathf.Abs(hit.point.y - ep.transform.position.y) > 1.5f)
                 { Plugin.Log.LogInfo("[AUTO] cart " + _number + ": no floor 4 m in front of the extraction - going to its middle as before"); return false; }

@@ -235,7 +235,7 @@ internal static partial class Autopilot
             _st = St.Flying;
             Plugin.Log.LogInfo($"[AUTO] cart {_number}: {why} - lifting to {hover:0.0} and flying to solid ground at {land:0.0}");
             Tell("no way on the ground: flying over to you", false);
-            HudMode(1, 0f);
+            HudMode(Hud.Run, 0f);
             return true;
         }
         catch (Exception e)

@@ -390,8 +390,7 @@ internal static partial class Autopilot
                 _crawlSince = 0f;
             }
             // Living blockers only reach this point while already waiting, because the crawl
-            // branch above clears them otherwise. Any blocked probe restarts the clear timer at
-            // 352.
+            // branch above clears them otherwise. Any blocked probe restarts the clear timer.
             if (blocked && (along <= 3.5f || _st == St.Waiting))
             {
                 if (_st != St.Waiting)
@@ -513,7 +512,7 @@ internal static partial class Autopilot
         }
         // A cart in the way gets three times the patience of a player or enemy before a replan.
         float patience = otherCart != null ? QuickReplan * 3f : QuickReplan;
-        if (Time.time - _crawlSince > patience && Time.time - _lastPlan > QuickReplan && !_blockerAtGoalNow(pos))
+        if (Time.time - _crawlSince > patience && Time.time - _lastPlan > QuickReplan && !BlockerAtGoalNow(pos))
         {
             Plugin.Log.LogInfo($"[AUTO] cart {_number}: {desc} still in the way after {(Time.time - _crawlSince).ToString("0.0")} s of crawling, planning the route round it");
             // This mark lasts only 4 s, since the blocker may move off.
@@ -525,7 +524,7 @@ internal static partial class Autopilot
         }
     }
 
-    private static bool _blockerAtGoalNow(Vector3 pos) => Flat(pos, _goal) < 1.5f;
+    private static bool BlockerAtGoalNow(Vector3 pos) => Flat(pos, _goal) < 1.5f;
 
     /// <summary>Swerves the route round the obstacle and rejoins it a little past it.</summary>
     private static void TryDetour(string desc, Vector3 pos, float along)
@@ -673,7 +672,7 @@ internal static partial class Autopilot
             _doorSpot = here;
         }
         _trailBack = false;
-        if (narrow && _doorTries <= 3)
+        if (narrow && _doorTries <= DoorRetries)
         {
             Plugin.Log.LogInfo($"[AUTO] cart {_number}: caught in a narrow passage (door) - backing straight out and trying the same way again ({_doorTries}/3)");
             _reverses = Mathf.Max(0, _reverses - 1);

@@ -61,9 +61,9 @@ namespace LobbyWarden
                 if (_extraction == null || !_extInside || _straightIn || _cart == null)
                     return false;
                 Vector3 pos = _cart.transform.position;
-                float sup = Flat(_goal, pos);
+                float dist = Flat(_goal, pos);
                 // Taken only from 0.3 to 5 m out.
-                if (sup > 5f || sup < 0.3f)
+                if (dist > 5f || dist < 0.3f)
                     return false;
                 // Set before the route is built, so it is not tried again while the flag stays
                 // set.
@@ -79,7 +79,7 @@ namespace LobbyWarden
                 _blockedSince = 0f;
                 _clearSince = Time.time;
                 _st = St.Driving;
-                Plugin.Log.LogInfo("[AUTO] cart " + _number + ": the last " + sup.ToString("0.0") + " m straight onto the extraction platform");
+                Plugin.Log.LogInfo("[AUTO] cart " + _number + ": the last " + dist.ToString("0.0") + " m straight onto the extraction platform");
                 return true;
             }
             catch (Exception ex)
@@ -133,7 +133,7 @@ namespace LobbyWarden
                 MakeNewRoute(false);
                 return;
             }
-            float sup = Flat(_follow != null ? _follow.position : _goal, _cart.transform.position);
+            float dist = Flat(_follow != null ? _follow.position : _goal, _cart.transform.position);
             // A player more than 0.35 m above or below keeps the cart going, at most 3 times.
             if (_job == Job.ToPlayer && _follow != null && Mathf.Abs(PlayerLevelGap()) > 0.35f && _climbTries < 3)
             {
@@ -143,11 +143,11 @@ namespace LobbyWarden
                 MakeNewRoute(false);
                 return;
             }
-            if (sup > _arrive + 1f + lead)
+            if (dist > _arrive + 1f + lead)
             {
                 if (_follow != null && !FlightWorthIt())
                 {
-                    Plugin.Log.LogInfo("[AUTO] cart " + _number + ": the ground route ends " + sup.ToString("0.0")
+                    Plugin.Log.LogInfo("[AUTO] cart " + _number + ": the ground route ends " + dist.ToString("0.0")
                         + " m from the player, who stands on the same floor (floor gap " + PlayerLevelGap().ToString("0.0")
                         + " m) - no flight, this is as close as the ground allows");
                     Finish("arrived (as close as the ground allows)", 1);
@@ -157,7 +157,7 @@ namespace LobbyWarden
                 if (StraightIntoExtraction()) return;
                 if (StartAir("the ground route ends short")) return;
                 Tell("the route ends short of the target", true);
-                Finish("route ended " + sup.ToString("0.0") + " m from the target", 2);
+                Finish("route ended " + dist.ToString("0.0") + " m from the target", 2);
             }
             else if (_job == Job.ToPlayer && _follow != null && PlayerOnOtherLevel() && StartAir("the player is on another level"))
             {
@@ -201,7 +201,7 @@ namespace LobbyWarden
                 int rm = Mathf.Clamp(_seg, 0, _room.Count - 1);
                 // Room 0 halves the pace, 2 or more keeps it full, 1 gives three quarters.
                 pace *= Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(_room[rm] * 0.5f));
-                if (MarkAhead(2.5f, 3)) pace = Mathf.Min(pace, HingePace);
+                if (MarkAhead(2.5f, CartRoute.Door | CartRoute.Choke)) pace = Mathf.Min(pace, HingePace);
             }
             // Slow down in time to be able to stop at the end of the route.
             float stop = Mathf.Sqrt(2f * 1.8f * Mathf.Max(0f, remaining - _arrive)) + 0.4f;
@@ -419,12 +419,12 @@ namespace LobbyWarden
         // and gets a lift while it is climbing.
         private static void RideHeight()
         {
-            Vector3 den = AimPoint(0f);
+            Vector3 here = AimPoint(0f);
             Vector3 near = AimPoint(1.2f);
-            float len = F(near - den).magnitude;
+            float len = F(near - here).magnitude;
             // Rise over run along the next 1.2 m times the commanded speed gives the vertical
             // speed that follows the slope; climbing uses at least 1 m/s of it.
-            float slope = (len > 0.05f ? (near.y - den.y) / len : 0f) * Mathf.Max(_cmdSpeed, _climbing ? 1f : 0f);
+            float slope = (len > 0.05f ? (near.y - here.y) / len : 0f) * Mathf.Max(_cmdSpeed, _climbing ? 1f : 0f);
             // The height tether against this route.
             float keep = float.IsNaN(_rest) ? 0f : _pathHeight - _rest;
             // Dead band from -0.05 to 0.15 m; outside it the tether pushes back: keep 0.35 gives
@@ -443,17 +443,17 @@ namespace LobbyWarden
             // --- work over a step it is stopped against
             if (_stall > 0.5f && _stepUp <= 0f && keep < 0.3f)
             {
-                float from;
-                bool measured = LedgeAhead(out from);
+                float rise;
+                bool measured = LedgeAhead(out rise);
                 // A step-up lasts at most 0.35 s, and resetting the stall means the next one needs
                 // another half second standing still.
                 _stepUp = 0.35f;
                 _stall = 0f;
                 // Climb to just over what the step was measured as; an unmeasured
                 // one (nothing found) is climbed a fixed amount.
-                _stepCap = measured ? from + 0.1f : 0.5f;
+                _stepCap = measured ? rise + 0.1f : 0.5f;
                 Plugin.Log.LogInfo("[AUTO] cart " + _number + " stood still against a step ("
-                    + (measured ? from.ToString("0.00") + " m" : "height unknown") + "), stepping up over it");
+                    + (measured ? rise.ToString("0.00") + " m" : "height unknown") + "), stepping up over it");
                 StuckDiag();
             }
             if (_stepUp > 0f)
@@ -469,8 +469,8 @@ namespace LobbyWarden
             // --- pull the cart down onto the ground it rides over
             if (!float.IsNaN(under) && _stepUp <= 0f)
             {
-                float pick = _climbing ? 0.35f : 0.12f;
-                if (ride > pick)
+                float slack = _climbing ? 0.35f : 0.12f;
+                if (ride > slack)
                     want = Mathf.Min(want, -Mathf.Min((ride - 0.05f) * 6f, 3f));
                 else if (!_climbing && ride > -0.02f)
                     want = Mathf.Min(want, 0f);

@@ -248,11 +248,11 @@ namespace LobbyWarden
             for (int i = 0; i < _flags.Count; i++)
             {
                 // A point flagged both door and narrow is counted once, as a door.
-                if ((_flags[i] & 1) != 0)
+                if ((_flags[i] & CartRoute.Door) != 0)
                 {
                     doorCount++;
                 }
-                else if ((_flags[i] & 2) != 0)
+                else if ((_flags[i] & CartRoute.Choke) != 0)
                 {
                     narrowCount++;
                 }

@@ -297,10 +297,10 @@ namespace LobbyWarden
                         Plugin.Log.LogInfo("[AUTO] cart " + _number + ": route fit - the cart's box touches " + fit.Why + " and no way round it was found there");
                         // No area is marked within 2.5 m of the start or goal, since that would
                         // block them. At most 8 such re-plans run, and never on the game map.
-                        if (!(Flat(fit.FailAt, start) < 2.5f || Flat(fit.FailAt, _goal) < 2.5f) && _poleFixes < 8 && !res.Incomplete && res.Mesh != "game")
+                        if (!(Flat(fit.FailAt, start) < 2.5f || Flat(fit.FailAt, _goal) < 2.5f) && _poleFixes < MaxPoleFixes && !res.Incomplete && res.Mesh != "game")
                         {
                             _poleFixes++;
-                            Plugin.Log.LogInfo("[AUTO] cart " + _number + ": planning around that spot (" + _poleFixes + "/" + 8 + ")");
+                            Plugin.Log.LogInfo("[AUTO] cart " + _number + ": planning around that spot (" + _poleFixes + "/" + MaxPoleFixes + ")");
                             CartNav.AddBlocked(fit.FailAt, _halfW + 0.5f, BlockedAreaLife);
                             _st = St.Planning;
                             _planStart = Time.time;
@@ -312,7 +312,7 @@ namespace LobbyWarden
 
             Vector3 fixedAt;
             Collider fixedCol;
-            if (_poleFixes < 8 && !res.Incomplete && res.Mesh != "game" && FixedOnRoute(res.Pts, out fixedAt, out fixedCol))
+            if (_poleFixes < MaxPoleFixes && !res.Incomplete && res.Mesh != "game" && FixedOnRoute(res.Pts, out fixedAt, out fixedCol))
             {
                 _poleFixes++;
                 float size = Mathf.Max(fixedCol.bounds.extents.x, fixedCol.bounds.extents.z);
@@ -322,7 +322,7 @@ namespace LobbyWarden
                 // below the object's size plus the cart's half width plus 0.1 m. Example: size
                 // 0.4, half width 0.5, goal 1.2 m off gives radius max(1.0, 0.4) = 1.0.
                 if (toGoal - radius < 0.8f) radius = Mathf.Max(size + _halfW + 0.1f, toGoal - 0.8f);
-                Plugin.Log.LogInfo("[AUTO] cart " + _number + ": fixed object on the route at " + fixedAt.ToString("0.0") + " - " + DescribeDetail(fixedCol, null) + " - planning around it (" + _poleFixes + "/" + 8 + ")");
+                Plugin.Log.LogInfo("[AUTO] cart " + _number + ": fixed object on the route at " + fixedAt.ToString("0.0") + " - " + DescribeDetail(fixedCol, null) + " - planning around it (" + _poleFixes + "/" + MaxPoleFixes + ")");
                 CartNav.AddBlocked(fixedCol.bounds.center, radius, BlockedAreaLife * 2f);
                 _st = St.Planning;
                 _planStart = Time.time;
@@ -616,7 +616,7 @@ namespace LobbyWarden
             bool endShort = Flat(_path[_path.Count - 1], _goal) > 1f + _endExt;
             _hudRemaining = left;
             if (left > _hudTotal) _hudTotal = left;
-            if (_extraction != null && !_extPressed && Flat(_goal, _cart.transform.position) < 5f) PressExtraction();
+            if (_extraction != null && !_extPressed && Flat(_goal, _cart.transform.position) < OpenDistance) PressExtraction();
 
             float arriveAt = endShort ? 0.5f : _arrive;
             if (NoExtensionLead() > 0f) arriveAt = Mathf.Min(arriveAt, 0.3f);
@@ -646,7 +646,7 @@ namespace LobbyWarden
             // setting 6 gives 4.
             if (Time.time < _ramUntil) pace = Mathf.Max(pace, Mathf.Min(4f, Mathf.Max(Cfg.AutopilotSpeed.Value, 3f)));
 
-            bool doorway = !stepsNear && MarkAhead(2.5f, 1);
+            bool doorway = !stepsNear && MarkAhead(2.5f, CartRoute.Door);
             // Example: pace 2 aims 1.8 m ahead, clamped to 0.8 m and max(Lookahead, 3).
             float aimDist = stepsNear ? StepsAimDistance : Mathf.Clamp(0.8f + 0.5f * pace, 0.8f, Mathf.Max(Lookahead, 3f)) * (1f + 0.6f * _load);
             if (doorway)

@@ -116,11 +116,11 @@ internal static class CartFeatures
                 // Stored after reading, so the next scan measures from this position.
                 _lastCartPos[cid] = pos;
                 // A driven cart reports its own speed; the higher reading counts.
-                float ftrSpeed;
-                var driven = AutopilotFleet.Driven(cart, out ftrSpeed);
+                float drivenSpeed;
+                var driven = AutopilotFleet.Driven(cart, out drivenSpeed);
                 if (driven)
                 {
-                    speed = Mathf.Max(speed, ftrSpeed);
+                    speed = Mathf.Max(speed, drivenSpeed);
                 }
                 // Bin contents: whatever overlaps the cart's inCart box.
                 System.Collections.Generic.HashSet<int> inBin = null;
@@ -186,10 +186,10 @@ internal static class CartFeatures
                         hit = true;
                         inCart = true;
                     }
-                    bool well = Cfg.CartCrushImpact != null && Cfg.CartCrushImpact.Value;
-                    // This reduces to driven || (well && speed > RamSpeed). A driven cart rams
+                    bool impact = Cfg.CartCrushImpact != null && Cfg.CartCrushImpact.Value;
+                    // This reduces to driven || (impact && speed > RamSpeed). A driven cart rams
                     // even when CartCrushImpact is off.
-                    if (!hit && (driven || well) && (driven || speed > RamSpeed))
+                    if (!hit && (driven || impact) && (driven || speed > RamSpeed))
                     {
                         // Ram: the monster is within 1.5 m of the cart (2.2 m when driven).
                         float touch = driven ? 2.2f : 1.5f;
@@ -510,12 +510,12 @@ internal static class CartFeatures
                 {
                     // The grab object may sit on a parent of the ItemVehicle. The Contains check
                     // keeps an object that is both a cart and a vehicle from being listed twice.
-                    var iv2 = iv == null ? null
+                    var vehicleGrab = iv == null ? null
                         : iv.GetComponent<PhysGrabObject>()
                           ?? iv.GetComponentInParent<PhysGrabObject>();
-                    if (iv2 != null && !_pitCarts.Contains(iv2))
+                    if (vehicleGrab != null && !_pitCarts.Contains(vehicleGrab))
                     {
-                        _pitCarts.Add(iv2);
+                        _pitCarts.Add(vehicleGrab);
                     }
                 }
             }

@@ -194,12 +194,12 @@ namespace LobbyWarden
                 _blocked.Clear();
             _bakedFrom = data;
             _bakedHalf = half;
-            float cartWidth = half + Margin;
-            Layers[0].Radius = cartWidth + ExtraComfort;
-            Layers[1].Radius = cartWidth;
+            float tightRadius = half + Margin;
+            Layers[0].Radius = tightRadius + ExtraComfort;
+            Layers[1].Radius = tightRadius;
             // Example: half-width 0.35 gives 0.5 tight and max(0.25, 0.25) = 0.25 squeeze. With
             // Comfort at 0.3 it gives 0.8 comfortable.
-            Layers[2].Radius = Mathf.Max(0.25f, cartWidth * 0.5f);
+            Layers[2].Radius = Mathf.Max(0.25f, tightRadius * 0.5f);
             foreach (var l in Layers)
                 l.Data = null;
             // The sources are collected once per bake. Later rebuilds reuse this list with the
@@ -641,8 +641,7 @@ namespace LobbyWarden
             // uses 0.4 m.
             try
             {
-                var bs = NavMesh.GetSettingsByID(GameAgentType);
-                return bs.agentRadius;
+                return NavMesh.GetSettingsByID(GameAgentType).agentRadius;
             }
             catch
             {

@@ -337,8 +337,7 @@ namespace LobbyWarden
         private static float Side(Vector3 p, Vector3 dir, NavMeshQueryFilter f)
         {
             NavMeshHit h;
-            float d = NavMesh.Raycast(p, p + dir * 2f, out h, f) ? h.distance : 2f;
-            return d;
+            return NavMesh.Raycast(p, p + dir * 2f, out h, f) ? h.distance : 2f;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace LobbyWarden
         internal static bool On { get { return Cfg.CartStabilizer != null && Cfg.CartStabilizer.Value; } }
         internal const float LoadFactor = 2f;            /// how many times its own mass the load adds to the cart
         private const float Follow = 12f;                /// how quickly an item's velocity is drawn toward the cart's
-        private const float LooseSpeed = 1.5f;           /// counted for a rider whose body is not found
+        private const float LooseRiderMass = 1.5f;       /// counted for a rider whose body is not found
 
         private class Info
         {
@@ -69,14 +69,14 @@ namespace LobbyWarden
             try
             {
                 /// the objects the game lists as inside the cart; players among them add weight but are not steered
-                var fs = Game.Get<List<PhysGrabObject>>(i.Cart, "itemsInCart");
-                if (fs != null) foreach (var fg in fs) if (fg != null)
+                var items = Game.Get<List<PhysGrabObject>>(i.Cart, "itemsInCart");
+                if (items != null) foreach (var item in items) if (item != null)
                 {
-                    var frb = fg.GetComponent<Rigidbody>();
-                    if (frb == null || frb == i.Body) continue;   /// never count the cart's own body as its own load
+                    var itemRb = item.GetComponent<Rigidbody>();
+                    if (itemRb == null || itemRb == i.Body) continue;   /// never count the cart's own body as its own load
                     // massOriginal is used when positive, otherwise the body's mass.
-                    load += fg.massOriginal > 0f ? fg.massOriginal : frb.mass;
-                    if (fg.GetComponent<PlayerTumble>() == null) { i.Items.Add(frb); i.ItemGrabs.Add(fg); }
+                    load += item.massOriginal > 0f ? item.massOriginal : itemRb.mass;
+                    if (item.GetComponent<PlayerTumble>() == null) { i.Items.Add(itemRb); i.ItemGrabs.Add(item); }
                 }
                 if (i.Inside != null)
                     foreach (var p in Game.Players())   /// living, upright players standing inside the cart count as riders
@@ -87,7 +87,7 @@ namespace LobbyWarden
                         // the box; ClosestPoint returns that same point when it is inside.
                         if ((i.Inside.ClosestPoint(body) - body).sqrMagnitude > 0.0001f) continue;
                         var r = Game.Get<Rigidbody>(p, "rb");
-                        riders += r != null ? Mathf.Max(0.5f, r.mass) : LooseSpeed;
+                        riders += r != null ? Mathf.Max(0.5f, r.mass) : LooseRiderMass;
                     }
             }
             catch { }
@@ -147,14 +147,14 @@ namespace LobbyWarden
                     info.HasLast = true;
                     // LastPos is already updated, so a driven cart has a fresh previous position
                     // once it is no longer driven.
-                    if (AutopilotFleet.Driven(cart, out float se)) continue;
+                    if (AutopilotFleet.Driven(cart, out _)) continue;
                     bool held = info.Grab != null && Game.IsHeld(info.Grab);
-                    float riders = info.Load + info.Riders;
-                    if (held && riders > 0f)
+                    float weight = info.Load + info.Riders;
+                    if (held && weight > 0f)
                     {
                         // gravity.y is negative, so this pushes up with mass times g: 5 kg gives
                         // about 49 N.
-                        body.AddForce(Vector3.up * riders * -Physics.gravity.y, ForceMode.Force);
+                        body.AddForce(Vector3.up * weight * -Physics.gravity.y, ForceMode.Force);
                     }
                     // Items follow only while the cart moves between 0.02 m/s and 1 m/s.
                     if (target.sqrMagnitude > 1f || target.sqrMagnitude < 0.0004f) continue;

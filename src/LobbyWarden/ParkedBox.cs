@@ -142,8 +142,7 @@ namespace LobbyWarden
             }
             b.Enforce();
 
-            Vector3 at = Origin + new Vector3(_next++ * 4f, 0, 0);
-            Move(go, pgo, at, go.transform.rotation);
+            Move(go, pgo, Origin + new Vector3(_next++ * 4f, 0, 0), go.transform.rotation);
             try
             {
                 SuppressMapIcon(go);
