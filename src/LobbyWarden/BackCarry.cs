@@ -228,14 +228,14 @@ namespace LobbyWarden
 
         /// <summary>Every carry entry that has this player on a back: "get off" takes him
         /// off again.</summary>
-        internal static void HostPassengerOff(PlayerAvatar host, string how)
+        internal static void HostPassengerOff(PlayerAvatar passenger, string how)
         {
             for (int i = _host.Count - 1; i >= 0; i--)
             {
                 Entry e = _host[i];
-                if (e.Kind == 'p' && e.Tumble != null && e.Tumble.playerAvatar == host)
+                if (e.Kind == 'p' && e.Tumble != null && e.Tumble.playerAvatar == passenger)
                 {
-                    End(e, Game.NameOf(host) + " " + how);
+                    End(e, Game.NameOf(passenger) + " " + how);
                 }
             }
         }
@@ -502,8 +502,8 @@ namespace LobbyWarden
         private static Vector3 DropSpot(PlayerAvatar carrier)
         {
             Transform tr = carrier.transform;
-            Vector3 back = Quaternion.Euler(0f, tr.eulerAngles.y, 0f) * Vector3.forward;
-            Vector3 spot = tr.position - back * 0.8f + Vector3.up * 0.15f;
+            Vector3 forward = Quaternion.Euler(0f, tr.eulerAngles.y, 0f) * Vector3.forward;
+            Vector3 spot = tr.position - forward * 0.8f + Vector3.up * 0.15f;
             RaycastHit hit;
             if (Physics.Raycast(spot + Vector3.up, Vector3.down, out hit, 3f,
                 LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
@@ -1136,7 +1136,7 @@ namespace LobbyWarden
             // The carrier's yaw only, so seats do not tilt when the carrier's transform pitches or
             // rolls.
             Quaternion y = Quaternion.Euler(0f, carrier.transform.eulerAngles.y, 0f);
-            Vector3 back = y * Vector3.forward;   // carrier's back
+            Vector3 forward = y * Vector3.forward;   // carrier's facing
             Vector3 right = y * Vector3.right;
             float ox;
             float oz;
@@ -1172,7 +1172,7 @@ namespace LobbyWarden
             // Subtracting `oz` along the facing puts the seat `oz` metres behind the carrier. With
             // one body that is 0.8 m straight behind and `height` metres up. Heads sit 0.30 m
             // higher.
-            center = carrier.transform.position - back * oz
+            center = carrier.transform.position - forward * oz
                 + Vector3.up * (height + (head ? 0.30f : 0f)) + right * ox;
             // Player bodies are pitched 15°, heads stay upright.
             rot = y * Quaternion.Euler(head ? 0f : 15f, yaw, 0f);

@@ -235,12 +235,12 @@ internal static class CarryBridge
                 var pgo = PgoOf(b, type);
                 if (asker == null || pgo == null) break;
                 if (asker.photonView == null) break;
-                var by = type == 1 ? pgo.GetComponent<PlayerTumble>() : null;
+                var targetTumble = type == 1 ? pgo.GetComponent<PlayerTumble>() : null;
                 // The sender owns the target, not the carrier: a rider is asking to get on
                 // someone's back. This path skips the carry permission.
-                if (asker.photonView.OwnerActorNr != sender && by != null && by.playerAvatar != null && by.playerAvatar.photonView != null && by.playerAvatar.photonView.OwnerActorNr == sender)
+                if (asker.photonView.OwnerActorNr != sender && targetTumble != null && targetTumble.playerAvatar != null && targetTumble.playerAvatar.photonView != null && targetTumble.playerAvatar.photonView.OwnerActorNr == sender)
                 {
-                    Plugin.Log.LogInfo("[CARRY] " + Game.NameOf(by.playerAvatar) + " gets on the back of " + Game.NameOf(asker) + " (CarryFriend R)");
+                    Plugin.Log.LogInfo("[CARRY] " + Game.NameOf(targetTumble.playerAvatar) + " gets on the back of " + Game.NameOf(asker) + " (CarryFriend R)");
                     // A target without a photonView is passed as view id 0.
                     BackCarry.HostRequest(asker, 'p', pgo.photonView != null ? pgo.photonView.ViewID : 0, false);
                     break;
@@ -261,23 +261,23 @@ internal static class CarryBridge
             {
                 var pgo = PgoOf(b, type);
                 if (pgo == null || pgo.photonView == null) break;
-                var by = PhotonView.Find(a);
+                var carrierPv = PhotonView.Find(a);
                 // True only when the sender owns the carrier view and the host's own list shows
                 // that carrier holding this target.
-                var requester = by != null && by.OwnerActorNr == sender
+                var carrierLetGo = carrierPv != null && carrierPv.OwnerActorNr == sender
                     && BackCarry.CfList().Any(c => c.Key == a && c.Value.Key == b); // the carrier himself let go
-                var asker = pgo.GetComponent<PlayerTumble>();
-                var getsOff = asker != null && asker.playerAvatar != null && asker.playerAvatar.photonView != null && asker.playerAvatar.photonView.OwnerActorNr == sender;
+                var targetTumble = pgo.GetComponent<PlayerTumble>();
+                var getsOff = targetTumble != null && targetTumble.playerAvatar != null && targetTumble.playerAvatar.photonView != null && targetTumble.playerAvatar.photonView.OwnerActorNr == sender;
                 // A locked rider may not get off by himself. The current carry is sent again so
                 // clients that dropped it locally restore it.
-                if (getsOff && !requester && BackCarry.IsLockedTarget(pgo.photonView.ViewID))
+                if (getsOff && !carrierLetGo && BackCarry.IsLockedTarget(pgo.photonView.ViewID))
                 {
-                    Plugin.Log.LogInfo("[CARRY] " + Game.NameOf(asker.playerAvatar) + " tried to get off with CarryFriend, but he is locked on the back");
+                    Plugin.Log.LogInfo("[CARRY] " + Game.NameOf(targetTumble.playerAvatar) + " tried to get off with CarryFriend, but he is locked on the back");
                     foreach (var c in BackCarry.CfList())
                         if (c.Value.Key == b)
                             Send(new object[] { c.Key, c.Value.Key, c.Value.Value, 1 }, new RaiseEventOptions { Receivers = ReceiverGroup.Others });
                 }
-                else if (requester || getsOff)
+                else if (carrierLetGo || getsOff)
                 {
                     BackCarry.HostEnd(pgo.photonView.ViewID, "put down (CarryFriend)");
                 }

@@ -319,13 +319,13 @@ namespace LobbyWarden
         /// <summary>A player's colour: the first colour field of his visuals that is not nearly black. A colour that is too bright or too dark is replaced by one made from his name. Read once per player.</summary>
         internal static Color ColourOf(PlayerAvatar p)
         {
-            var white = new Color(0.85f, 0.87f, 0.95f);
-            if (p == null) return white;
+            var col = new Color(0.85f, 0.87f, 0.95f);
+            if (p == null) return col;
             int pid = p.GetInstanceID();
-            // On a miss, TryGetValue sets white to default(Color), so the default colour is
+            // On a miss, TryGetValue sets col to default(Color), so the default colour is
             // assigned again below.
-            if (_nameCol.TryGetValue(pid, out white)) return white;
-            white = new Color(0.85f, 0.87f, 0.95f);
+            if (_nameCol.TryGetValue(pid, out col)) return col;
+            col = new Color(0.85f, 0.87f, 0.95f);
             try
             {
                 // Read it from the player visuals' own colour fields; nothing usable there
@@ -340,14 +340,14 @@ namespace LobbyWarden
                         // first one in reflection order with r+g+b above 0.15 wins.
                         if (f.Name.ToLowerInvariant().IndexOf("color", StringComparison.Ordinal) < 0) continue;
                         var c = (Color)f.GetValue(vis);
-                        if (c.r + c.g + c.b > 0.15f) { white = c; break; }
+                        if (c.r + c.g + c.b > 0.15f) { col = c; break; }
                     }
                 }
             }
             catch { }
             // A sum above 2.5 or below 0.2 is replaced by a colour from the name. The default
             // colour sums to 2.67, so it is always replaced too.
-            if (white.r + white.g + white.b > 2.5f || white.r + white.g + white.b < 0.2f)
+            if (col.r + col.g + col.b > 2.5f || col.r + col.g + col.b < 0.2f)
             {
                 var nm = Game.NameOf(p) ?? "?";
                 int h = 0;
@@ -355,12 +355,12 @@ namespace LobbyWarden
                 // is |h % 360| / 360 with saturation 0.45; the name "A" gives h = 65 and a hue of
                 // 65/360.
                 foreach (char ch in nm) h = h * 31 + ch;
-                white = Color.HSVToRGB(((h % 360) < 0 ? -(h % 360) : h % 360) / 360f, 0.45f, 1f);
+                col = Color.HSVToRGB(((h % 360) < 0 ? -(h % 360) : h % 360) / 360f, 0.45f, 1f);
             }
             // The result is kept per avatar instance, so a later change of colour or name is not
             // picked up.
-            _nameCol[pid] = white;
-            return white;
+            _nameCol[pid] = col;
+            return col;
         }
 
         internal static List<string> SlotKindsOf(PlayerAvatar p)

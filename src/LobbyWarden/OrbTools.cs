@@ -277,10 +277,10 @@ namespace LobbyWarden
             PhotonView pv = ev.GetComponent<PhotonView>();
             // The Photon view id where there is one, otherwise the instance id.
             int id = pv != null && pv.ViewID > 0 ? pv.ViewID : ev.gameObject.GetInstanceID();
-            Orb ticking;
-            if (_orbs.TryGetValue(id, out ticking))
+            Orb existing;
+            if (_orbs.TryGetValue(id, out existing))
             {
-                return ticking;
+                return existing;
             }
             Orb o = new Orb();
             o.Ev = ev;
@@ -650,11 +650,11 @@ namespace LobbyWarden
             int sum = va + vb;
             // The merge count becomes the higher of the two plus one. Counts of 2 and 0 give 3,
             // which MergeMaxCount 3 allows. Once an orb holds 3, it is refused.
-            int swaps = Mathf.Max(a.Merges, b.Merges) + 1;
+            int mergeCount = Mathf.Max(a.Merges, b.Merges) + 1;
             int ceiling = MaxValue != null ? MaxValue.Value : 0;
             int merges = MaxMerges != null ? MaxMerges.Value : 0;
             if ((ceiling > 0 && (va >= ceiling || vb >= ceiling || sum > ceiling)) ||
-                (merges > 0 && (a.Merges >= merges || b.Merges >= merges || swaps > merges)))
+                (merges > 0 && (a.Merges >= merges || b.Merges >= merges || mergeCount > merges)))
             {
                 // Refused: both are shielded without sparks and wait for the cooldown.
                 Shield(a, false);
@@ -720,10 +720,10 @@ namespace LobbyWarden
                 // Queued pairs that name the loser now fail the lookup in Tick and are skipped.
                 _orbs.Remove(l.Id);
                 _shielded.Remove(l.Pgo);
-                w.Merges = swaps;
+                w.Merges = mergeCount;
                 w.NextMerge = Time.time + Cooldown;
                 Plugin.Log.LogInfo("[ORBS] merged: $" + va + " + $" + vb + " = $" + sum +
-                    " (merge " + swaps + ")");
+                    " (merge " + mergeCount + ")");
                 return true;
             }
             catch (Exception e)
@@ -807,7 +807,7 @@ namespace LobbyWarden
                     }
                     // The field is read by name, and the component is used when the field is
                     // missing.
-                    object orb = Game.Get<object>(iio, "itemOrb", null) ?? (object)iio.GetComponent<ItemOrb>();
+                    object orb = Game.Get<object>(iio, "itemOrb", null) ?? iio.GetComponent<ItemOrb>();
                     if (orb == null || !Game.Get<bool>(orb, "itemActive", false))
                     {
                         continue;
@@ -839,7 +839,7 @@ namespace LobbyWarden
                     {
                         continue;
                     }
-                    object drone = Game.Get<object>(idi, "itemDrone", null) ?? (object)idi.GetComponent<ItemDrone>();
+                    object drone = Game.Get<object>(idi, "itemDrone", null) ?? idi.GetComponent<ItemDrone>();
                     if (drone == null || !Game.Get<bool>(drone, "itemActivated", false))
                     {
                         continue;
@@ -961,11 +961,9 @@ namespace LobbyWarden
                         {
                             continue;
                         }
-                        Collider xa = ca;
-                        Vector3 va = xa.ClosestPoint(cb.bounds.center);
+                        Vector3 va = ca.ClosestPoint(cb.bounds.center);
                         Vector3 vb = cb.ClosestPoint(va);
-                        Vector3 d = va - vb;
-                        float dm = d.sqrMagnitude;
+                        float dm = (va - vb).sqrMagnitude;
                         if (!any || dm < best)
                         {
                             best = dm;
@@ -975,10 +973,9 @@ namespace LobbyWarden
                         }
                     }
                 }
-                Vector3 result = any
+                return any
                     ? (pa + pb) * 0.5f
                     : (a.Pgo.centerPoint + b.Pgo.centerPoint) * 0.5f;
-                return result;
             }
             catch
             {

@@ -126,10 +126,9 @@ internal static class PlayerPowers
                 if (p == null || Game.IsDead(p)) continue;
                 string id = Extras.SteamId(p);
                 if (string.IsNullOrEmpty(id)) continue;
-                // cartSafe holds NoTumble membership, and safe holds CartSafe membership.
-                bool cartSafe = NoTumble.Contains(id);
-                bool safe = CartSafe.Contains(id);
-                if (!cartSafe && !safe)
+                bool noTumble = NoTumble.Contains(id);
+                bool cartSafe = CartSafe.Contains(id);
+                if (!noTumble && !cartSafe)
                 {
                     // protection dropped: don't let the old baseline
                     // haunt a later re-enable
@@ -138,7 +137,7 @@ internal static class PlayerPowers
                 }
 
                 bool onCart = false;
-                if (safe)
+                if (cartSafe)
                 {
                     if (carts == null) carts = UnityEngine.Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None);
                     Vector3 pos = p.transform.position;
@@ -161,16 +160,16 @@ internal static class PlayerPowers
 
                 // The host's own avatar is never stood up. Other players need NoTumble or must be
                 // near a cart.
-                if (Game.IsLocal(p) || !(cartSafe || onCart)) continue;
+                if (Game.IsLocal(p) || !(noTumble || onCart)) continue;
                 PlayerTumble t = Game.Get<PlayerTumble>(p, "tumble", null);
                 // Players being back-carried are skipped.
                 if (t != null && Game.Get<bool>(t, "isTumbling", false)
                     && !BackCarry.IsCarriedPlayer(t))
                     // never-tumble: force up. Cart-safe: not while the
                     // tumble was triggered by the player's own input
-                    if (cartSafe || !Game.Get<bool>(t, "isPlayerInputTriggered", false))
+                    if (noTumble || !Game.Get<bool>(t, "isPlayerInputTriggered", false))
                         // cart-safe leaves players in a vehicle alone
-                        if (cartSafe || !Game.InVehicle(p))
+                        if (noTumble || !Game.InVehicle(p))
                         {
                             t.TumbleSet(false, false, false);
                             Game.NoteAct(p, "stood up by 'Cart can't hit' (near a cart)");

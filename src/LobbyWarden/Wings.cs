@@ -506,7 +506,7 @@ namespace LobbyWarden
                 if (p == null) continue;
                 try
                 {
-                    string me = Extras.SteamId(p) ?? "";
+                    string sid = Extras.SteamId(p) ?? "";
                     bool iAmLocal = Game.IsLocal(p);
                     // the person himself: mine from the config, otherwise what he sends in his own properties
                     string own = null;
@@ -519,7 +519,7 @@ namespace LobbyWarden
                     else own = OwnOf(p);
                     // Existing entries are never overwritten. Earlier sources and earlier players
                     // in the loop keep their colour over later ones.
-                    if (me.Length > 0 && !ids.ContainsKey(me) && (own == "p" || own == "b")) ids[me] = own == "p";
+                    if (sid.Length > 0 && !ids.ContainsKey(sid) && (own == "p" || own == "b")) ids[sid] = own == "p";
                     // the wings this player gave to others
                     string sig = null;
                     if (iAmLocal)
@@ -552,10 +552,10 @@ namespace LobbyWarden
         private static bool HostHas(PlayerAvatar p, out bool pink)
         {
             pink = false;
-            string me = Extras.SteamId(p);
-            if (string.IsNullOrEmpty(me)) return false;
+            string sid = Extras.SteamId(p);
+            if (string.IsNullOrEmpty(sid)) return false;
             // The host's list wins over guest wishes. _guestWant is filled only on the host.
-            return For.TryGetValue(me, out pink) || _guestWant.TryGetValue(me, out pink);
+            return For.TryGetValue(sid, out pink) || _guestWant.TryGetValue(sid, out pink);
         }
 
         private static string OwnOf(PlayerAvatar a)
