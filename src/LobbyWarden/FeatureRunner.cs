@@ -29,7 +29,7 @@ internal class FeatureRunner : MonoBehaviour
         _t02 += dt; _t1 += dt;
         Voice.Tick(dt);   // per frame
         MoreTools.SlotKeyTick();
-        Perf.Sec(9, tok);
+        Perf.Sec(Perf.SFeatFrame, tok);
         if (_t02 >= 0.2f)
         {
             long ts = Perf.Begin();
@@ -43,7 +43,7 @@ internal class FeatureRunner : MonoBehaviour
             // Resetting to zero drops any overshoot, so with slow frames the real interval
             // stretches past 0.2 s.
             _t02 = 0f;
-            Perf.Sec(10, ts);
+            Perf.Sec(Perf.SFeatFifth, ts);
         }
         if (_t1 >= 1f) { _t1 = 0f; Guard.Tick(); Compat(); }
         }

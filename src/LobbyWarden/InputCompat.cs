@@ -47,10 +47,10 @@ namespace LobbyWarden
             }
             // Also reached in the same call that detected the failure, so that key check still
             // gets an answer.
-            return NewInputGetKeyDown(key, held);
+            return NewInputCheck(key, held);
         }
 
-        private static bool NewInputGetKeyDown(KeyCode key, bool held)
+        private static bool NewInputCheck(KeyCode key, bool held)
         {
             try
             {

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace LobbyWarden
 {
     // ==================================================================================
-    // 23 - New players: the level the others are already running is sent to him
+    // New players: the level the others are already running is sent to him
     // ==================================================================================
     internal static class JoinSync
     {
@@ -522,7 +522,7 @@ namespace LobbyWarden
     }
 
     // ==================================================================================
-    // 24 - 'Keep the inventory when you die'
+    // 'Keep the inventory when you die'
     //      the game drops the slot items of a dying player (ForceUnequip in PlayerAvatar.PlayerDeathDone)
     //      and clears their slots in the statistics (PlayerInventoryUpdate with an empty name)
     // ==================================================================================

@@ -45,7 +45,7 @@ namespace LobbyWarden
         private static readonly long[] _sec = new long[13];
         private static int _secFrames;
         private static float _sumFps, _sumLw;
-        private static float _minFps = 9999f, _sumWorst;
+        private static float _minFps = 9999f, _peakWorst;
         private static int _secs;
 
         internal static long Begin() { return Stopwatch.GetTimestamp(); }
@@ -118,11 +118,11 @@ namespace LobbyWarden
             {
                 // Outside a level every total is reset, so the 30 s summary only covers time spent
                 // in a level.
-                if (!Game.InLevel()) { _secs = 0; _sumFps = 0; _sumLw = 0; _minFps = 9999f; _sumWorst = 0; for (int i0 = 0; i0 < _sec.Length; i0++) _sec[i0] = 0; _secFrames = 0; return; }
+                if (!Game.InLevel()) { _secs = 0; _sumFps = 0; _sumLw = 0; _minFps = 9999f; _peakWorst = 0; for (int i0 = 0; i0 < _sec.Length; i0++) _sec[i0] = 0; _secFrames = 0; return; }
                 _sumFps += Fps; _sumLw += LwMs;
                 if (Fps < _minFps) _minFps = Fps;
-                // Despite its name, _sumWorst holds the highest worst-frame value, not a sum.
-                if (WorstMs > _sumWorst) _sumWorst = WorstMs;
+                // _peakWorst holds the highest worst-frame value.
+                if (WorstMs > _peakWorst) _peakWorst = WorstMs;
                 _secs++;
                 // Logs after 30 one-second samples.
                 if (_secs < 30) return;
@@ -131,13 +131,13 @@ namespace LobbyWarden
                 // 3%.
                 float frameMs = f > 0.1f ? 1000f / f : 0f;
                 Plugin.Log.LogInfo("[PERF] last 30 s: " + f.ToString("0") + " fps on average (lowest second "
-                    + _minFps.ToString("0") + ", worst frame " + _sumWorst.ToString("0")
+                    + _minFps.ToString("0") + ", worst frame " + _peakWorst.ToString("0")
                     + " ms). Lobby Warden's own work: " + l.ToString("0.00") + " ms per frame ("
                     + (frameMs > 0 ? (l / frameMs * 100f).ToString("0") : "0") + "% of a frame)." + TopSections()
                     );
                 for (int i1 = 0; i1 < _sec.Length; i1++) _sec[i1] = 0;
                 _secFrames = 0;
-                _secs = 0; _sumFps = 0; _sumLw = 0; _minFps = 9999f; _sumWorst = 0;
+                _secs = 0; _sumFps = 0; _sumLw = 0; _minFps = 9999f; _peakWorst = 0;
             }
             catch { }
         }

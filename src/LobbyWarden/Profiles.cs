@@ -39,8 +39,7 @@ namespace LobbyWarden
                 var lines = new List<string>();
                 foreach (ConfigDefinition d in Conf.Keys.ToList())
                     lines.Add(d.Section + "\t" + d.Key + "\t" + Conf[d].GetSerializedValue());
-                bool[] on = LiveNow();
-                lines.Add(Live + "\t" + string.Join(",", on.Select(b => b ? "1" : "0")));
+                lines.Add(Live + "\t" + string.Join(",", LiveNow().Select(b => b ? "1" : "0")));
                 File.WriteAllLines(FileOf(name), lines);
                 Plugin.Log.LogInfo("[PROFILE] saved '" + name + "' (" + (lines.Count - 1) + " settings)");
                 return "Saved '" + name + "' (" + (lines.Count - 1) + " settings)";

@@ -37,11 +37,11 @@ namespace LobbyWarden
                 MoreTools.Tick();
                 Keys();
                 if (Game.IsHost()) Round.CartStorageTick();
-                Perf.Sec(5, psw);
+                Perf.Sec(Perf.SRulesFrame, psw);
                 _t025 += dt; _t1 += dt; _t5 += dt;
-                if (_t025 >= 0.25f) { _t025 = 0f; { long _p = Perf.Begin(); Fast(); Perf.Sec(6, _p); } }
-                if (_t1 >= 1f) { _t1 = 0f; { long _p = Perf.Begin(); Second(); Perf.Sec(7, _p); } }
-                if (_t5 >= 5f) { _t5 = 0f; { long _p = Perf.Begin(); Slow(); Perf.Sec(8, _p); } }
+                if (_t025 >= 0.25f) { _t025 = 0f; { long _p = Perf.Begin(); Fast(); Perf.Sec(Perf.SRulesFast, _p); } }
+                if (_t1 >= 1f) { _t1 = 0f; { long _p = Perf.Begin(); Second(); Perf.Sec(Perf.SRulesSecond, _p); } }
+                if (_t5 >= 5f) { _t5 = 0f; { long _p = Perf.Begin(); Slow(); Perf.Sec(Perf.SRulesSlow, _p); } }
             }
             catch (Exception e)
             {
@@ -76,7 +76,7 @@ namespace LobbyWarden
             // to dynamic itself, but must not count on being first.
             RideCart.Tick();
             CartStabilizer.Tick();
-            Perf.Sec(12, sw);
+            Perf.Sec(Perf.SCartPhysics, sw);
             Perf.End(sw);
         }
 
@@ -335,14 +335,14 @@ namespace LobbyWarden
                     // still outside them after a revive, so a new head on the same spot is how it recurs -
                     // and every new head used to start from zero. And the stop itself is logged ONCE per
                     // player and then not again until the loop really stops.
-                    string kid = Extras.SteamId(p) ?? Game.NameOf(p);
-                    if (!_locRevives.TryGetValue(kid, out var rv)) { rv = new List<float>(); _locRevives[kid] = rv; }
+                    string personKey = Extras.SteamId(p) ?? Game.NameOf(p);
+                    if (!_locRevives.TryGetValue(personKey, out var rv)) { rv = new List<float>(); _locRevives[personKey] = rv; }
                     rv.RemoveAll(t => Time.unscaledTime - t > 60f);
                     if (rv.Count >= 3)
                     {
-                        if (!_locLoopLog.TryGetValue(kid, out float tLog) || Time.unscaledTime - tLog > 30f)
+                        if (!_locLoopLog.TryGetValue(personKey, out float tLog) || Time.unscaledTime - tLog > 30f)
                         {
-                            _locLoopLog[kid] = Time.unscaledTime;
+                            _locLoopLog[personKey] = Time.unscaledTime;
                             Plugin.Log.LogWarning("[RULES] revive on location: " + Game.NameOf(p) + " was revived 3 times in 60 s and died again each time - waiting before the next one");
                         }
                         continue;
