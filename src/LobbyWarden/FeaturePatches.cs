@@ -138,11 +138,11 @@ namespace LobbyWarden
             // ----- the player-distance coroutine runs with the ignored players hidden too
             try
             {
-                MethodInfo soft = AccessTools.Method(typeof(EnemyPlayerDistance), "Logic");
+                MethodInfo logic = AccessTools.Method(typeof(EnemyPlayerDistance), "Logic");
                 // The body of an iterator method runs inside its enumerator's MoveNext. Patching
                 // Logic itself would only wrap creating the coroutine, so MoveNext is patched to
                 // hide the players on every step.
-                MethodInfo move = soft == null ? null : AccessTools.EnumeratorMoveNext(soft);
+                MethodInfo move = logic == null ? null : AccessTools.EnumeratorMoveNext(logic);
                 if (move == null) Plugin.Log.LogWarning("Patch skipped (method not found): EnemyPlayerDistance.Logic");
                 else h.Patch(move, prefix: new HarmonyMethod(typeof(FeaturePatches), "HideFromBrainPre"),
                                    finalizer: new HarmonyMethod(typeof(FeaturePatches), "HideFromBrainFin"));
@@ -258,7 +258,7 @@ namespace LobbyWarden
                 if (origin.HasValue) foreach (PlayerAvatar p in Game.Players())
                 {
                     if (p == null || PlayerPowers.Ignored(p)) continue;
-                    float sq = ((Vector3)p.transform.position - origin.Value).sqrMagnitude;
+                    float sq = (p.transform.position - origin.Value).sqrMagnitude;
                     // The <= means that of two players at the same distance, the later one in
                     // Game.Players() wins.
                     if (sq <= bestSqr) { bestSqr = sq; best = p; }
@@ -531,7 +531,7 @@ namespace LobbyWarden
                         // A grab by an ignored player still runs Elsa's own OnGrabbed. A Duck is
                         // petted instead of running it. Every other monster skips the reaction.
                         if (__instance is EnemyElsa) return true;
-                        if (__instance is EnemyDuck) { DuckPet((EnemyDuck)(object)__instance, enemy); return false; }   // pet, not bitten
+                        if (__instance is EnemyDuck) { DuckPet((EnemyDuck)__instance, enemy); return false; }   // pet, not bitten
                     }
                     return false;
                 }
@@ -673,10 +673,10 @@ namespace LobbyWarden
             try
             {
                 if (__instance == null || !PlayerPowers.AnyIgnored()) return true;
-                PlayerAvatar boss = Game.Get<PlayerAvatar>(__instance, "playerTarget");
+                PlayerAvatar target = Game.Get<PlayerAvatar>(__instance, "playerTarget");
                 // Returning false skips the original OnHurt completely while the duck's target is
                 // an ignored player.
-                if (boss != null && PlayerPowers.Ignored(boss)) return false;
+                if (target != null && PlayerPowers.Ignored(target)) return false;
             }
             catch { }
             return true;
@@ -693,7 +693,7 @@ namespace LobbyWarden
                 bool ignored = false;
                 PlayerAvatar owner = t.GetComponentInParent<PlayerAvatar>();
                 if (owner != null) ignored = PlayerPowers.Ignored(owner);
-                else foreach (PlayerAvatar p in Game.Players()) if (p != null && PlayerPowers.Ignored(p) && ((Vector3)p.transform.position - t.position).sqrMagnitude < 4f) { ignored = true; break; }
+                else foreach (PlayerAvatar p in Game.Players()) if (p != null && PlayerPowers.Ignored(p) && (p.transform.position - t.position).sqrMagnitude < 4f) { ignored = true; break; }
                 if (!ignored) return;
                 Game.Set(__instance, "investigatePointHasTransform", false);
                 Game.Set(__instance, "investigatePointTransform", null);

@@ -106,10 +106,10 @@ internal static class Fixes
             var lib = Chainloader.PluginInfos.ContainsKey("HeroHanex.NoItemSpawnLimit")
                 ? AccessTools.Method(AccessTools.TypeByName("NoItemSpawnLimit.Patches.PunManagerPatch"), "SpawnItemAtPosition")
                 : null;
-            var flat = AccessTools.Inner(typeof(PunManager), "ItemSpawn");
+            var itemSpawnType = AccessTools.Inner(typeof(PunManager), "ItemSpawn");
             // The overload taking a list of the nested ItemSpawn type is chosen explicitly.
-            var populate = flat != null
-                ? AccessTools.Method(typeof(PunManager), nameof(PunManager.TruckPopulateItemVolumes), new[] { typeof(List<>).MakeGenericType(flat) })
+            var populate = itemSpawnType != null
+                ? AccessTools.Method(typeof(PunManager), nameof(PunManager.TruckPopulateItemVolumes), new[] { typeof(List<>).MakeGenericType(itemSpawnType) })
                 : null;
             // The two patches are applied together or not at all, because TruckOverflowPre only
             // works with the spots that TruckPopulatePre collects.

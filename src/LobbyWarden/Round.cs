@@ -407,7 +407,7 @@ internal static class Round
         float gap = 0.9f + Cfg.FillGap.Value;                              // grid cell
         // Layers fit the configured height at 0.8 per layer, at least one. Example: height 2.0
         // gives 2 layers, so crate 33 wraps back to the bottom layer on the same spot as crate 1.
-        int perLayer = Mathf.Max(1, Mathf.FloorToInt(Cfg.FillHeight.Value / 0.8f));
+        int layers = Mathf.Max(1, Mathf.FloorToInt(Cfg.FillHeight.Value / 0.8f));
         const float stepUp = 0.8f;                                         // height between layers
         foreach (var rarity in crates)
         {
@@ -418,7 +418,7 @@ internal static class Round
                 // Cells sit at -1.5, -0.5, 0.5 and 1.5 grid steps around the centre. With FillGap
                 // 0.1 one step is 1.0, so a layer spans 3 units on each side.
                 int i = made % 16;                                          // 4x4 per layer
-                int layer = (made / 16) % perLayer;
+                int layer = (made / 16) % layers;
                 Vector3 offset = new Vector3((i % 4 - 1.5f) * gap, stepUp * layer + 0.5f, (i / 4 - 1.5f) * gap);
                 // The break leaves only the current rarity; the next rarity still tries to spawn.
                 // A failed spawn is not counted in made.
@@ -724,20 +724,20 @@ internal static class Round
             // Outside a level every record is dropped and parked boxes are freed, so nothing
             // carries over into the next level.
             if (!Game.InLevel()) { _vault.Clear(); _bank.Clear(); _cartSeen.Clear(); UnparkAll(); Banked = 0; return; }
-            bool storeOn = Rules.CartStorage.Value;                              // bank valuables
-            bool vaultOn = Cfg.CartStoreCosmetics != null && Cfg.CartStoreCosmetics.Value;   // store cosmetic boxes
+            bool bankOn = Rules.CartStorage.Value;                              // bank valuables
+            bool cosmeticsOn = Cfg.CartStoreCosmetics != null && Cfg.CartStoreCosmetics.Value;   // store cosmetic boxes
             // Only the host keeps storage; any other client frees what it parked and forgets the
             // rest.
             if (!Game.IsHost()) { _cartSeen.Clear(); if (_parked.Count > 0) UnparkAll(); _vault.Clear(); _bank.Clear(); Banked = 0; return; }
             // The scan still runs with both switches off as long as something is stored, so it can
             // be handed back or tracked.
-            if (!storeOn && !vaultOn && _vault.Count == 0 && _parked.Count == 0) { _cartSeen.Clear(); return; }
+            if (!bankOn && !cosmeticsOn && _vault.Count == 0 && _parked.Count == 0) { _cartSeen.Clear(); return; }
             // Unscaled time keeps the throttle at ten scans a second even when the game's time
             // scale changes.
             if (Time.unscaledTime - _lastStorageTick < 0.1f) return;              // the scan is enough ten times a second
             _lastStorageTick = Time.unscaledTime;
 
-            bool keepCosmetics = vaultOn;
+            bool keepCosmetics = cosmeticsOn;
             float veto = Cfg.CartVanishDelay != null ? Mathf.Max(0f, Cfg.CartVanishDelay.Value) : 0f;
             var seenNow = new HashSet<int>();                               // which boxes this scan touched
 
@@ -772,7 +772,7 @@ internal static class Round
                 }
 
                 // Stored cosmetic boxes: docked inside the cart while it stands in an extraction, otherwise kept parked
-                bool strongHold = CartInExtraction(cart);
+                bool inExtraction = CartInExtraction(cart);
                 if (_parked.TryGetValue(cid, out var parked) && parked.Count > 0)
                 {
                     parked.RemoveAll(g => g == null);
@@ -780,7 +780,7 @@ internal static class Round
                     int j = 0, armed = 0;
                     foreach (var go in parked)
                     {
-                        if (strongHold && cabin != null)
+                        if (inExtraction && cabin != null)
                         {
                             if (!ParkedBox.IsDocked(go)) armed++;
                             // Three columns 0.25 apart along the cabin's right axis, rows 0.35
@@ -818,8 +818,8 @@ internal static class Round
                         if (isCosmetic && !keepCosmetics) continue;                        // the switch is off: a box stays a box
                         // While the cart stands in an extraction, loose cosmetic boxes are not
                         // parked.
-                        if (isCosmetic && strongHold) continue;                            // a waiting extraction takes those itself
-                        if (!isCosmetic && !storeOn) continue;                             // valuables are banked only with the store switch on
+                        if (isCosmetic && inExtraction) continue;                            // a waiting extraction takes those itself
+                        if (!isCosmetic && !bankOn) continue;                             // valuables are banked only with the store switch on
 
                         // Wait out the grab-veto window before taking anything
                         seenNow.Add(pid);

@@ -515,7 +515,7 @@ namespace LobbyWarden
                     if (cur <= cap) continue;
                     MethodInfo mi;
                     // A null lookup is cached too, so a missing method is searched for only once
-                    // and then skipped at 473.
+                    // and then skipped below.
                     if (!_upMethods.TryGetValue(nm, out mi))
                     {
                         mi = AccessTools.Method(typeof(PunManager), Extras.Methods[nm]);

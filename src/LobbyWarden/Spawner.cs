@@ -203,8 +203,7 @@ namespace LobbyWarden
             t0 = sw.Elapsed.TotalMilliseconds;
             foreach (var lvl in levels)
             {
-                var refs = ValuableRefsOf(lvl);
-                foreach (var r in refs)
+                foreach (var r in ValuableRefsOf(lvl))
                 {
                     // valuables and avgValues are filled in step, one element each per call, so
                     // avgValues[i] always belongs to valuables[i]. TierValuables depends on that
@@ -816,8 +815,8 @@ namespace LobbyWarden
                     var lay = FrontLayout.For(me, 1.5f);
                     // Thrown only to reach the catch, which keeps the plain front spot.
                     if (lay == null) throw new Exception("no layout");
-                    FrontLayout.SizeOf(it.prefab != null ? it.prefab.Prefab : null, true, out float sw2, out float sh2, out var spv);
-                    spot = lay.Next(sw2, sh2, true) + spv;
+                    FrontLayout.SizeOf(it.prefab != null ? it.prefab.Prefab : null, true, out float size, out float height, out var pivot);
+                    spot = lay.Next(size, height, true) + pivot;
                 }
                 catch { }
                 var go = Make(it.prefab, spot, Quaternion.identity);
