@@ -57,7 +57,7 @@ namespace LobbyWarden
             _steps = new[]
             {
                 new StepDef { Name = "prop switches", OnlyLevel = true, On = level, Run = PropSwitches },
-                new StepDef { Name = "removed objects", OnlyLevel = true, On = level, Run = Gone_ },
+                new StepDef { Name = "removed objects", OnlyLevel = true, On = level, Run = RemovedObjects },
                 new StepDef { Name = "map rooms", OnlyLevel = true, On = () => true, Run = MapRooms },
                 new StepDef { Name = "doors", OnlyLevel = true, On = level, Run = Hinges },
                 new StepDef { Name = "monsters", OnlyLevel = true, On = level, Run = Enemies },
@@ -219,7 +219,7 @@ namespace LobbyWarden
             return true;
         }
 
-        // Host only - the ids of scene objects removed during the level, for Gone_.
+        // Host only - the ids of scene objects removed during the level, for RemovedObjects.
         internal static readonly List<int> GoneIds = new List<int>();
 
         internal static void NoteGone(object inst)
@@ -241,7 +241,7 @@ namespace LobbyWarden
             catch { }
         }
 
-        private static bool Gone_(Player to, Plan p)
+        private static bool RemovedObjects(Player to, Plan p)
         {
             int spent = 0;
             while (p.Cursor < GoneIds.Count && spent < Budget)
@@ -314,7 +314,7 @@ namespace LobbyWarden
                 if (li.Count == 0) return true;
                 Plugin.Log.LogInfo("[MAP] showing my character in " + li.Count + " explored room(s) to the new player, so his map opens them");
             }
-            List<object> rooms = (List<object>)p.Cache;
+            List<object> rooms = p.Cache;
             // One room is shown per call. Each call moves the host's character on the new player's
             // screen, so they are spaced out by the wait in Advance.
             if (p.Cursor < rooms.Count)

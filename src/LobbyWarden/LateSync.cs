@@ -137,7 +137,7 @@ namespace LobbyWarden
 
             // Runs every tick but writes only when the signature has changed.
             PublishSlots();
-            Slots.Remote = SlotsFor.Count > 0 ? Mathf.Clamp(Slots.Extra.Value, 0, 7) : 0;
+            Slots.Remote = SlotsFor.Count > 0 ? Mathf.Clamp(Slots.Extra.Value, 0, Slots.MaxExtra) : 0;
         }
 
         // Copy what the target's avatar carries in his slots onto his client.
@@ -309,7 +309,7 @@ namespace LobbyWarden
                     // host drops him.
                     if (i > 0 && int.TryParse(v.Substring(0, i), out int n)
                         && v.Substring(i + 1).Split(';').Contains(mine))
-                        extra = Mathf.Clamp(n, 0, 7);
+                        extra = Mathf.Clamp(n, 0, Slots.MaxExtra);
                 }
             }
             catch { }

@@ -29,7 +29,7 @@ namespace LobbyWarden
         internal static readonly List<Offence> Offences = new List<Offence>();
         internal class Offence { public float At; public string Id = "", Name = "", Why = ""; public int Count = 1; }
 
-        const byte CloseConnectionEvent = 199;
+        internal const byte CloseConnectionEvent = 199;
 
         internal static void Bind(ConfigFile c)
         {
@@ -294,10 +294,10 @@ namespace LobbyWarden
                     }
                     catch { cause = "monster #" + __0; }
                 }
-                float at2;
+                float killedAt;
                 // A NoteKill within the last 2 seconds overrides the monster cause, so kills by
                 // this mod are not blamed on a monster.
-                if (!string.IsNullOrEmpty(id) && _lwKill.TryGetValue(id, out at2) && Time.unscaledTime - at2 < 2f) cause = "Lobby Warden (Kill / punish by the host)";
+                if (!string.IsNullOrEmpty(id) && _lwKill.TryGetValue(id, out killedAt) && Time.unscaledTime - killedAt < 2f) cause = "Lobby Warden (Kill / punish by the host)";
 
                 // nearby monsters and players
                 string near = "";

@@ -512,11 +512,11 @@ namespace LobbyWarden
                 BuildRows(lines, lh);
                 return;
             }
-            string hostName = ServerName();
+            string serverName = ServerName();
             string vis = Visibility();
 
             // SERVER: in the theme colour.
-            string sn = !string.IsNullOrEmpty(hostName) ? hostName
+            string sn = !string.IsNullOrEmpty(serverName) ? serverName
                       : (vis == "PRIVATE" ? Lang.T("(private lobby)") : Lang.T("(no name set)"));
             lines.Add(new Line()
                 .Add(Lang.T("SERVER: "), new Color(0.85f, 0.8f, 1f))

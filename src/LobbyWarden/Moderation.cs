@@ -185,7 +185,7 @@ namespace LobbyWarden
                 var opts = new RaiseEventOptions { TargetActors = new[] { owner.ActorNumber } };
                 // The notice goes out before the connection is closed so the client still receives
                 // it.
-                PhotonNetwork.RaiseEvent((byte)199, null, opts, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(LobbyGuard.CloseConnectionEvent, null, opts, SendOptions.SendReliable);
                 PhotonNetwork.CloseConnection(owner);
 
                 // A player whose Steam id is not known yet is still kicked and logged with

@@ -281,13 +281,13 @@ namespace LobbyWarden
             }
             Fft(false);
 
-            float inv = Strength / 100f;
-            if (inv < 0) inv = 0;
-            else if (inv > 1) inv = 1;
+            float strength = Strength / 100f;
+            if (strength < 0) strength = 0;
+            else if (strength > 1) strength = 1;
             bool keep = KeepVoice;
             // gain floor -6..-36 dB; noise margin 1.5..3.0
-            float floorGain = (float)Math.Pow(10, -(6 + 30 * inv) / 20.0);
-            float capBase = 1.5f * (1f + inv);
+            float floorGain = (float)Math.Pow(10, -(6 + 30 * strength) / 20.0);
+            float capBase = 1.5f * (1f + strength);
 
             for (int k = 0; k < _bins; k++)
                 _pow[k] = _re[k] * _re[k] + _im[k] * _im[k] + 1e-14f;
@@ -333,12 +333,12 @@ namespace LobbyWarden
             // 0.90 at 10 dB.
             float snr = (float)(10 * Math.Log10((es + 1e-12) / (en + 1e-12)));
             float target = 1f / (1f + (float)Math.Exp(-(snr - 6f) / 1.8f));
-            int hiCap = Bin(1000f);
+            int hi0 = Bin(1000f);
             // Capped at 0.45 × rate so the band stays below Nyquist. At 16 kHz it ends at 7200 Hz.
             int hi1 = Bin(Math.Min(10000f, _rate * 0.45f));
             double sA = 0, logSum = 0;
             int cnt = 0;
-            for (int k = hiCap; k <= hi1; k++)
+            for (int k = hi0; k <= hi1; k++)
             {
                 sA += _pow[k];
                 logSum += Math.Log(_pow[k]);
@@ -366,7 +366,7 @@ namespace LobbyWarden
             // A transient needs at least 5 frames of history, Strength ≥ 30 and no established
             // speech run. It also needs an energy jump over 10× (6× without KeepVoice) and a flat
             // spectrum.
-            bool plosive = _framesSeen > 4 && inv >= 0.3f && !(_holdTalk > 0 && _talkRun > 1)
+            bool plosive = _framesSeen > 4 && strength >= 0.3f && !(_holdTalk > 0 && _talkRun > 1)
                 && atk > (keep ? 10f : 6f) && crest > (keep ? 0.35f : 0.28f);
             // The reference stays frozen during a transient and its hold, so a click does not
             // raise its own threshold.
@@ -429,7 +429,7 @@ namespace LobbyWarden
 
             // --- smooth the gains across neighbour bins and over time,
             //     track the average energy cut ---
-            double ewCut = 0, ewCleanSum = 0;
+            double ewInSum = 0, ewCleanSum = 0;
             for (int k = 0; k < _bins; k++)
             {
                 // Edge bins reuse their own gain as the missing neighbour.
@@ -440,12 +440,12 @@ namespace LobbyWarden
                 // slowly with gSm, which avoids pumping.
                 gs = gs > sv ? 0.30f * sv + 0.70f * gs : gSm * sv + (1 - gSm) * gs;
                 _gSmooth[k] = gs;
-                ewCut += _pow[k];
+                ewInSum += _pow[k];
                 ewCleanSum += gs * gs * _pow[k];
             }
             // The average cut in dB, the ratio of input power to power after gains. It is smoothed
             // over about 10 frames.
-            float now = (float)(10 * Math.Log10((ewCut + 1e-12) / (ewCleanSum + 1e-12)));
+            float now = (float)(10 * Math.Log10((ewInSum + 1e-12) / (ewCleanSum + 1e-12)));
             _cutAvg = 0.90f * _cutAvg + 0.10f * now;
 
             // apply the gains symmetrically so the result stays real

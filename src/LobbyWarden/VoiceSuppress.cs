@@ -211,7 +211,7 @@ namespace LobbyWarden
             var pf = AccessTools.Field(typeof(LocalVoiceFramed<T>), "processors");
             var cf = AccessTools.Field(typeof(LocalVoiceFramed<T>), "preProcessorsCnt");
             // Same lock object Detach uses, so adding and removing never interleave.
-            var lock_ = (object)(Game.Get<object>(v, "disposeLock") ?? v);
+            var lock_ = Game.Get<object>(v, "disposeLock") ?? v;
             if (pf != null && cf != null)
             {
                 lock (lock_)
