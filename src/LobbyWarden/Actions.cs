@@ -26,8 +26,7 @@ internal static class Actions
         try
         {
             if (p.playerHealth == null) return false;
-            int max = Game.Get<int>(p.playerHealth, "maxHealth", 100);
-            p.playerHealth.HealOther(max, true);
+            p.playerHealth.HealOther(Game.Get<int>(p.playerHealth, "maxHealth", 100), true);
             return true;
         }
         catch (System.Exception e) { Plugin.Log.LogWarning("Heal: " + e.Message); return false; }

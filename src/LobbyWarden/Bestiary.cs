@@ -87,8 +87,7 @@ namespace LobbyWarden
 
         private static string Clean(string raw) {
             // Unlike Norm, this keeps case, spaces and hyphens, so the result stays readable.
-            string s = Regex.Replace(raw ?? "", @"^Enemy (- )?", "", RegexOptions.IgnoreCase).Replace("(Clone)", "");
-            return s.Trim();
+            return Regex.Replace(raw ?? "", @"^Enemy (- )?", "", RegexOptions.IgnoreCase).Replace("(Clone)", "").Trim();
         }
 
         // The game's own name for an enemy, read from EnemyParent.enemyName; null when it is

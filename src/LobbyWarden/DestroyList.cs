@@ -357,8 +357,7 @@ namespace LobbyWarden
             {
                 var pt = _parts[i];
                 if (pt.Hc == null || pt.Box == null) continue;
-                var t = pt.Hc.transform;
-                Matrix4x4 m = t.localToWorldMatrix;
+                Matrix4x4 m = pt.Hc.transform.localToWorldMatrix;
                 AddZone(m, pt.Box);
                 if (pt.Side)
                 {
@@ -442,11 +441,10 @@ namespace LobbyWarden
             }
             // The specific renames run before the generic prefix removals. For example, "Item Cart
             // Medium(Clone)" becomes "Cart".
-            string ic = col.GetComponentInParent<PhysGrabObject>().gameObject.name
+            return "I" + col.GetComponentInParent<PhysGrabObject>().gameObject.name
                 .Replace("Cart Medium", "Cart").Replace("Cart Small", "Pocket Cart")
                 .Replace("Enemy Valuable", "Enemy Orb").Replace("Surplus Valuable", "Money Bag")
                 .Replace("Item ", "").Replace("Valuable ", "").Replace("(Clone)", "").Trim();
-            return "I" + ic;
         }
 
         private static void Build()
