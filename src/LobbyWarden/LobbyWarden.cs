@@ -550,8 +550,6 @@ namespace LobbyWarden
                 Harmony h = new Harmony(Id);
                 Hook(h, typeof(PlayerAvatar), "PlayerDeath", null, nameof(DeathPost), null);
                 Hook(h, typeof(PlayerAvatar), "ReviveRPC", null, nameof(RevivePost), null);
-                Hook(h, typeof(PlayerAvatar), "PlayerDeath", null, nameof(DeathIdPost), null);
-                Hook(h, typeof(PlayerAvatar), "ReviveRPC", null, nameof(ReviveIdPost), null);
                 Hook(h, typeof(PlayerAvatar), "PlayerDeathDone", null, null, nameof(DeathDoneTranspiler));
                 Hook(h, typeof(StatsManager), "PlayerInventoryUpdate", nameof(StatsPre), null, null);
                 Type mmo = typeof(PlayerAvatar).Assembly.GetType("MainMenuOpen");
@@ -577,22 +575,12 @@ namespace LobbyWarden
         // a new level has started: nobody counts as dead any more
         internal static void OnLevelStart() { _dead = false; _deadIds.Clear(); }
 
-        private static void DeathIdPost(PlayerAvatar __instance)
-        {
-            try { string id = Game.Get<string>(__instance, "steamID"); if (!string.IsNullOrEmpty(id)) _deadIds.Add(id); }
-            catch { }
-        }
-
-        private static void ReviveIdPost(PlayerAvatar __instance)
-        {
-            try { string id = Game.Get<string>(__instance, "steamID"); if (id != null) _deadIds.Remove(id); }
-            catch { }
-        }
-
-        internal static void DeathPost()
+        internal static void DeathPost(PlayerAvatar __instance)
         {
             try
             {
+                string id = Extras.SteamId(__instance);
+                if (!string.IsNullOrEmpty(id)) _deadIds.Add(id);
                 if (!On) return;
                 _dead = true;
                 // _logged makes this message appear once per session.
@@ -600,7 +588,7 @@ namespace LobbyWarden
             }
             catch { }
         }
-        internal static void RevivePost() { _dead = false; }
+        internal static void RevivePost(PlayerAvatar __instance) { _dead = false; string id = Extras.SteamId(__instance); if (id != null) _deadIds.Remove(id); }
         internal static void MenuPost() { _dead = false; _deadIds.Clear(); }
 
         // every ForceUnequip call in PlayerDeathDone is replaced by one that skips it while the rule is on
