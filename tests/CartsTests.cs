@@ -115,12 +115,17 @@ public class CartsTests : Fresh
         Assert.Equal("Turn Cart runner ON  (Cart options)", Autopilot.Press(Autopilot.Job.ToTruck));
         Cfg.AutopilotEnabled.Value = true;
         Assert.Equal("no cart in reach", Autopilot.Press(Autopilot.Job.ToTruck));
-        var body = StandIn.Cart(new Vector3(8, 0, 0)).GetComponent<Rigidbody>();
+        var cart = StandIn.Cart(new Vector3(8, 0, 0)); var body = cart.GetComponent<Rigidbody>();
         U.Seconds(1);
         Assert.Equal("Cart 1: heading for the truck", Autopilot.Press(Autopilot.Job.ToTruck));
         U.Seconds(1); body.isKinematic = true; U.Frame();   // the game freezes a quiet cart
         Assert.False(body.isKinematic);
         Assert.Equal("Cart stopped.", Autopilot.Press(Autopilot.Job.ToTruck));
+        // A new job that can't start lets go of the glide the job it replaced had set.
+        Autopilot.Press(Autopilot.Job.ToTruck); U.Frame();
+        Assert.Same(cart.physMaterialSlippery, cart.GetComponent<CapsuleCollider>().material);
+        Assert.Equal("no extraction point to go to", Autopilot.Press(Autopilot.Job.ToExtraction));
+        Assert.Same(cart.physMaterialNormal, cart.GetComponent<CapsuleCollider>().material);
     }
 
     // Rules: a player lying in a driven cart rides along in his spot without bumping the cart,

@@ -266,7 +266,8 @@ namespace LobbyWarden
                 if (HeldByPlayer()) { Tell("hands on the cart, can't drive it", true); return; }
                 // Kind -1 leaves _job, glide, damping and cargo as they are. The lines below set
                 // them again for the new job.
-                if (_job != Job.None) Finish("new command", -1);   // replacing a job that was running: nothing to answer here
+                bool preempted = _job != Job.None;
+                if (preempted) Finish("new command", -1);   // replacing a job that was running: nothing to answer here
 
                 // This comes before the sizes are used by _arrive, the log line and the map's
                 // width.
@@ -282,6 +283,7 @@ namespace LobbyWarden
                 if (!FindDestination(job, me, out fail))
                 {
                     _job = Job.None; _st = St.Idle;
+                    if (preempted) Finish(fail, 0);   // the replaced job's glide, damping and cargo are let go
                     Tell(fail, true);
                     HudMode(Hud.Error, 2.5f);      // the alert on the cart line too, not only the notice
                     return;
@@ -293,7 +295,7 @@ namespace LobbyWarden
                 // 3 s if the goal is within 1 m of the failed one and the cart has moved less than
                 // 0.5 m.
                 if (Time.time - _failTime < 3f && (goalNow - _failGoal).magnitude < 1f && (_cart.transform.position - _failPos).magnitude < 0.5f)
-                { Tell("still no route there", true); HudMode(Hud.Error, 2.5f); _job = Job.None; _st = St.Idle; _follow = null; _followAvatar = null; return; }
+                { if (preempted) Finish("still no route there", 0); Tell("still no route there", true); HudMode(Hud.Error, 2.5f); _job = Job.None; _st = St.Idle; _follow = null; _followAvatar = null; return; }
                 // Following a player, a cart's half length plus a little counts as arrived;
                 // a fixed point needs the cart close.
                 _arrive = _follow != null ? _halfL + 0.55f : 0.8f;
