@@ -333,23 +333,33 @@ namespace LobbyWarden
                 Save(mine);
                 // Every other cart on its own schedule first - each one loaded, stepped and
                 // saved back - and the current cart last.
-                foreach (var kv in _slots.ToList())
+                try
                 {
-                    if (kv.Key == curId || !Busy(kv.Value))
+                    foreach (var kv in _slots.ToList())
                     {
-                        continue;
+                        if (kv.Key == curId || !Busy(kv.Value))
+                        {
+                            continue;
+                        }
+                        // The finally saves even when Drive throws, so that cart's progress is kept
+                        // before the outer catch turns the fleet off.
+                        Load(kv.Value);
+                        try
+                        {
+                            Autopilot.Drive();
+                        }
+                        finally
+                        {
+                            Save(kv.Value);
+                        }
                     }
-                    // The finally saves even when Drive throws, so that cart's progress is kept
-                    // before the outer catch turns the fleet off.
-                    Load(kv.Value);
-                    try
-                    {
-                        Autopilot.Drive();
-                    }
-                    finally
-                    {
-                        Save(kv.Value);
-                    }
+                }
+                catch
+                {
+                    // The current cart's own copy goes back into the fields before the fleet is
+                    // turned off.
+                    Load(mine);
+                    throw;
                 }
                 // Loading the current cart last leaves its state in the fields for code outside
                 // the fleet.
