@@ -304,8 +304,8 @@ namespace LobbyWarden
                 "Health, Stamina, ExtraJump, Launch, TumbleClimb, TumbleWings, Speed, CrouchRest, Strength, Throw, Range, MapPlayerCount, DeathHeadBattery.");
             // The default text is parsed like any other value by ParseLimits. A pair whose part
             // after the colon is not a whole number is skipped.
-            UpgradeLimits = c.Bind("UpgradeCaps", "Limits", "e.g. Speed:5, Strength:15",
-                "Ceilings as Name:Limit pairs, comma separated. Names: " +
+            UpgradeLimits = c.Bind("UpgradeCaps", "Limits", "",
+                "Ceilings as Name:Limit pairs, comma separated (e.g. Speed:5, Strength:15). Names: " +
                 "Health, Stamina, ExtraJump, Launch, TumbleClimb, TumbleWings, Speed, CrouchRest, Strength, Throw, Range, MapPlayerCount, DeathHeadBattery.");
 
             MapUpgradesRandom = c.Bind("UpgradesOnMap", "Random", false,
