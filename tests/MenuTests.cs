@@ -184,6 +184,10 @@ public class MenuTests : Fresh
         U.Press(KeyCode.G); U.Frame(3);
         Assert.Equal(new[] { "PLAYER SLOT VIEWER", "▸ Bob", "Shovel (2)", "Gun (1)", "G: Show / hide  |  Drag to move" }, U.Drawn.SkipWhile(t => t != "PLAYER SLOT VIEWER"));
         Assert.True(Logged("[SLOTVIEW] reading the players' slots: 3 item(s)"));
+        // The viewer frees the cursor; a click outside it gives the cursor back to the game.
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        U.Click("SERVER: "); U.Frame(4);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         U.Press(KeyCode.G); U.Frame(2);
         Assert.DoesNotContain("PLAYER SLOT VIEWER", U.Drawn);
     }

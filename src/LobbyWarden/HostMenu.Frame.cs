@@ -10,6 +10,10 @@ namespace LobbyWarden
 {
     internal partial class HostMenu : MonoBehaviour
     {
+        // A click outside the slot viewer gave the cursor back: the viewer leaves it to the game
+        // until it closes or another window opens.
+        private bool _slotReturned;
+
         private void Update()
         {
             long perfT0 = Perf.Begin();
@@ -45,7 +49,7 @@ namespace LobbyWarden
                 if (_modPanelOpen && Time.unscaledTime - _playersAt > 0.5f)
                 { _playersAt = Time.unscaledTime; _players = Game.Players(); }
                 Actions.ApplyGod();
-                if (_open || _modPanelOpen || MoreTools.SlotWindowOpen)
+                if (_open || _modPanelOpen || _slotFree)
                 {
                     // The game can lock the cursor again a frame later, so re-check
                     // each frame while an overlay is up.
@@ -261,7 +265,7 @@ namespace LobbyWarden
         {
             try
             {
-                if (!_open && !_modPanelOpen && !MoreTools.SlotWindowOpen) return;
+                if (!_open && !_modPanelOpen && !_slotFree) return;
                 if (Cursor.lockState != CursorLockMode.None) Cursor.lockState = CursorLockMode.None;
                 if (!Cursor.visible) Cursor.visible = true;
             }
@@ -305,6 +309,7 @@ namespace LobbyWarden
 
             // The slot viewer has closed, so the cursor goes back.
             if (_slotFree && !MoreTools.SlotWindowOpen) SlotCursorBack();
+            if (!MoreTools.SlotWindowOpen || _open || _modPanelOpen) _slotReturned = false;
             if (!_open && !_modPanelOpen && !MoreTools.SlotWindowOpen)
             {
                 // Clear keyboard focus when every window closes, so a text box left focused does
@@ -364,7 +369,7 @@ namespace LobbyWarden
             // outside the viewer gives it back.
             if (MoreTools.SlotWindowOpen && !_open && !_modPanelOpen)
             {
-                if (!_slotFree)
+                if (!_slotFree && !_slotReturned)
                 {
                     _slotPrevLock = Cursor.lockState; _slotPrevVisible = Cursor.visible;
                     Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
@@ -373,7 +378,7 @@ namespace LobbyWarden
                 Event re = Event.current;
                 // A click outside the viewer gives the cursor back but leaves the viewer open.
                 if (re != null && re.type == EventType.MouseDown && !_slotWinRect.Contains(re.mousePosition))
-                    SlotCursorBack();
+                { SlotCursorBack(); _slotReturned = true; }
             }
             else if (_slotFree && (!MoreTools.SlotWindowOpen || _open || _modPanelOpen)) SlotCursorBack();
 
