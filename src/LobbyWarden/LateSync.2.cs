@@ -98,7 +98,7 @@ internal static class LateSync {
 
                 LastJoiner = Game.NameOf(p); LastJoinerActor = a;
                 Plugin.Log.LogInfo("[LATE] " + LastJoiner + " joined; items " +
-                                   (AutoItems.Value ? "will be sent" : "not sent (off)") + ", map will be shared"); Lobby.PlayerJoined(a, LastJoiner);
+                                   (AutoItems.Value ? "will be sent" : "not sent (off)") + ", map " + (AutoMap.Value ? "will be shared" : "not shared (off)")); Lobby.PlayerJoined(a, LastJoiner);
                 LevelSync.PlayerJoined(a, LastJoiner);
                 JoinSync.PlayerJoined(a, LastJoiner);
                 // Items and map are sent 4 seconds after the join is noticed; the joiner is looked
@@ -113,7 +113,7 @@ internal static class LateSync {
             var p = all.FirstOrDefault(x => ActorOf(x) == a);
             if (p == null) continue;
             if (AutoItems.Value) SyncItems(p);
-            SyncMap();
+            if (AutoMap.Value) SyncMap();
         }
 
         // Without force the props are only written when the count or the list changed, so this
