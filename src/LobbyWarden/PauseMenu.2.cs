@@ -190,8 +190,14 @@ namespace LobbyWarden
                 if (!wanted)
                 {
                     // A button no longer wanted, such as after the lobby ends, is removed on the
-                    // next opening; the space it held is not given back to Quit game here.
-                    if (old != null) UnityEngine.Object.Destroy(old.gameObject);
+                    // next opening, and Quit game moves back up by the row it held.
+                    if (old != null)
+                    {
+                        var above = LowestAbove(list, old, null);
+                        if (above != null && old.localPosition.y > quit.transform.localPosition.y)
+                            Move(quit.transform, quit.transform.localPosition.x, quit.transform.localPosition.y + (above.localPosition.y - old.localPosition.y));
+                        UnityEngine.Object.Destroy(old.gameObject);
+                    }
                     continue;
                 }
                 // A button left from an earlier opening is reused as it is, so reopening the menu
