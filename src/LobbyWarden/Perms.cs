@@ -408,10 +408,10 @@ namespace LobbyWarden
         {
             try
             {
-                // Guests with no allowance may still send their own two toggles, and a kill if the
-                // kill switch is theirs. The host checks every action again in Execute, so this
+                // Guests with no allowance may still send their own two toggles, and a kill or
+                // wings if that switch is theirs. The host checks every action again in Execute, so this
                 // only stops pointless sends.
-                if (Game.IsHost() || (!AmAllowed() && !AmAllowedCart() && action != IgnoreSelf && action != CartSafeSet && !(action == KillOther && _amKill))) return false;
+                if (Game.IsHost() || (!AmAllowed() && !AmAllowedCart() && action != IgnoreSelf && action != CartSafeSet && !(action == KillOther && _amKill) && !(action == WingsOther && _amWings))) return false;
                 // At most one request every 0.5 s. Calls in between return false and are not
                 // queued.
                 if (Time.unscaledTime - _lastSend < 0.5f) return false;
