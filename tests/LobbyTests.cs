@@ -178,6 +178,11 @@ public class LobbyTests : Fresh
         Assert.Equal(new[] { 20f, -20f }, new[] { invite.localPosition.y, esc.transform.Find("Quit game").localPosition.y });
         invite.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.Equal(1, SteamLobbyManager.instance.invites);
+        // The lobby ends and comes back: the button goes and returns, and Quit game with it.
+        lob.Id = default; esc.gameObject.AddComponent<MenuPageEsc>(); U.Frame(2);
+        Assert.Equal(20f, esc.transform.Find("Quit game").localPosition.y);
+        lob.Id = new SteamLobbyManager.SteamId { Value = 4242 }; esc.gameObject.AddComponent<MenuPageEsc>(); U.Frame(2);
+        Assert.Equal(-20f, esc.transform.Find("Quit game").localPosition.y);
     }
 
     [Fact]

@@ -211,6 +211,12 @@ namespace LobbyWarden
                 {
                     if (existing != null)
                     {
+                        // Quit game moves back up by the row the copy held.
+                        Transform above = LowestAbove(parent, existing, null);
+                        if (above != null && existing.localPosition.y > quit.transform.localPosition.y)
+                        {
+                            Move(quit.transform, quit.transform.localPosition.x, quit.transform.localPosition.y + above.localPosition.y - existing.localPosition.y);
+                        }
                         UnityEngine.Object.Destroy(existing.gameObject); // a leftover a player turned off
                     }
                     continue;
